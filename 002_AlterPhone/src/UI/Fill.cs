@@ -1,0 +1,13 @@
+namespace AlterPhone.UI;
+
+/// <summary>
+/// Background is 0, the default value of an unset Fill.
+/// </summary>
+public enum Fill
+{
+    Background,
+    Surface,
+    SurfaceAlt,
+    Card,
+    Transparent,
+}
