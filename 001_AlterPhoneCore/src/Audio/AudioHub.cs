@@ -163,7 +163,7 @@ public sealed class AudioHub : IDisposable
 
         if (Muted)
         {
-            Array.Clear(frame);
+            Array.Clear(frame, 0, frame.Length);
         }
         else if (NoiseGate && frame.Length > 0)
         {
@@ -284,14 +284,14 @@ public sealed class AudioHub : IDisposable
         var current = value <= 0 ? 0f : (float)Math.Clamp((20 * Math.Log10(value / 32768.0) + 60) / 60.0, 0, 1);
         // Without a louder frame, the held peak falls 15% per frame.
         peak = Math.Max(current, peak * 0.85f);
-        ticks = Environment.TickCount64;
+        ticks = Environment.TickCount;
     }
 
     private static float Decay(ref float peak, long lastTicks)
     {
         // Decay is applied per read once 150 ms pass without frames, so its speed depends on how
         // often the level is polled.
-        if (Environment.TickCount64 - lastTicks > 150) peak *= 0.6f;
+        if (Environment.TickCount - lastTicks > 150) peak *= 0.6f;
         return peak;
     }
 

@@ -159,7 +159,7 @@ public static class AccountParser
         }
 
         user = p[0].Trim();
-        pass = string.Join(':', p[1..end]);
+        pass = string.Join(':', p.Skip(1).Take(end - 1));
         host = p[end].Trim().TrimEnd('/');
         return true;
     }
@@ -400,7 +400,7 @@ public static class AccountParser
 
         return new AccountGuess(
             p2[0].Trim(),
-            string.Join(':', p2[1..hostAt]),
+            string.Join(':', p2.Skip(1).Take(hostAt - 1)),
             p2[hostAt].Trim(),
             port);
     }

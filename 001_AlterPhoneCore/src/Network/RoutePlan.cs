@@ -113,7 +113,7 @@ public static class RoutePlanner
 
         if (!IPAddress.TryParse(host, out var ip))
         {
-            var addrs = await Dns.GetHostAddressesAsync(host, ct);
+            var addrs = await Dns.GetHostAddressesAsync(host);
             // An IPv4 address is preferred. Other families are used only when the host has no IPv4
             // address.
             ip = addrs.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addrs.First();

@@ -21,7 +21,7 @@ public sealed class HttpUploader : IRecordingUploader
         if (string.IsNullOrWhiteSpace(_settings.Url)) throw new InvalidOperationException("Не указан URL сервера");
         using var http = UploaderFactory.CreateHttpClient(_settings);
         using var form = new MultipartFormDataContent();
-        await using var stream = File.OpenRead(localPath);
+        using var stream = File.OpenRead(localPath);
         var file = new StreamContent(stream);
         file.Headers.ContentType = new MediaTypeHeaderValue("audio/wav");
         form.Add(file, "file", Path.GetFileName(localPath));
@@ -93,7 +93,7 @@ public sealed class WebDavUploader : IRecordingUploader
         // The remote name matches the local file name, and an existing file is replaced by the
         // PUT.
         var remote = cursor + "/" + Uri.EscapeDataString(Path.GetFileName(localPath));
-        await using var fileStream = File.OpenRead(localPath);
+        using var fileStream = File.OpenRead(localPath);
         using var content = new StreamContent(fileStream);
         content.Headers.ContentType = new MediaTypeHeaderValue("audio/wav");
         using var put = await http.PutAsync(remote, content, ct);
@@ -225,7 +225,7 @@ public sealed class SftpUploader : IRecordingUploader
         // An empty directory gives "/name.wav".
         if (!dir.StartsWith('/')) cursor = cursor.TrimStart('/');
         var remote = cursor + "/" + Path.GetFileName(localPath);
-        await using (var stream = File.OpenRead(localPath))
+        using (var stream = File.OpenRead(localPath))
         {
             // UploadFile blocks, so it runs on the thread pool; the token only stops it from
             // starting.

@@ -60,7 +60,7 @@ public sealed class Call
     /// <summary>Индикатор качества: 0 → нет данных (мало пакетов), 3 отлично, 2 приемлемо, 1 плохо.</summary>
     public int Quality => PacketsReceived < 50 ? 0 : LossPercent < 1.5 ? 3 : LossPercent < 5 ? 2 : 1;
     /// <summary>Звонок в разговоре (соединён или на удержании).</summary>
-    public bool IsLive => State is CallState.Connected or CallState.Held;
+    public bool IsLive => State is CallState.Connected or CallState.OnHold;
     internal bool LocalHangup { get; set; }
     public string RecordingPath { get; internal set; }
     public bool IsRecording => Endpoint?.Recorder is not null;
@@ -88,7 +88,7 @@ public sealed class Call
         IsIncoming = incoming;
         Number = number;
         Name = name;
-        Direction = incoming ? CallDirection.Incoming : CallDirection.Outgoing;
+        Direction = incoming ? CallDirection.Missed : CallDirection.Outgoing;
         State = incoming ? CallState.Incoming : CallState.Dialing;
     }
 
@@ -124,6 +124,6 @@ public sealed class Call
         EndReason = EndReason,
         Codec = Codec,
         RecordingPath = RecordingPath ?? "",
-        RecordingStatus = RecordingPath is null ? RecordingStatus.None : RecordingStatus.Saved,
+        RecordingStatus = RecordingPath is null ? RecordingStatus.None : RecordingStatus.Local,
     };
 }

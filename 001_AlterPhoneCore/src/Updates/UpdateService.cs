@@ -7,7 +7,9 @@ namespace AlterPhone.Core.Updates;
 
 public sealed class UpdateService
 {
-    public const string ManifestUrl = "https://updates.example/latest.json";
+    /// <summary>The manifest address; the ALTERPHONE_UPDATE_URL environment variable points it elsewhere.</summary>
+    public static string ManifestUrl =>
+        Environment.GetEnvironmentVariable("ALTERPHONE_UPDATE_URL") is { Length: > 0 } url ? url : "https://updates.example/latest.json";
 
     private readonly HttpClient _http;
 
@@ -147,8 +149,8 @@ public sealed class UpdateService
                 throw new HttpRequestException($"Не удалось скачать обновление: {(int)response.StatusCode} {response.ReasonPhrase}");
             // Without a Content-Length header, progress uses the manifest size, which may be 0.
             var total = response.Content.Headers.ContentLength ?? manifest.Size;
-            await using (var source = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
-            await using (var file = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
+            using (var source = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
+            using (var file = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
             {
                 var buffer = new byte[64 * 1024];
                 long done = 0;
@@ -169,7 +171,7 @@ public sealed class UpdateService
             if (manifest.Size > 0 && info.Length != manifest.Size)
                 throw new InvalidDataException($"Размер файла не совпал: {info.Length} вместо {manifest.Size} байт");
             string hash;
-            await using (var file = File.OpenRead(partial))
+            using (var file = File.OpenRead(partial))
                 hash = Convert.ToHexStringLower(await System.Security.Cryptography.SHA256.HashDataAsync(file, ct).ConfigureAwait(false));
             if (hash != manifest.Sha256)
                 throw new InvalidDataException("Контрольная сумма не совпала — файл повреждён или подменён");
