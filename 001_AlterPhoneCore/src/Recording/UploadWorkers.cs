@@ -211,7 +211,8 @@ public sealed class SftpUploader : IRecordingUploader
     public async Task<string> UploadAsync(string localPath, RecordingMeta meta, CancellationToken ct)
     {
         using var client = CreateClient();
-        await client.ConnectAsync(ct);
+        // Connect, not ConnectAsync: under Mono the latter's BeginConnect never reaches a DnsEndPoint.
+        await Task.Run(client.Connect, ct);
         var dir = UploaderFactory.ExpandDirectory(_settings.RemoteDirectory, meta);
         var cursor = "";
         foreach (var segment in dir.Split('/', StringSplitOptions.RemoveEmptyEntries))
@@ -240,7 +241,7 @@ public sealed class SftpUploader : IRecordingUploader
     public async Task<string> TestAsync(CancellationToken ct)
     {
         using var client = CreateClient();
-        await client.ConnectAsync(ct);
+        await Task.Run(client.Connect, ct);
         var wd = client.WorkingDirectory;
         client.Disconnect();
         return "Подключено, домашняя папка " + wd;
