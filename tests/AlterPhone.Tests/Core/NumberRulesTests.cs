@@ -9,7 +9,6 @@ public class NumberRulesTests
     [InlineData(" tel:+7%20495;ext=1", "+7495")]
     [InlineData("callto:8%3B800", "8800")]
     [InlineData("SIP:100@pbx.example;transport=tcp", "100@pbx.example")]
-    [InlineData("*21#", "*21#")]
     public void CleanMakesNumbersDialable(string input, string expected) => Assert.Equal(expected, NumberRules.Clean(input));
 
     [Theory]

@@ -14,7 +14,7 @@ public class RouteTests
     [InlineData("", "!ключ не указан")]
     [InlineData("http://example.org", "!ключ должен начинаться с ss://")]
     [InlineData("ss://bm90LWJhc2U2NA@example.org:80", "!не удалось разобрать ключ Outline")]
-    [InlineData("ss://@example.org:notaport", "!не удалось разобрать ключ Outline")]
+    [InlineData("ss://YWVzLTI1Ni1nY206cHc@example.org:notaport", "!не удалось разобрать ключ Outline")]
     public void OutlineKeyParses(string key, string expected)
     {
         key = key switch

@@ -26,6 +26,10 @@ public class SettingsTests
     [Fact]
     public void BrokenFileFallsBackToDefaultsAndIsKept()
     {
+        Assert.True(Directory.Exists(AppPaths.LogsDir));
+        Assert.Empty(AppSettings.Load().Accounts);
+        Assert.False(File.Exists(AppSettings.FilePath)); // a missing file is not written by Load
+
         File.WriteAllText(AppSettings.FilePath, "{ \"Network\": { \"DefaultTransport\": \"Carrier pigeon\" } }");
         var s = AppSettings.Load();
         Assert.Equal(5060, s.Network.DefaultPort);

@@ -17,7 +17,10 @@ internal static class TestEnv
     {
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
+        // xunit may run the tests in their own AppDomain, which is unloaded before the process exits.
+        EventHandler cleanup = (_, _) => { try { Directory.Delete(Root, true); } catch { } };
+        AppDomain.CurrentDomain.DomainUnload += cleanup;
+        AppDomain.CurrentDomain.ProcessExit += cleanup;
     }
 
     public static string NewDir()
