@@ -12,10 +12,13 @@ U=aptest
 P=aptest-pw
 
 stop() {
-  for pid in "$B/apache.pid" "$B/vsftpd.pid" "$B/sshd.pid"; do
-    if [ -s "$pid" ]; then kill "$(cat "$pid")" 2>/dev/null || true; rm -f "$pid"; fi
+  for f in "$B/apache.pid" "$B/vsftpd.pid" "$B/sshd.pid"; do
+    [ -s "$f" ] || continue
+    pid=$(cat "$f")
+    kill "$pid" 2>/dev/null || true
+    for _ in $(seq 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
+    rm -f "$f"
   done
-  sleep 1
 }
 stop
 [ "${1:-}" = stop ] && exit 0
@@ -84,7 +87,7 @@ cat >"$B/vsftpd.conf" <<EOF
 listen=YES
 listen_address=127.0.0.1
 listen_port=2121
-background=YES
+background=NO
 anonymous_enable=NO
 local_enable=YES
 write_enable=YES
@@ -106,9 +109,8 @@ ssl_ciphers=HIGH
 pam_service_name=vsftpd
 vsftpd_log_file=$B/vsftpd.log
 EOF
-vsftpd "$B/vsftpd.conf"
-sleep 1
-pgrep -f "vsftpd $B/vsftpd.conf" | head -1 >"$B/vsftpd.pid"
+vsftpd "$B/vsftpd.conf" >>"$B/vsftpd.out" 2>&1 </dev/null &
+echo $! >"$B/vsftpd.pid"
 
 # SFTP: its own sshd on 127.0.0.1:2222, password login, the test user chrooted to internal-sftp.
 mkdir -p /run/sshd
