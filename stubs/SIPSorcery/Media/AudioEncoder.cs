@@ -1,5 +1,8 @@
 // Stand-in for SIPSorcery's AudioEncoder, written from its callers and the codec standards:
-// G.711 (PCMU 0, PCMA 8, RFC 3551).
+// G.711 (PCMU 0, PCMA 8, RFC 3551), G.722 (9: 16 kHz audio on an 8000 RTP clock) and Opus through
+// Concentus (RFC 7587: opus/48000/2; mono is sent). G.729 is not here: no served package does it.
+using Concentus;
+using Concentus.Enums;
 using SIPSorceryMedia.Abstractions;
 
 namespace SIPSorcery.Media;
@@ -9,8 +12,14 @@ public class AudioEncoder
 {
     public AudioEncoder(bool includeLinearFormats = false, bool includeOpus = false)
     {
-        SupportedFormats = [new(0, "PCMU", 8000, 8000), new(8, "PCMA", 8000, 8000)];
+        SupportedFormats = [new(0, "PCMU", 8000, 8000), new(8, "PCMA", 8000, 8000), new(9, "G722", 16000, 8000)];
+        if (includeOpus) SupportedFormats.Add(new(111, "OPUS", 48000, 48000, 2));
     }
+
+    // Coders keep state between frames, one for each direction.
+    private readonly G722Codec _g722Encoder = new(), _g722Decoder = new();
+    private IOpusEncoder? _opusEncoder;
+    private IOpusDecoder? _opusDecoder;
 
     public List<AudioFormat> SupportedFormats { get; }
 
@@ -18,6 +27,8 @@ public class AudioEncoder
     {
         "PCMU" => pcm.Select(MuLawEncode).ToArray(),
         "PCMA" => pcm.Select(ALawEncode).ToArray(),
+        "G722" => _g722Encoder.Encode(pcm),
+        "OPUS" => EncodeOpus(pcm),
         _ => throw new NotSupportedException(format.FormatName),
     };
 
@@ -25,8 +36,27 @@ public class AudioEncoder
     {
         "PCMU" => encodedSample.Select(MuLawDecode).ToArray(),
         "PCMA" => encodedSample.Select(ALawDecode).ToArray(),
+        "G722" => _g722Decoder.Decode(encodedSample),
+        "OPUS" => DecodeOpus(encodedSample),
         _ => throw new NotSupportedException(format.FormatName),
     };
+
+    private byte[] EncodeOpus(short[] pcm)
+    {
+        _opusEncoder ??= OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
+        var output = new byte[1275];
+        var length = _opusEncoder.Encode(pcm, pcm.Length, output, output.Length);
+        return output.Take(length).ToArray();
+    }
+
+    private short[] DecodeOpus(byte[] encoded)
+    {
+        _opusDecoder ??= OpusCodecFactory.CreateDecoder(48000, 1);
+        // Up to 120 ms at 48 kHz.
+        var output = new short[5760];
+        var samples = _opusDecoder.Decode(encoded, output, output.Length, false);
+        return output.Take(samples).ToArray();
+    }
 
     // G.711 μ-law: bias 132, eight segments, all bits inverted.
     private static byte MuLawEncode(short s)

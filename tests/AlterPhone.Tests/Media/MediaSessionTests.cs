@@ -62,3 +62,21 @@ internal static class Tone
         return crossings / 2.0 * 16000 / (last - first);
     }
 }
+
+public class CodecTests
+{
+    [Theory]
+    [InlineData("PCMU")]
+    [InlineData("PCMA")]
+    [InlineData("G722")]
+    [InlineData("OPUS")]
+    public void RoundTripKeepsPitch(string codec)
+    {
+        var encoder = new AudioEncoder(false, true);
+        var format = encoder.SupportedFormats.Single(f => f.FormatName == codec);
+        var n = format.ClockRate / 50;
+        var output = Enumerable.Range(0, 25).SelectMany(frame => encoder.DecodeAudio(encoder.EncodeAudio(
+            Enumerable.Range(frame * n, n).Select(i => (short)(8000 * Math.Sin(2 * Math.PI * 1000 * i / format.ClockRate))).ToArray(), format), format));
+        Assert.InRange(Tone.Pitch(PcmResampler.Resample(output.ToArray(), format.ClockRate, 16000)), 980, 1020);
+    }
+}
