@@ -1,8 +1,9 @@
 // Stand-in for SIPSorcery's media session, written from its callers and the RFCs:
-// SDP offer/answer (3264, 4566), RTP (3550, 3551), telephone-event (4733).
+// SDP offer/answer (3264, 4566), RTP (3550, 3551), telephone-event (4733), SDES (4568) for SRTP (3711).
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using SIPSorcery.Net;
 using SIPSorcery.Sys;
@@ -71,12 +72,17 @@ namespace SIPSorcery.Media
         private List<AudioFormat> _formats = [];
         private int _eventPt = -1;
         private bool _started, _closed;
+        // SDES: our master key and salt as a=crypto gives them; the far end's, once agreed.
+        private readonly string _localKey;
+        private string? _remoteKey;
+        private SrtpContext? _srtpSend, _srtpReceive;
 
         public VoIPMediaSession(VoIPMediaSessionConfig config)
         {
-            if (config.RtpSecureMediaOption != RtpSecureMediaOptionEnum.RtpAvp)
-                throw new NotSupportedException("SRTP не поддерживается");
             _config = config;
+            var key = new byte[30];
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(key);
+            _localKey = Convert.ToBase64String(key);
             var random = new Random();
             _ssrc = (uint)random.Next();
             _seq = (ushort)random.Next(ushort.MaxValue);
@@ -108,13 +114,21 @@ namespace SIPSorcery.Media
         private List<AudioFormat> LocalFormats =>
             _config.MediaEndPoint.AudioSource?.GetAudioSourceFormats() ?? _config.MediaEndPoint.AudioSink?.GetAudioSinkFormats() ?? [];
 
+        private RtpSecureMediaOptionEnum Srtp => _config.RtpSecureMediaOption;
+
+        /// <summary>"Required" offers RTP/SAVP; "best effort" offers RTP/AVP with a key, which a far end without SRTP ignores.</summary>
         internal string CreateOffer(IPAddress? connectionAddress) =>
-            BuildSdp(connectionAddress, "RTP/AVP", LocalFormats, TelephoneEvent, LocalHold ? "sendonly" : "sendrecv");
+            BuildSdp(connectionAddress, Srtp == RtpSecureMediaOptionEnum.SdpSDesRequired ? "RTP/SAVP" : "RTP/AVP", LocalFormats, TelephoneEvent,
+                LocalHold ? "sendonly" : "sendrecv", Srtp == RtpSecureMediaOptionEnum.RtpAvp ? null : "1");
 
         internal string? CreateAnswer(string remoteOffer, IPAddress? connectionAddress)
         {
             var offer = Sdp.Parse(remoteOffer);
-            if (offer is null || offer.Port == 0 || offer.Profile != "RTP/AVP") return null;
+            if (offer is null || offer.Port == 0) return null;
+            // RTP/SAVP needs a key that we can use; "required" takes nothing else.
+            var crypto = offer.Crypto.FirstOrDefault(c => c.Suite == SrtpContext.Suite);
+            if (offer.Profile == "RTP/SAVP" ? Srtp == RtpSecureMediaOptionEnum.RtpAvp || crypto.Key is null
+                : offer.Profile != "RTP/AVP" || Srtp == RtpSecureMediaOptionEnum.SdpSDesRequired) return null;
             // RFC 3264 §6.1: the answer keeps the offerer's order and payload types.
             var formats = Common(offer);
             if (formats.Count == 0) return null;
@@ -124,8 +138,10 @@ namespace SIPSorcery.Media
             var receive = offer.Direction is "sendrecv" or "sendonly" && !LocalHold;
             var direction = send ? (receive ? "sendrecv" : "sendonly") : (receive ? "recvonly" : "inactive");
             var eventPt = EventPayloadType(offer);
+            var secure = Srtp != RtpSecureMediaOptionEnum.RtpAvp && crypto.Key is not null;
+            Secure(secure ? crypto.Key : null);
             Apply(formats, eventPt, offer);
-            return BuildSdp(connectionAddress, offer.Profile, formats, eventPt, direction);
+            return BuildSdp(connectionAddress, offer.Profile, formats, eventPt, direction, secure ? crypto.Tag : null);
         }
 
         internal bool SetRemoteAnswer(string sdp)
@@ -134,6 +150,10 @@ namespace SIPSorcery.Media
             if (answer is null || answer.Port == 0) return false;
             var formats = Common(answer);
             if (formats.Count == 0) return false;
+            var crypto = answer.Crypto.FirstOrDefault(c => c.Suite == SrtpContext.Suite);
+            if (Srtp == RtpSecureMediaOptionEnum.SdpSDesRequired && (answer.Profile != "RTP/SAVP" || crypto.Key is null)) return false;
+            // "Best effort" falls back to plain RTP when the answer brings no key.
+            Secure(Srtp == RtpSecureMediaOptionEnum.RtpAvp ? null : crypto.Key);
             Apply(formats, EventPayloadType(answer), answer);
             return true;
         }
@@ -155,6 +175,17 @@ namespace SIPSorcery.Media
         private static int EventPayloadType(Sdp sdp) =>
             sdp.Formats.FirstOrDefault(f => string.Equals(f.Name, "telephone-event", StringComparison.OrdinalIgnoreCase)).Pt is var pt && pt > 0 ? pt : -1;
 
+        private void Secure(string? remoteKey)
+        {
+            lock (_sendLock)
+            {
+                _srtpSend = remoteKey is null ? null : _srtpSend ?? new SrtpContext(Convert.FromBase64String(_localKey));
+                if (remoteKey != _remoteKey)
+                    _srtpReceive = remoteKey is null ? null : new SrtpContext(Convert.FromBase64String(remoteKey));
+                _remoteKey = remoteKey;
+            }
+        }
+
         private void Apply(List<AudioFormat> formats, int eventPt, Sdp remote)
         {
             _formats = formats;
@@ -166,7 +197,7 @@ namespace SIPSorcery.Media
             OnAudioFormatsNegotiated?.Invoke(formats);
         }
 
-        private string BuildSdp(IPAddress? address, string profile, List<AudioFormat> formats, int eventPt, string direction)
+        private string BuildSdp(IPAddress? address, string profile, List<AudioFormat> formats, int eventPt, string direction, string? cryptoTag)
         {
             address ??= LocalAddress();
             var ip = (address.AddressFamily == AddressFamily.InterNetworkV6 ? "IP6 " : "IP4 ") + address;
@@ -181,6 +212,7 @@ namespace SIPSorcery.Media
                 if (f.Parameters is not null) sdp.Append($"a=fmtp:{f.FormatID} {f.Parameters}\r\n");
             }
             if (eventPt >= 0) sdp.Append($"a=rtpmap:{eventPt} telephone-event/8000\r\na=fmtp:{eventPt} 0-16\r\n");
+            if (cryptoTag is not null) sdp.Append($"a=crypto:{cryptoTag} {SrtpContext.Suite} inline:{_localKey}\r\n");
             return sdp.Append($"a={direction}\r\n").ToString();
         }
 
@@ -238,6 +270,7 @@ namespace SIPSorcery.Media
                     packet[8 + i] = (byte)(_ssrc >> (24 - 8 * i));
                 }
                 Buffer.BlockCopy(payload, 0, packet, 12, payload.Length);
+                if (_srtpSend is { } srtp) packet = srtp.Protect(packet);
                 try { _socket.SendTo(packet, remote); } catch (SocketException) { } catch (ObjectDisposedException) { }
             }
         }
@@ -260,15 +293,20 @@ namespace SIPSorcery.Media
         private void Handle(byte[] buffer, int length, IPEndPoint from)
         {
             if (length < 12 || buffer[0] >> 6 != 2) return;
+            if (_srtpReceive is { } srtp)
+            {
+                var plain = srtp.Unprotect(buffer, length);
+                if (plain is null) return;
+                buffer = plain;
+                length = plain.Length;
+            }
             if (!from.Equals(_remote))
             {
                 // Symmetric RTP: latch onto where the far end really sends from.
                 if (!AcceptRtpFromAny) return;
                 _remote = from;
             }
-            var offset = 12 + 4 * (buffer[0] & 0x0F);
-            if ((buffer[0] & 0x10) != 0)
-                offset += 4 + 4 * (buffer[offset + 2] << 8 | buffer[offset + 3]);
+            var offset = SrtpContext.RtpHeaderLength(buffer);
             var end = (buffer[0] & 0x20) != 0 ? length - buffer[length - 1] : length;
             if (offset > end) return;
 
@@ -312,6 +350,7 @@ namespace SIPSorcery.Media
             public string Profile = "";
             public List<(int Pt, string? Name, int Clock)> Formats = [];
             public string Direction = "sendrecv";
+            public List<(string Tag, string Suite, string? Key)> Crypto = [];
 
             public static Sdp? Parse(string text)
             {
@@ -344,6 +383,12 @@ namespace SIPSorcery.Media
                     {
                         var parts = value.Substring(7).Split(' ', '/');
                         maps[int.Parse(parts[0])] = (parts[1], int.Parse(parts[2]));
+                    }
+                    else if (value.StartsWith("crypto:"))
+                    {
+                        // a=crypto:<tag> <suite> inline:<key||salt>[|lifetime][|MKI:length]
+                        var parts = value.Substring(7).Split(' ');
+                        sdp.Crypto.Add((parts[0], parts[1], parts[2].StartsWith("inline:") ? parts[2].Substring(7).Split('|')[0] : null));
                     }
                 }
                 if (!seenMedia || sdp.Profile == "") return null;

@@ -27,6 +27,39 @@ public class MediaSessionTests
         var heard = await Tone.Carry(caller, callee, a, b);
         Assert.InRange(heard, 950, 1050);
     }
+
+    [Theory]
+    [InlineData(RtpSecureMediaOptionEnum.SdpSDesRequired, RtpSecureMediaOptionEnum.SdpSDesRequired, true, true)]
+    [InlineData(RtpSecureMediaOptionEnum.SdpSDesRequired, RtpSecureMediaOptionEnum.RtpAvp, false, false)]
+    [InlineData(RtpSecureMediaOptionEnum.RtpAvp, RtpSecureMediaOptionEnum.SdpSDesRequired, false, false)]
+    [InlineData(RtpSecureMediaOptionEnum.SdpSDesBestEffort, RtpSecureMediaOptionEnum.RtpAvp, true, false)]
+    [InlineData(RtpSecureMediaOptionEnum.SdpSDesBestEffort, RtpSecureMediaOptionEnum.SdpSDesBestEffort, true, true)]
+    public async Task SrtpOptionsAgreeOrFail(RtpSecureMediaOptionEnum offerer, RtpSecureMediaOptionEnum answerer, bool connects, bool encrypted)
+    {
+        var caller = new CallAudioEndPoint(new AudioHub(), ["PCMU"]);
+        var callee = new CallAudioEndPoint(new AudioHub(), ["PCMU"]);
+        var a = Session(caller, offerer);
+        var b = Session(callee, answerer);
+        var answer = b.CreateAnswer(a.CreateOffer(null), null);
+        Assert.Equal(connects, answer is not null && a.SetRemoteAnswer(answer));
+        if (!connects) return;
+        Assert.Equal(encrypted, answer!.Contains("a=crypto:1 AES_CM_128_HMAC_SHA1_80 inline:"));
+        Assert.InRange(await Tone.Carry(caller, callee, a, b), 950, 1050);
+    }
+
+    [Fact]
+    public void SrtpRoundTripsAndRefusesTamperedPackets()
+    {
+        var key = Enumerable.Range(0, 30).Select(i => (byte)i).ToArray();
+        var plain = new byte[] { 0x80, 0, 0x12, 0x34, 0, 0, 0, 160, 1, 2, 3, 4 }.Concat(Enumerable.Repeat((byte)0xFF, 160)).ToArray();
+        var wire = new SrtpContext(key).Protect(plain);
+        Assert.Equal(plain.Length + 10, wire.Length);
+        Assert.DoesNotContain(Enumerable.Range(12, 160), i => wire[i] == 0xFF && wire[i + 1] == 0xFF && wire[i + 2] == 0xFF);
+        var receiver = new SrtpContext(key);
+        Assert.Equal(plain, receiver.Unprotect(wire, wire.Length));
+        wire[40] ^= 1;
+        Assert.Null(receiver.Unprotect(wire, wire.Length));
+    }
 }
 
 /// <summary>Sends a 1 kHz tone from one endpoint and finds its pitch in the other's recording.</summary>
