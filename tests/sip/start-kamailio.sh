@@ -1,0 +1,38 @@
+#!/bin/sh
+# Starts Debian's kamailio as the tests' SIP registrar and proxy on 127.0.0.1
+# (UDP/TCP 5060, TLS 5061), accounts 101..105 with passwords pass101..pass105.
+# Idempotent: does nothing when it already runs. Stop: kill "$(cat /tmp/alterphone-kamailio/kamailio.pid)".
+set -e
+STATE=${KAMAILIO_STATE:-/tmp/alterphone-kamailio}
+PID=$STATE/kamailio.pid
+if [ -f "$PID" ] && kill -0 "$(cat "$PID")" 2>/dev/null; then exit 0; fi
+mkdir -p "$STATE/db" "$STATE/run"
+HERE=$(cd "$(dirname "$0")" && pwd)
+sed "s!__STATE__!$STATE!" "$HERE/kamailio.cfg" > "$STATE/kamailio.cfg"
+[ -f "$STATE/key.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 \
+	-keyout "$STATE/key.pem" -out "$STATE/cert.pem" >/dev/null 2>&1
+cat > "$STATE/tls.cfg" <<TLS
+[server:default]
+method = TLSv1.2+
+verify_certificate = no
+require_certificate = no
+private_key = $STATE/key.pem
+certificate = $STATE/cert.pem
+
+[client:default]
+method = TLSv1.2+
+verify_certificate = no
+require_certificate = no
+TLS
+printf 'table_name(string) table_version(int)\nsubscriber:7\nlocation:9\n' > "$STATE/db/version"
+{
+	echo 'id(int,auto) username(string) domain(string) password(string) ha1(string,null) ha1b(string,null)'
+	for n in 101 102 103 104 105; do echo "$n:$n:127.0.0.1:pass$n::"; done
+} > "$STATE/db/subscriber"
+/usr/sbin/kamailio -f "$STATE/kamailio.cfg" -P "$PID" -Y "$STATE/run" -w "$STATE" -m 64 -M 8 -E >"$STATE/kamailio.log" 2>&1
+for i in 1 2 3 4 5 6 7 8 9 10; do
+	[ -f "$PID" ] && exit 0
+	sleep 0.5
+done
+cat "$STATE/kamailio.log" >&2
+exit 1
