@@ -61,11 +61,14 @@ internal static class SIPClient
 
     /// <summary>Sends a request, answering one digest challenge with the credentials.</summary>
     internal static async Task<SIPResponse?> SendAuthAsync(SIPTransport transport, SIPRequest req, SIPEndPoint dst, string? user, string? password,
-        Action<SIPResponse>? provisional = null, Action<SIPTransport.ClientTx>? created = null)
+        Action<SIPResponse>? provisional = null, Action<SIPTransport.ClientTx>? created = null, Action<SIPResponse>? challenged = null)
     {
         var resp = await transport.SendRequestAsync(req, dst, provisional, created);
         if (resp is not null && Authorize(req, resp, user, password))
+        {
+            challenged?.Invoke(resp);
             resp = await transport.SendRequestAsync(req, dst, provisional, created);
+        }
         return resp;
     }
 
@@ -87,6 +90,7 @@ public class SIPRegistrationUserAgent
     private readonly string _tag = SIPHeader.NewTag();
     private int _cseq;
     private bool _registered;
+    private SIPResponse? _challenge;
     private readonly CancellationTokenSource _stop = new();
 
     public SIPRegistrationUserAgent(SIPTransport sipTransport, SIPEndPoint? outboundProxy, SIPURI sipAccountAOR,
@@ -132,7 +136,10 @@ public class SIPRegistrationUserAgent
             var req = SIPClient.NewRequest("REGISTER", ruri.ToString(), local, new SIPFromHeader(null, _aor, _tag), aor, _callId, ++_cseq, []);
             req.Header["Contact"] = $"<{contact}>;expires={expires}";
             req.Header["Expires"] = expires.ToString();
-            resp = await SIPClient.SendAuthAsync(_transport, req, dst, _user, _password);
+            // The last challenge is answered up front (§22.3), so a refresh or the unregister
+            // on Stop takes one round trip.
+            if (_challenge is not null) SIPClient.Authorize(req, _challenge, _user, _password);
+            resp = await SIPClient.SendAuthAsync(_transport, req, dst, _user, _password, null, null, c => _challenge = c);
             _cseq = req.Header.CSeq;
         }
         catch (Exception ex)

@@ -32,7 +32,7 @@ public sealed class KamailioFixture : IDisposable
     public void Dispose()
     {
         if (_startedPid is not null) Process.GetProcessById(int.Parse(_startedPid)).Kill();
-        try { Directory.Delete(DataDir, true); } catch { }
+        if (Environment.GetEnvironmentVariable("SIPDEBUG") != "1") try { Directory.Delete(DataDir, true); } catch { }
     }
 }
 
@@ -67,6 +67,7 @@ public sealed class Phone : IAsyncDisposable
         s.Network.DefaultPort = transport == SipTransport.Tls ? 5061 : 5060;
         s.Recording.Folder = Path.Combine(Path.GetTempPath(), "alterphone-rec-" + user);
         s.Accounts.Add(new Account { Username = user, Server = "127.0.0.1", Password = "pass" + user });
+        s.Network.SipLog = Environment.GetEnvironmentVariable("SIPDEBUG") == "1";
         setup?.Invoke(s);
         phone.Manager.IncomingCall += (c, waiting) => { lock (phone.Incoming) phone.Incoming.Add((c, waiting)); };
         phone.Manager.CallFinished += c => { lock (phone.Finished) phone.Finished.Add(c); };
@@ -82,6 +83,17 @@ public sealed class Phone : IAsyncDisposable
     {
         await Until(() => { lock (Incoming) return Incoming.Count >= count; }, 10000, "incoming call");
         lock (Incoming) return Incoming[count - 1].Call;
+    }
+
+    /// <summary>Calls <paramref name="callee"/> and answers there: gives both connected legs.</summary>
+    public async Task<(Call Out, Call In)> CallAsync(Phone callee)
+    {
+        int seen;
+        lock (callee.Incoming) seen = callee.Incoming.Count;
+        var dial = Manager.DialAsync(Account.Id, callee.Account.Username);
+        var incoming = await callee.NextIncoming(seen + 1);
+        await callee.Manager.AnswerAsync(incoming);
+        return ((await dial)!, incoming);
     }
 
     /// <summary>Polls <paramref name="condition"/> until true or fails the test after the timeout.</summary>
