@@ -1,3 +1,4 @@
+using AlterPhone.Core.Models;
 using AlterPhone.Core.Sip;
 
 namespace AlterPhone.Tests.Sip;
@@ -5,20 +6,22 @@ namespace AlterPhone.Tests.Sip;
 [Collection(SipCollection.Name)]
 public class CallTests
 {
-    private static async Task<(Phone, Phone)> Pair(Action<Core.Models.AppSettings>? calleeSetup = null)
+    private static async Task<(Phone, Phone)> Pair(Action<AppSettings>? calleeSetup = null, SipTransport transport = SipTransport.Udp)
     {
-        var a = await Phone.StartAsync("101");
-        var b = await Phone.StartAsync("102", setup: calleeSetup);
+        var a = await Phone.StartAsync("101", transport);
+        var b = await Phone.StartAsync("102", transport, calleeSetup);
         await Task.WhenAll(a.Registered(), b.Registered());
         return (a, b);
     }
 
+    /// <summary>Over TCP and TLS kamailio reaches the callee on the connection that registered it.</summary>
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public async Task CallRingsConnectsCarriesToneAndHangsUp(bool callerHangsUp)
+    [InlineData(true, SipTransport.Udp)]
+    [InlineData(false, SipTransport.Tcp)]
+    [InlineData(true, SipTransport.Tls)]
+    public async Task CallRingsConnectsCarriesToneAndHangsUp(bool callerHangsUp, SipTransport transport)
     {
-        var (a, b) = await Pair();
+        var (a, b) = await Pair(transport: transport);
         await using var _ = a;
         await using var __ = b;
         var dial = a.Manager.DialAsync(a.Account.Id, "102");

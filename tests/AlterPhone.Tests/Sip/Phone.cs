@@ -31,8 +31,8 @@ public sealed class KamailioFixture : IDisposable
 
     public void Dispose()
     {
-        if (_startedPid is not null) Process.GetProcessById(int.Parse(_startedPid)).Kill();
-        if (Environment.GetEnvironmentVariable("SIPDEBUG") != "1") try { Directory.Delete(DataDir, true); } catch { }
+        if (_startedPid is not null) Process.Start("kill", _startedPid)!.WaitForExit();   // SIGTERM: kamailio stops its children
+        try { Directory.Delete(DataDir, true); } catch { }
     }
 }
 
@@ -65,9 +65,7 @@ public sealed class Phone : IAsyncDisposable
         var s = phone.Settings;
         s.Network.DefaultTransport = transport;
         s.Network.DefaultPort = transport == SipTransport.Tls ? 5061 : 5060;
-        s.Recording.Folder = Path.Combine(Path.GetTempPath(), "alterphone-rec-" + user);
         s.Accounts.Add(new Account { Username = user, Server = "127.0.0.1", Password = "pass" + user });
-        s.Network.SipLog = Environment.GetEnvironmentVariable("SIPDEBUG") == "1";
         setup?.Invoke(s);
         phone.Manager.IncomingCall += (c, waiting) => { lock (phone.Incoming) phone.Incoming.Add((c, waiting)); };
         phone.Manager.CallFinished += c => { lock (phone.Finished) phone.Finished.Add(c); };
