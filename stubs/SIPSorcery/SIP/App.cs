@@ -144,7 +144,7 @@ public class SIPRegistrationUserAgent
         }
         catch (Exception ex)
         {
-            if (expires == 0) return -1;
+            if (expires == 0 || _stop.IsCancellationRequested) return -1;
             RegistrationTemporaryFailure?.Invoke(_aor, null, ex.Message);
             return RetryMs;
         }
