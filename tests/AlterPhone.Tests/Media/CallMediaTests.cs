@@ -10,12 +10,10 @@ namespace AlterPhone.Tests.Media;
 [Collection(SipCollection.Name)]
 public class CallMediaTests
 {
-    private static async Task<Call> Connect(Phone caller, Phone callee)
+    private static async Task<(Call Out, Call In)> Connect(Phone caller, Phone callee)
     {
         await Task.WhenAll(caller.Registered(), callee.Registered());
-        var dial = caller.Manager.DialAsync(caller.Account.Id, callee.Account.Username);
-        await callee.Manager.AnswerAsync(await callee.NextIncoming());
-        return (await dial)!;
+        return await caller.CallAsync(callee);
     }
 
     [Theory]
@@ -33,7 +31,7 @@ public class CallMediaTests
         }
         await using var a = await Phone.StartAsync("103", setup: Lead);
         await using var b = await Phone.StartAsync("104", setup: Lead);
-        var call = await Connect(a, b);
+        var (call, _) = await Connect(a, b);
         Assert.Equal(CallState.Connected, call.State);
         Assert.Equal(codec, call.Codec);
         await Phone.Until(() => b.Device.ToneShare(1000) > 0.5, 5000, "the caller's tone at the callee");
@@ -47,9 +45,9 @@ public class CallMediaTests
         // Every UDP packet that reaches this host, IP header included (needs root).
         using var wire = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Udp) { ReceiveTimeout = 2000 };
         wire.Bind(new IPEndPoint(IPAddress.Any, 0));
-        var call = await Connect(a, b);
+        var (call, incoming) = await Connect(a, b);
         Dictionary<ushort, byte[]> plain = [];
-        b.Manager.Calls.Single().Media.OnRtpPacketReceived += (_, _, p) => { lock (plain) plain[p.Header.SequenceNumber] = p.Payload; };
+        incoming.Media.OnRtpPacketReceived += (_, _, p) => { lock (plain) plain[p.Header.SequenceNumber] = p.Payload; };
         await Phone.Until(() => b.Device.ToneShare(1000) > 0.5, 5000, "the caller's tone at the callee");
 
         var buffer = new byte[2048];
@@ -73,10 +71,9 @@ public class CallMediaTests
     {
         await using var a = await Phone.StartAsync("103", setup: s => s.Network.Srtp = SrtpMode.Required);
         await using var b = await Phone.StartAsync("104");
-        var call = await Connect(a, b);
+        var (call, incoming) = await Connect(a, b);
         Assert.Equal(CallState.Ended, call.State);
         Assert.StartsWith("488", call.EndReason);
-        await Phone.Until(() => b.Finished.Count == 1);
-        Assert.Equal("Не удалось принять вызов", b.Finished[0].EndReason);
+        Assert.Equal("Не удалось принять вызов", incoming.EndReason);
     }
 }
