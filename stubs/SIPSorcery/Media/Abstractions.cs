@@ -1,3 +1,4 @@
+// Stand-in for SIPSorcery's media abstractions (SIPSorceryMedia.Abstractions), written from its callers.
 namespace SIPSorceryMedia.Abstractions;
 
 public enum AudioSamplingRatesEnum { Rate8KHz = 8000, Rate16KHz = 16000, Rate48kHz = 48000 }

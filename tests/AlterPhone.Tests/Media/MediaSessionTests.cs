@@ -18,7 +18,10 @@ public class MediaSessionTests
         var caller = new CallAudioEndPoint(new AudioHub(), ["PCMU", "PCMA"]);
         var callee = new CallAudioEndPoint(new AudioHub(), ["PCMA", "PCMU"]);
         var a = Session(caller);
-        Assert.True(a.SetRemoteAnswer(Session(callee).CreateAnswer(a.CreateOffer(null), null)!));
+        var b = Session(callee);
+        Assert.True(a.SetRemoteAnswer(b.CreateAnswer(a.CreateOffer(null), null)!));
+        a.Close("done");
+        b.Close("done");
         Assert.Equal("PCMU", caller.Codec);
         Assert.Equal("PCMU", callee.Codec);
     }
@@ -34,20 +37,20 @@ public class MediaSessionTests
         var a = Session(caller, offerer);
         var b = Session(callee, answerer);
         var answer = b.CreateAnswer(a.CreateOffer(null), null);
-        Assert.Equal(connects, answer is not null && a.SetRemoteAnswer(answer));
-        if (!connects) return;
-        Assert.Equal(encrypted, answer!.Contains("a=crypto:1 AES_CM_128_HMAC_SHA1_80 inline:"));
+        var agreed = answer is not null && a.SetRemoteAnswer(answer);
         await a.Start();
         await b.Start();
         // Audio passes under the protection agreed on (SRTP drops what it cannot authenticate).
-        for (var i = 0; i < 50 && callee.FramesReceived == 0; i++)
+        for (var i = 0; i < 50 && agreed && callee.FramesReceived == 0; i++)
         {
             caller.PushMicFrame(new short[320]);
             await Task.Delay(20);
         }
         a.Close("done");
         b.Close("done");
-        Assert.True(callee.FramesReceived > 0);
+        Assert.Equal(connects, agreed);
+        Assert.Equal(connects, callee.FramesReceived > 0);
+        Assert.Equal(encrypted, answer?.Contains("a=crypto:1 AES_CM_128_HMAC_SHA1_80 inline:") == true);
     }
 
     [Fact]
