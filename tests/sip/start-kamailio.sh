@@ -3,7 +3,7 @@
 # (UDP/TCP 5060, TLS 5061), accounts 101..105 with passwords pass101..pass105.
 # Idempotent: does nothing when it already runs. Stop: kill "$(cat /tmp/alterphone-kamailio/kamailio.pid)".
 set -e
-STATE=${KAMAILIO_STATE:-/tmp/alterphone-kamailio}
+STATE=/tmp/alterphone-kamailio
 PID=$STATE/kamailio.pid
 if [ -f "$PID" ] && kill -0 "$(cat "$PID")" 2>/dev/null; then exit 0; fi
 mkdir -p "$STATE/db" "$STATE/run"
