@@ -1,14 +1,22 @@
 #!/bin/sh
 # Starts Debian's kamailio as the tests' SIP registrar and proxy on 127.0.0.1
 # (UDP/TCP 5060, TLS 5061), accounts 101..105 with passwords pass101..pass105.
-# Idempotent: does nothing when it already runs. Stop: kill "$(cat /tmp/alterphone-kamailio/kamailio.pid)".
+# Idempotent: does nothing when it already runs with this config (restarts it when the
+# config changed). Stop: kill "$(cat /tmp/alterphone-kamailio/kamailio.pid)".
 set -e
 STATE=/tmp/alterphone-kamailio
 PID=$STATE/kamailio.pid
-if [ -f "$PID" ] && kill -0 "$(cat "$PID")" 2>/dev/null; then exit 0; fi
 mkdir -p "$STATE/db" "$STATE/run"
 HERE=$(cd "$(dirname "$0")" && pwd)
-sed "s!__STATE__!$STATE!" "$HERE/kamailio.cfg" > "$STATE/kamailio.cfg"
+sed "s!__STATE__!$STATE!" "$HERE/kamailio.cfg" > "$STATE/kamailio.cfg.new"
+if [ -f "$PID" ] && kill -0 "$(cat "$PID")" 2>/dev/null; then
+	if cmp -s "$STATE/kamailio.cfg.new" "$STATE/kamailio.cfg"; then rm "$STATE/kamailio.cfg.new"; exit 0; fi
+	kill "$(cat "$PID")"
+	while kill -0 "$(cat "$PID")" 2>/dev/null; do sleep 0.2; done
+	sleep 1
+fi
+rm -f "$PID"
+mv "$STATE/kamailio.cfg.new" "$STATE/kamailio.cfg"
 [ -f "$STATE/key.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 \
 	-keyout "$STATE/key.pem" -out "$STATE/cert.pem" >/dev/null 2>&1
 cat > "$STATE/tls.cfg" <<TLS
