@@ -329,7 +329,7 @@ public class SIPUserAgent : IDisposable
             req.Header["Contact"] = SIPClient.Contact(from.FromURI!.User, local);
             req.Header["Allow"] = "INVITE, ACK, CANCEL, BYE, REFER, NOTIFY, OPTIONS";
             req.Header["Content-Type"] = "application/sdp";
-            req.Body = _media!.CreateOffer(null);
+            req.Body = _media!.CreateOffer(_mediaAddress ??= local.Address);
             _transport.Dialogs[req.Header.CallId] = this;
             (_pendingInvite, _pendingDst, _gotProvisional, _cancelled) = (req, dst, false, false);
             resp = await SIPClient.SendAuthAsync(_transport, req, dst, _user, _password, p =>
@@ -395,16 +395,16 @@ public class SIPUserAgent : IDisposable
     {
         if (uas.IsCancelled || uas.IsFinal) return false;
         _media = mediaSession;
-        _mediaAddress = publicIpAddress;
         var invite = uas.Invite;
-        var answer = mediaSession.CreateAnswer(invite.Body ?? "", publicIpAddress);
+        var local = await _transport.LocalFor(invite.RemoteEndPoint!);
+        _mediaAddress = publicIpAddress ?? local.Address;
+        var answer = mediaSession.CreateAnswer(invite.Body ?? "", _mediaAddress);
         if (answer is null)
         {
             uas.Reject(SIPResponseStatusCodesEnum.NotAcceptableHere, null);
             return false;
         }
         var resp = uas.Response(SIPResponseStatusCodesEnum.Ok);
-        var local = await _transport.LocalFor(invite.RemoteEndPoint!);
         resp.Header["Contact"] = SIPClient.Contact(resp.Header.To!.FromURI!.User, local);
         resp.Header["Allow"] = "INVITE, ACK, CANCEL, BYE, REFER, NOTIFY, OPTIONS";
         resp.Header["Content-Type"] = "application/sdp";

@@ -24,7 +24,7 @@ public class HistoryTests
         Assert.Equal(1, changed);
         var reloaded = new CallHistory(file).Records;
         Assert.Equal(CallHistory.MaxRecords, reloaded.Count);
-        Assert.Equal(("+7495", CallDirection.Missed, "old1998"), (reloaded[0].Number, reloaded[0].Direction, reloaded[^1].Number));
+        Assert.Equal(("+7495", CallDirection.Missed, "old1998"), (reloaded[0].Number, reloaded[0].Direction, reloaded[reloaded.Count - 1].Number));
         Assert.Contains("\"Missed\"", File.ReadAllText(file));
         var csv = history.ExportCsv().Split(new[] { Environment.NewLine }, StringSplitOptions.None);
         Assert.StartsWith("Дата;Время;Аккаунт;Направление;Номер", csv[0]);

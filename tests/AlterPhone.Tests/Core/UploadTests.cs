@@ -104,7 +104,7 @@ public class UploadTests
         var s = new UploadSettings { Url = http.Url };
         var upload = new HttpUploader(s).UploadAsync(NewWav(TestEnv.NewDir()), Meta, CancellationToken.None);
         if (expected.StartsWith("!"))
-            Assert.Equal(expected[1..], (await Assert.ThrowsAsync<HttpRequestException>(() => upload)).Message);
+            Assert.Equal(expected.Substring(1), (await Assert.ThrowsAsync<HttpRequestException>(() => upload)).Message);
         else
             Assert.Equal(http.Url, await upload);
     }

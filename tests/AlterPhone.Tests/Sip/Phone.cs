@@ -8,18 +8,16 @@ namespace AlterPhone.Tests.Sip;
 /// <summary>
 /// Kamailio on 127.0.0.1 (tests/sip/start-kamailio.sh: UDP/TCP 5060, TLS 5061, accounts 101..105
 /// with passwords pass101..pass105), started unless it already runs and stopped again if this
-/// process started it. Also points the data folder (XDG_CONFIG_HOME) at a temp dir.
+/// process started it. The data folder is the temp dir that TestEnv points XDG_CONFIG_HOME at.
 /// Tests that talk SIP join <c>[Collection(SipCollection.Name)]</c>, so they run one at a time.
 /// </summary>
 public sealed class KamailioFixture : IDisposable
 {
     private const string State = "/tmp/alterphone-kamailio";
     private readonly string? _startedPid;
-    public string DataDir { get; } = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "alterphone-sip-" + Guid.NewGuid().ToString("N"))).FullName;
 
     public KamailioFixture()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", DataDir);
         bool running = File.Exists(State + "/kamailio.pid") && Directory.Exists("/proc/" + File.ReadAllText(State + "/kamailio.pid").Trim());
         var dir = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "tests/sip/start-kamailio.sh"))) dir = Path.GetDirectoryName(dir)!;
@@ -32,7 +30,6 @@ public sealed class KamailioFixture : IDisposable
     public void Dispose()
     {
         if (_startedPid is not null) Process.Start("kill", _startedPid)!.WaitForExit();   // SIGTERM: kamailio stops its children
-        try { Directory.Delete(DataDir, true); } catch { }
     }
 }
 

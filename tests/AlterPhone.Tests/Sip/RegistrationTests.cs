@@ -1,3 +1,4 @@
+using System.Net;
 using AlterPhone.Core;
 using AlterPhone.Core.Models;
 using AlterPhone.Core.Network;
@@ -44,8 +45,9 @@ public class RegistrationTests
     [InlineData(RouteMode.BindInterface)]
     public async Task RoutesRegisterThroughKamailio(RouteMode mode)
     {
-        var bind = RoutePlanner.LocalAddresses().Select(a => a.Address.ToString()).FirstOrDefault();
-        if (mode == RouteMode.BindInterface && bind is null) return;   // no non-loopback IPv4 here
+        // .ci/run gives an adapter the address 127.0.0.2, so the bound route stays on loopback.
+        var bind = RoutePlanner.LocalAddresses().Select(a => a.Address).FirstOrDefault(IPAddress.IsLoopback)?.ToString();
+        Assert.NotNull(bind);
         await using var phone = await Phone.StartAsync("103", setup: s =>
         {
             var a = s.Accounts[0];
