@@ -1,3 +1,4 @@
+using AlterPhone.Core.History;
 using AlterPhone.Core.Models;
 using AlterPhone.Core.Sip;
 
@@ -60,7 +61,7 @@ public class CallTests
         }
         Assert.Equal(callerReason, (await dial)!.EndReason);
         await Phone.Until(() => b.Finished.Count == 1);
-        Assert.Equal(calleeReason, b.Finished[0].EndReason);
+        Assert.Equal((calleeReason, CallDirection.Missed), (b.Finished[0].EndReason, b.Finished[0].ToRecord().Direction));
     }
 
     [Fact]
