@@ -9,7 +9,7 @@ public static class NumberRules
     public static string Clean(string input)
     {
         var s = input.Trim();
-        foreach (var scheme in new[] { "tel:", "callto:", "sip:" })
+        foreach (var scheme in new[] { "tel:", "callto:", "sips:", "sip:" })
             if (s.StartsWith(scheme, StringComparison.OrdinalIgnoreCase)) { s = s[scheme.Length..]; break; }
         var semi = s.IndexOf(';');
         if (semi >= 0) s = s[..semi];

@@ -234,16 +234,9 @@ public sealed class SettingsForm : ThemedForm
         {
             using var dialog = new AddAccountDialog(_s);
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
-            // An account whose Id already exists replaces the entry in place; otherwise it is
-            // appended. The last account from the dialog ends up selected.
-            foreach (Account a in dialog.Result)
-            {
-                int existing = _s.Accounts.FindIndex(x => x.Id == a.Id);
-                if (existing >= 0) _s.Accounts[existing] = a; else _s.Accounts.Add(a);
-                _accountId = a.Id;
-            }
-            // Only fills in the main account when none is set; an existing choice is kept.
-            _s.ActiveAccountId ??= _s.Accounts.FirstOrDefault()?.Id;
+            MergeAccounts(_s, dialog.Result);
+            // The last account from the dialog ends up selected.
+            _accountId = dialog.Result.LastOrDefault()?.Id ?? _accountId;
             Rebuild();
         };
         cards.ActionClicked += (id, action) =>
@@ -416,6 +409,21 @@ public sealed class SettingsForm : ThemedForm
         FlatButton reconnect = PageBuilder.Button("Переподключить", Glyph.Refresh, ButtonStyle.Soft);
         reconnect.Click += async (_, _) => await _manager.ReconnectAsync(account.Id);
         page.Buttons(reconnect);
+    }
+
+    /// <summary>
+    /// Merges AddAccountDialog results: an account whose Id already exists replaces the entry in
+    /// place; otherwise it is appended. Only fills in the main account when none is set; an
+    /// existing choice is kept.
+    /// </summary>
+    internal static void MergeAccounts(AppSettings s, List<Account> added)
+    {
+        foreach (Account a in added)
+        {
+            int existing = s.Accounts.FindIndex(x => x.Id == a.Id);
+            if (existing >= 0) s.Accounts[existing] = a; else s.Accounts.Add(a);
+        }
+        s.ActiveAccountId ??= s.Accounts.FirstOrDefault()?.Id;
     }
 
     private static string DescribeOutline(string key)
