@@ -40,7 +40,7 @@ static class Program
         // Assigned before MainForm is constructed; keep it ahead of anything that uses Secrets.
         Secrets.Protector = new DpapiProtector();
 
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        NativeMethods.SetHighDpiMode();
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 

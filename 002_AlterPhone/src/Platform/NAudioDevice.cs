@@ -35,11 +35,11 @@ public sealed class NAudioDevice : IAudioDevice, IDisposable
     {
         // 600 ms of 16 kHz mono 16-bit is 19200 bytes. On overflow, new samples are dropped
         // instead of an exception being thrown.
-        _playback = new BufferedWaveProvider(Format, TimeSpan.FromMilliseconds(600)) { DiscardOnBufferOverflow = true };
+        _playback = new BufferedWaveProvider(Format) { BufferDuration = TimeSpan.FromMilliseconds(600), DiscardOnBufferOverflow = true };
         _waveOut = new WaveOut
         {
             DeviceNumber = SoundDevices.OutputIndex(_output),
-            BufferMilliseconds = 40,
+            DesiredLatency = 40 * 3, // NAudio 1.10: the latency is split over the buffers
             NumberOfBuffers = 3,
         };
         _waveOut.Init(_playback);

@@ -28,7 +28,7 @@ public sealed class RingPlayer : IDisposable
             // it is at most 1, the sample product stays within short.
             _loop = new LoopProvider(Melody, Math.Clamp(volumePercent, 0, 100) / 100f);
             _out = new WaveOut { DeviceNumber = SoundDevices.OutputIndex(device),
-                BufferMilliseconds = 60, NumberOfBuffers = 3 };
+                DesiredLatency = 60 * 3, NumberOfBuffers = 3 };
             _out.Init(_loop);
             _out.Play();
         }
@@ -89,9 +89,9 @@ public sealed class RingPlayer : IDisposable
             WaveFormat = new WaveFormat(Rate, 16, 1);
         }
 
-        public int Read(Span<byte> buffer)
+        public int Read(byte[] buffer, int offset, int count)
         {
-            for (var pos = 0; pos + 1 < buffer.Length; pos += 2)
+            for (var pos = offset; pos + 1 < offset + count; pos += 2)
             {
                 var sample = (short)(song[_pos] * volume);
                 buffer[pos] = (byte)sample;
@@ -100,7 +100,7 @@ public sealed class RingPlayer : IDisposable
             }
             // The whole even part of the buffer is always filled, so the stream never reports an
             // end.
-            return buffer.Length & ~1;
+            return count & ~1;
         }
     }
 }

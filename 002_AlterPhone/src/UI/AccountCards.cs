@@ -2,8 +2,6 @@ using Dw = System.Drawing.Drawing2D;
 
 namespace AlterPhone.UI;
 
-public enum AccountCardAction { MakeMain, MoveUp, MoveDown, Delete }
-
 public sealed record AccountCard(Guid Id, string Initials, Color Color, string Title,
     string Subtitle, string Status, Color StatusColor, bool Main, bool Enabled);
 

@@ -133,7 +133,7 @@ public sealed class CallView : ThemedPanel
         }
 
         // Held cards exclude the focused call and offered calls.
-        var held = others.Where(c => !ReferenceEquals(c, focus) && c.State != CallState.Offered).ToList();
+        var held = others.Where(c => !ReferenceEquals(c, focus) && c.State != CallState.Incoming).ToList();
         while (_held.Count < held.Count)
         {
             var card = new HeldCallCard();
@@ -155,13 +155,13 @@ public sealed class CallView : ThemedPanel
         for (var i = 0; i < held.Count; i++) _held[i].Bind(held[i]);
 
         // Null focus gives false, so hold, record and transfer are disabled.
-        var engaged = focus?.State is CallState.Connected or CallState.Held;
+        var engaged = focus?.State is CallState.Connected or CallState.OnHold;
 
         Mute.Active = muted;
         Mute.Glyph = muted ? Glyph.MicOff : Glyph.Mic;
         Mute.Caption = muted ? "Микрофон выкл" : "Микрофон";
         Hold.Enabled = engaged;
-        Hold.Active = focus?.State == CallState.Held;
+        Hold.Active = focus?.State == CallState.OnHold;
         Hold.Caption = Hold.Active ? "Вернуть" : "Удержать";
         Hold.Glyph = Hold.Active ? Glyph.Play : Glyph.Pause;
         Record.Enabled = engaged;
@@ -172,7 +172,7 @@ public sealed class CallView : ThemedPanel
         KeypadButton.Enabled = focus?.State == CallState.Connected;
         // Counts every non-disconnected call in others. A fourth live line disables this button.
         AddCall.Enabled = focus is not null
-            && others.Count(c => c.State != CallState.Disconnected) < 4;
+            && others.Count(c => c.State != CallState.Ended) < 4;
 
         // Closes the pad if the call leaves Connected while the pad is open.
         if (!KeypadButton.Enabled && _showPad) ShowKeypad(false);
@@ -294,7 +294,7 @@ public sealed class CallView : ThemedPanel
         var (statusText, statusColor) = call.State switch
         {
             CallState.Connected => (NumberRules.FormatDuration(call.Duration), t.Green),
-            CallState.Held => ("На удержании · " + NumberRules.FormatDuration(call.Duration), t.Amber),
+            CallState.OnHold => ("На удержании · " + NumberRules.FormatDuration(call.Duration), t.Amber),
             _ => (string.IsNullOrEmpty(call.Status) ? "Вызов…" : call.Status, t.Accent),
         };
         if (call.State == CallState.Connected && !string.IsNullOrEmpty(call.Status))

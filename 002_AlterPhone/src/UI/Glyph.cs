@@ -60,4 +60,5 @@ public enum Glyph
     Save,
     Eye,
     Star,
+    ChevronRight,
 }

@@ -63,7 +63,7 @@ public sealed class HeldCallCard : ThemedPanel
         Theme.Text(g, Call.DisplayName, Theme.Font(9.5f, FontStyle.Bold), t.Text,
             new RectangleF(44, 6, Width - 140, 20), ellipsis: true);
         // An offered call shows a fixed label instead of a duration.
-        var sub = Call.State == CallState.Offered
+        var sub = Call.State == CallState.Incoming
             ? "входящий"
             : "на удержании · " + NumberRules.FormatDuration(Call.Duration);
         Theme.Text(g, sub, Theme.Font(8.5f), t.Amber,

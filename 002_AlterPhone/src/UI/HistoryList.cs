@@ -207,7 +207,7 @@ public sealed class HistoryList : ThemedControl
             {
                 Core.History.RecordingStatus.Uploaded => (Glyph.CloudCheck, p.Green),
                 Core.History.RecordingStatus.Failed => (Glyph.CloudOff, p.Red),
-                Core.History.RecordingStatus.Recording or Core.History.RecordingStatus.Pending => (Glyph.Upload, p.Amber),
+                Core.History.RecordingStatus.Uploading or Core.History.RecordingStatus.Queued => (Glyph.Upload, p.Amber),
                 _ => (Glyph.Record, p.Muted)
             };
             const float iconSize = 14f;

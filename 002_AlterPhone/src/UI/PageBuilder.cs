@@ -88,10 +88,10 @@ sealed class PageBuilder
         return t;
     }
 
-    public InputBox Text(string label, string value, Action<string> set, string placeholder = "", bool password = false)
+    public InputBox Text(string label, string value, Action<string> set, string hint = "", bool secret = false)
     {
-        var box = new InputBox { Text = value, Placeholder = placeholder, Height = 34 };
-        box.Box.UseSystemPasswordChar = password;
+        var box = new InputBox { Text = value, Placeholder = hint, Height = 34 };
+        box.Box.UseSystemPasswordChar = secret;
         box.Box.Tag = "text";
         box.Box.TextChanged += (_, _) => set(box.Text);
         return Field(label, box);

@@ -307,7 +307,9 @@ public sealed class InputBox : ThemedPanel
 {
     public TextBox Box { get; }
     public Glyph Glyph { get; set; }
-    public string Placeholder { get => Box.PlaceholderText; set => Box.PlaceholderText = value; }
+    /// <summary>net48 has no PlaceholderText: a label over the empty, unfocused box shows the hint.</summary>
+    private readonly Label _hint = new() { Cursor = Cursors.IBeam };
+    public string Placeholder { get => _hint.Text; set => _hint.Text = value; }
 
     public InputBox()
     {
@@ -319,10 +321,14 @@ public sealed class InputBox : ThemedPanel
         Padding = new Padding(12, 0, 10, 0);
         Box.Font = Theme.Font(10f);
         Controls.Add(Box);
+        _hint.Font = Box.Font;
+        Controls.Add(_hint);
+        _hint.BringToFront();
+        _hint.Click += (_, _) => Box.Focus();
         // Focus and text changes repaint the panel so that the border colour follows focus.
-        Box.GotFocus += (_, _) => Invalidate();
-        Box.LostFocus += (_, _) => Invalidate();
-        Box.TextChanged += (_, _) => Invalidate();
+        Box.GotFocus += (_, _) => { _hint.Visible = false; Invalidate(); };
+        Box.LostFocus += (_, _) => { _hint.Visible = Box.TextLength == 0; Invalidate(); };
+        Box.TextChanged += (_, _) => { _hint.Visible = Box.TextLength == 0 && !Box.Focused; Invalidate(); };
         // Theme.Changed is static and holds this control through Restyle. Dispose removes the
         // handler.
         Theme.Changed += Restyle;
@@ -337,6 +343,8 @@ public sealed class InputBox : ThemedPanel
         // the panel fills behind it.
         Box.BackColor = Theme.P.SurfaceAlt;
         Box.ForeColor = Theme.P.Text;
+        _hint.BackColor = Theme.P.SurfaceAlt;
+        _hint.ForeColor = Theme.P.Faint;
         Invalidate();
     }
 
@@ -350,6 +358,7 @@ public sealed class InputBox : ThemedPanel
         Box.Multiline = false;
         // The single-line box is centred vertically and nudged down by 1 px.
         Box.SetBounds(left, (Height - Box.PreferredHeight) / 2 + 1, Width - left - Padding.Right, Box.PreferredHeight);
+        _hint.Bounds = Box.Bounds;
     }
 
     protected override void OnPaintBackground(PaintEventArgs e)

@@ -202,7 +202,7 @@ public sealed class SettingsForm : ThemedForm
             {
                 RegistrationState.Registered => ("в сети", p.Green),
                 RegistrationState.Failed => (client.StatusText, p.Red),
-                RegistrationState.Registering => ("подключается…", p.Amber),
+                RegistrationState.Connecting => ("подключается…", p.Amber),
                 _ => (client.StatusText, p.Muted),
             };
         }
@@ -369,7 +369,7 @@ public sealed class SettingsForm : ThemedForm
                 page.Text("Прокси", route.OutboundProxy, v => route.OutboundProxy = v.Trim(), "10.0.0.1:5060 или sip:proxy.example.ru;transport=tcp");
                 page.Note("Все запросы уходят на прокси, а в заголовках остаётся домен аккаунта.");
                 break;
-            case RouteMode.BindAddress:
+            case RouteMode.BindInterface:
                 var addresses = RoutePlanner.LocalAddresses();
                 var options = addresses.Select(a => $"{a.Address} — {a.Name}").ToList();
                 int selected = addresses.FindIndex(a => a.Address.ToString() == route.BindAddress);
@@ -665,7 +665,7 @@ public sealed class SettingsForm : ThemedForm
                 page.Text("Папка", u.RemoteDirectory, v => u.RemoteDirectory = v, "/recordings/{yyyy}/{MM}/{dd}");
                 break;
         }
-        if (u.Type != UploadType.Off)
+        if (u.Type != UploadType.None)
         {
             page.Note("В пути папки: {yyyy} {MM} {dd} {account} {direction}");
             page.Toggle("Удалять локальную копию после загрузки", u.DeleteLocalAfterUpload, v => u.DeleteLocalAfterUpload = v);
@@ -873,7 +873,7 @@ public sealed class SettingsForm : ThemedForm
                 // LastCheck is written to the working copy before the disposed check. The window
                 // may have closed during the wait, and the returns then avoid touching disposed
                 // controls.
-                UpdateCheckResult outcome = await Task.Run(() => _updates.CheckAsync(UpdateService.CurrentVersion, token: cts.Token));
+                UpdateCheckResult outcome = await Task.Run(() => _updates.CheckAsync(UpdateService.CurrentVersion, u.SkippedVersion, cts.Token));
                 u.LastCheck = DateTime.Now;
                 if (IsDisposed) return;
                 _pendingUpdate = outcome.Available;

@@ -3,11 +3,6 @@ using System.Drawing.Drawing2D;
 
 namespace AlterPhone.UI;
 
-/// <summary>
-/// Card and None both leave BackColor transparent. Card draws its rounded box in OnPaintBackground.
-/// </summary>
-public enum Fill { None, Background, Surface, SurfaceAlt, Card }
-
 /// <summary>Панель с фоном/рамкой из темы — обновляется при смене темы.</summary>
 public class ThemedPanel : Panel
 {
@@ -67,7 +62,7 @@ public class ThemedPanel : Panel
             Theme.StrokeRound(g, Theme.P.Border, r, Radius, 1);
         }
         using var pen = new Pen(Theme.P.Border);
-        // Edge lines are drawn for any Fill, including None.
+        // Edge lines are drawn for any Fill, including Transparent.
         if (BorderTop) g.DrawLine(pen, 0, 0, Width, 0);
         if (BorderLeft) g.DrawLine(pen, 0, 0, 0, Height);
     }
