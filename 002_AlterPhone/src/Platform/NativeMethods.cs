@@ -21,6 +21,29 @@ internal static class NativeMethods
         catch (EntryPointNotFoundException) { }
     }
 
+    [DllImport("user32.dll", EntryPoint = "RegisterHotKey")]
+    private static extern bool RegisterHotKeyNative(IntPtr hwnd, int id, int modifiers, int vk);
+
+    [DllImport("user32.dll", EntryPoint = "UnregisterHotKey")]
+    private static extern bool UnregisterHotKeyNative(IntPtr hwnd, int id);
+
+    /// <summary>Глобальная клавиша на окне (WM_HOTKEY с этим id). Без user32 (Mono) — false.</summary>
+    public static bool RegisterHotKey(IntPtr handle, int id, Keys keys)
+    {
+        // MOD_ALT 1, MOD_CONTROL 2, MOD_SHIFT 4.
+        var modifiers = ((keys & Keys.Alt) != 0 ? 1 : 0) | ((keys & Keys.Control) != 0 ? 2 : 0) | ((keys & Keys.Shift) != 0 ? 4 : 0);
+        try { return RegisterHotKeyNative(handle, id, modifiers, (int)(keys & Keys.KeyCode)); }
+        catch (DllNotFoundException) { return false; }
+        catch (EntryPointNotFoundException) { return false; }
+    }
+
+    public static void UnregisterHotKey(IntPtr handle, int id)
+    {
+        try { UnregisterHotKeyNative(handle, id); }
+        catch (DllNotFoundException) { }
+        catch (EntryPointNotFoundException) { }
+    }
+
     /// <summary>Тёмный заголовок окна. Без DWM (Mono, старые Windows) ничего не делает.</summary>
     public static void SetDarkTitleBar(IntPtr handle, bool dark)
     {

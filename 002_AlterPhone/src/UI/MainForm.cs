@@ -64,7 +64,6 @@ public sealed class MainForm : ThemedForm
     private bool _offerAfterCall;
     private string? _installer;
     private bool _exit, _stopping, _stopped;
-    private int _hotkeys;
 
     public MainForm(string? link, bool minimized)
     {
@@ -227,7 +226,6 @@ public sealed class MainForm : ThemedForm
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
         _tray.Visible = false;
-        UnregisterHotkeys();
         _ring.Stop();
         _uploads.Dispose();
         base.OnFormClosed(e);
@@ -635,40 +633,44 @@ public sealed class MainForm : ThemedForm
         base.OnKeyPress(e);
     }
 
+    /// <summary>Глобальные клавиши GlobalHotkeys.Map на окне; номер в карте — id клавиши.</summary>
     private void RegisterHotkeys()
     {
-        UnregisterHotkeys();
-        if (!_settings.Behavior.GlobalHotkeys) return;
-        // Где RegisterHotKey нет (не Windows), регистрация тихо не удаётся.
-        try
+        for (var i = 0; i < GlobalHotkeys.Map.Length; i++)
         {
-            for (var i = 0; i < GlobalHotkeys.Map.Length; i++)
-                if (NativeMethods.RegisterHotKey(Handle, i, GlobalHotkeys.Modifiers(GlobalHotkeys.Map[i].Item1), GlobalHotkeys.VirtualKey(GlobalHotkeys.Map[i].Item1)))
-                    _hotkeys |= 1 << i;
+            NativeMethods.UnregisterHotKey(Handle, i);
+            if (_settings.Behavior.GlobalHotkeys) NativeMethods.RegisterHotKey(Handle, i, GlobalHotkeys.Map[i].Keys);
         }
-        catch { }
-    }
-
-    private void UnregisterHotkeys()
-    {
-        try
-        {
-            for (var i = 0; _hotkeys != 0; i++)
-                if ((_hotkeys & (1 << i)) != 0) { NativeMethods.UnregisterHotKey(Handle, i); _hotkeys &= ~(1 << i); }
-        }
-        catch { }
-        _hotkeys = 0;
     }
 
     protected override void WndProc(ref Message m)
     {
-        if (m.Msg == WM_HOTKEY) RunHotkey((int)m.WParam);
+        if (m.Msg == WM_HOTKEY && (int)m.WParam is var id && id >= 0 && id < GlobalHotkeys.Map.Length)
+            RunHotkey(GlobalHotkeys.Map[id].Action);
         base.WndProc(ref m);
     }
 
-    private void RunHotkey(int index)
+    private void RunHotkey(HotkeyAction action)
     {
-        // TODO: action per GlobalHotkeys.Map entry
+        var incoming = _manager.RingingIncoming;
+        switch (action)
+        {
+            case HotkeyAction.Answer when incoming != null:
+                _ = _manager.AnswerAsync(incoming, WaitingAction.HoldCurrent);
+                break;
+            case HotkeyAction.Hangup when incoming != null:
+                _manager.Reject(incoming);
+                break;
+            case HotkeyAction.Hangup when FocusCall is { } call:
+                _manager.Hangup(call);
+                break;
+            case HotkeyAction.ToggleMute:
+                _manager.ToggleMute();
+                break;
+            case HotkeyAction.ShowWindow:
+                ShowWindow();
+                break;
+        }
     }
 
     // ------------------------------------------------------------- обновления
