@@ -76,8 +76,8 @@ public sealed class MainForm : ThemedForm
         _startHidden = minimized || (_settings.Interface.StartMinimized && link == null);
 
         Text = "AlterPhone";
-        ClientSize = new Size(460, 720);
-        MinimumSize = new Size(400, 620);
+        ClientSize = new Size(520, 720);
+        MinimumSize = new Size(440, 620);
         StartPosition = FormStartPosition.CenterScreen;
         KeyPreview = true;
 

@@ -1,0 +1,82 @@
+using System.Reflection;
+using AlterPhone.Core.Models;
+using System.Windows.Forms;
+using AlterPhone.UI;
+
+namespace AlterPhone.Tests.Window;
+
+/// <summary>
+/// The phone as Program starts it: new MainForm(link, minimized) on an STA thread running its
+/// message loop, with its data folder (XDG_CONFIG_HOME) in a temp folder.
+/// </summary>
+sealed class Phone : IDisposable
+{
+    public readonly string Home = Path.Combine(Path.GetTempPath(), "ap-window-" + Guid.NewGuid().ToString("N"));
+    public MainForm Form = null!;
+    readonly Thread _thread;
+
+    /// <param name="setup">Edits the saved settings (and may seed history) before the window starts.</param>
+    public Phone(Action<AppSettings>? setup = null, string? link = null, bool minimized = false)
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
+        var s = new AppSettings();
+        s.Updates.AutoCheck = false;   // the built-in update address is not loopback
+        setup?.Invoke(s);
+        s.Save();
+        var ready = new ManualResetEventSlim();
+        _thread = new Thread(() =>
+        {
+            Form = new MainForm(link, minimized);
+            ready.Set();
+            Application.Run(Form);
+        }) { IsBackground = true };
+        _thread.SetApartmentState(ApartmentState.STA);
+        _thread.Start();
+        ready.Wait();
+        Do(() => { });
+    }
+
+    public T Do<T>(Func<T> f) => (T)Form.Invoke(f);
+    public void Do(Action a) => Form.Invoke(a);
+    /// <summary>Runs on the window's thread without waiting (for what opens a modal dialog).</summary>
+    public void Post(Action a) => Form.BeginInvoke(a);
+
+    public T Get<T>(string field, object? owner = null) =>
+        (T)(owner ?? Form).GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner ?? Form)!;
+
+    public static object? Call(object target, string method, params object[] args) =>
+        target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)!.Invoke(target, args);
+
+    public static void Click(Control c) => Call(c, "OnClick", EventArgs.Empty);
+
+    /// <summary>An open window of type T, once it shows (a modal dialog runs its own loop).</summary>
+    public T Dialog<T>() where T : Form
+    {
+        T? found = null;
+        Until(() => (found = Do(() => Application.OpenForms.OfType<T>().FirstOrDefault())) != null);
+        return found!;
+    }
+
+    public static void Until(Func<bool> condition, int seconds = 20)
+    {
+        var end = DateTime.Now.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.Now > end) throw new TimeoutException("condition not met");
+            Thread.Sleep(50);
+        }
+    }
+
+    /// <summary>Exit as the tray menu does: calls end, accounts unregister, the loop ends.</summary>
+    public bool Exit()
+    {
+        if (!Form.IsDisposed) Post(() => Call(Form, "Exit"));
+        return _thread.Join(20000);
+    }
+
+    public void Dispose()
+    {
+        try { Exit(); } catch (ObjectDisposedException) { } catch (InvalidOperationException) { }
+        try { Directory.Delete(Home, true); } catch { }
+    }
+}

@@ -1,0 +1,156 @@
+using System.Net;
+using System.Security.Cryptography;
+using AlterPhone.Core.History;
+using AlterPhone.Core.Models;
+using AlterPhone.Core.Sip;
+using System.Windows.Forms;
+using AlterPhone.UI;
+using Microsoft.Win32;
+
+namespace AlterPhone.Tests.Window;
+
+/// <summary>The jobs MainForm adds, through the window as Program creates it.</summary>
+[Collection("Window")]
+public class WindowTests
+{
+    /// <summary>An account whose server does not answer: it never registers.</summary>
+    static readonly Action<AppSettings> Offline = s => s.Accounts.Add(new Account { Username = "101", Server = "127.0.0.1", Port = 9 });
+
+    static MouseEventArgs RailSlot(int i) => new(MouseButtons.Left, 1, 36, 8 + i * 58 + 29, 0);
+
+    [Fact]
+    public void RailAddsPastedAccountsAndPicksTheOutgoingOne()
+    {
+        using var phone = new Phone();
+        var rail = phone.Get<AccountRail>("_rail");
+        phone.Post(() => Phone.Call(rail, "OnMouseClick", RailSlot(0)));
+        var dialog = phone.Dialog<AddAccountDialog>();
+        phone.Do(() =>
+        {
+            phone.Get<TextBox>("_input", dialog).Text = "101:secret:127.0.0.1:9\n102:secret:127.0.0.1:9";
+            Phone.Call(dialog, "Commit");
+        });
+        Phone.Until(() => AppSettings.Load().Accounts.Count == 2);
+        var saved = AppSettings.Load();
+        Assert.Equal(saved.Accounts[0].Id, saved.ActiveAccountId);
+        Assert.Equal(2, phone.Do(() => phone.Get<CallManager>("_manager").Clients.Count));
+
+        phone.Do(() => Phone.Call(rail, "OnMouseClick", RailSlot(1)));
+        Assert.Equal(saved.Accounts[1].Id, AppSettings.Load().ActiveAccountId);
+    }
+
+    [Fact]
+    public void EmptyNumberRedialsAndTheErrorShowsInTheHint()
+    {
+        using var phone = new Phone(s =>
+        {
+            Offline(s);
+            new CallHistory().Add(new CallRecord { Number = "555", Direction = CallDirection.Outgoing, StartedAt = DateTime.Now });
+        });
+        var dial = phone.Get<DialView>("_dial");
+        phone.Do(() => Phone.Click(dial.CallButton));
+        Phone.Until(() => phone.Do(() => dial.Hint.Value).StartsWith("Аккаунт"));
+        Assert.Equal("555", phone.Do(() => dial.Number.Text));
+    }
+
+    [Fact]
+    public void HistoryTabShowsTodayAndNarrowsTheList()
+    {
+        var other = Guid.NewGuid();
+        using var phone = new Phone(s =>
+        {
+            var history = new CallHistory();
+            history.Add(new CallRecord { Number = "201", Direction = CallDirection.Incoming, Answered = true, DurationSeconds = 30, StartedAt = DateTime.Now });
+            history.Add(new CallRecord { Number = "202", Direction = CallDirection.Missed, StartedAt = DateTime.Now });
+            history.Add(new CallRecord { Number = "203", Direction = CallDirection.Outgoing, AccountId = other, StartedAt = DateTime.Now.AddDays(-1) });
+        });
+        var view = phone.Get<HistoryView>("_historyView");
+        int Rows() => phone.Do(() => phone.Get<System.Collections.ICollection>("_rows", view.List).Count);
+        phone.Do(() => phone.Get<Segmented>("_tabs").Selected = 1);
+        Assert.True(phone.Do(() => view.Visible));
+        Assert.Equal(2, phone.Get<DayStatistics>("_stats", view.Stats).Total);
+        Assert.Equal(5, Rows());   // two day headers, three calls
+
+        phone.Do(() => view.Filter.Selected = 3);
+        Assert.Equal(2, Rows());
+        phone.Do(() => { view.Filter.Selected = 0; view.Search.Text = "203"; });
+        Assert.Equal(2, Rows());
+        phone.Do(() => { view.Search.Text = ""; Phone.Call(phone.Form, "FilterAccount", new Account { Id = other }); });
+        Assert.Equal(2, Rows());
+    }
+
+    /// <summary>Opens the settings with the gear button, edits the window's copy and saves it.</summary>
+    static void SaveSettings(Phone phone, Action<AppSettings> edit)
+    {
+        phone.Post(() => Phone.Click(phone.Get<FlatButton>("_settingsButton")));
+        var form = phone.Dialog<SettingsForm>();
+        phone.Do(() => { edit(form.Result); Phone.Call(form, "SaveAndClose"); });
+        // Checked on the window's thread: once it holds the result, the settings are applied.
+        Phone.Until(() => phone.Do(() => phone.Get<AppSettings>("_settings") == form.Result));
+    }
+
+    [Fact]
+    public void SettingsSaveAppliesThemeAndAlwaysOnTop()
+    {
+        using var phone = new Phone();
+        SaveSettings(phone, s => { s.Interface.Theme = ThemeMode.Light; s.Interface.AlwaysOnTop = true; });
+        Assert.False(Theme.P.Dark);
+        Assert.True(phone.Do(() => phone.Form.TopMost));
+        Assert.Equal(Theme.P.Background, phone.Do(() => phone.Form.BackColor));
+        Assert.Equal(ThemeMode.Light, AppSettings.Load().Interface.Theme);
+    }
+
+    [Fact]
+    public void StartWithWindowsWritesAndRemovesTheRunKey()
+    {
+        using var phone = new Phone();
+        string? Run() => (string?)Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")?.GetValue("AlterPhone");
+        SaveSettings(phone, s => s.Interface.StartWithWindows = true);
+        Assert.EndsWith(".exe\" --minimized", Run());
+        SaveSettings(phone, s => s.Interface.StartWithWindows = false);
+        Assert.Null(Run());
+    }
+
+    [Fact]
+    public void CloseToTrayHidesAndTheTrayMenuReopens()
+    {
+        using var phone = new Phone(Offline);
+        phone.Do(() => phone.Form.Close());
+        Assert.False(phone.Do(() => phone.Form.Visible));
+        Assert.Single(phone.Get<CallManager>("_manager").Clients);
+        var tray = phone.Get<NotifyIcon>("_tray");
+        Assert.True(tray.Visible);
+        phone.Do(() => tray.ContextMenuStrip.Items[0].PerformClick());
+        Assert.True(phone.Do(() => phone.Form.Visible));
+        Assert.True(phone.Exit());
+        Assert.True(phone.Form.IsDisposed);
+    }
+
+    [Fact]
+    public void MinimizedStartsHiddenAndAGlobalHotkeyShowsTheWindow()
+    {
+        using var phone = new Phone(minimized: true);
+        Assert.False(phone.Do(() => phone.Form.Visible));
+        var show = Array.FindIndex(AlterPhone.Platform.GlobalHotkeys.Map, m => m.Action == AlterPhone.Platform.HotkeyAction.ShowWindow);
+        phone.Do(() =>
+        {
+            var m = Message.Create(phone.Form.Handle, 0x0312, (IntPtr)show, IntPtr.Zero);
+            Phone.Call(phone.Form, "WndProc", m);
+        });
+        Assert.True(phone.Do(() => phone.Form.Visible));
+    }
+
+    [Fact]
+    public void PipeLineRaisesTheWindowOrDialsTheLink()
+    {
+        using var phone = new Phone(Offline, minimized: true);
+        var program = typeof(MainForm).Assembly.GetType("AlterPhone.Program")!;
+        void Send(string line) => program.GetMethod("ForwardToRunningInstance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, [line]);
+        program.GetMethod("StartPipeServer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, [phone.Form]);
+        Send("");
+        Phone.Until(() => phone.Do(() => phone.Form.Visible));
+        Send("sip:102");
+        var dial = phone.Get<DialView>("_dial");
+        Phone.Until(() => phone.Do(() => dial.Number.Text) == "sip:102");
+    }
+}
