@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using AlterPhone.Core.History;
 using AlterPhone.Core.Models;
 using AlterPhone.Core.Sip;
+using System.Threading;
 using System.Windows.Forms;
 using AlterPhone.UI;
 using Microsoft.Win32;
@@ -152,5 +153,60 @@ public class WindowTests
         Send("sip:102");
         var dial = phone.Get<DialView>("_dial");
         Phone.Until(() => phone.Do(() => dial.Number.Text) == "sip:102");
+    }
+
+    [Fact]
+    public async Task UpdateFoundIsOfferedAWrongHashRefusedAndTheRightInstallerHandedBack()
+    {
+        var installer = new byte[] { 1, 2, 3, 4, 5 };
+        var sha = new string('0', 64);
+        var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        _ = Task.Run(() =>
+        {
+            while (server.IsListening)
+            {
+                var c = server.GetContext();
+                var body = c.Request.Url.AbsolutePath.EndsWith(".json")
+                    ? System.Text.Encoding.UTF8.GetBytes($"{{\"version\":\"9.0.0\",\"url\":\"setup.exe\",\"sha256\":\"{sha}\"}}")
+                    : installer;
+                c.Response.OutputStream.Write(body, 0, body.Length);
+                c.Response.Close();
+            }
+        });
+        Environment.SetEnvironmentVariable("ALTERPHONE_UPDATE_URL", $"http://127.0.0.1:{port}/latest.json");
+        // Mono cannot start the downloaded installer; the window reports that on its thread.
+        ThreadExceptionEventHandler ignore = (_, _) => { };
+        Application.ThreadException += ignore;
+        try
+        {
+            using var phone = new Phone(s => s.Updates.AutoCheck = true);
+            var dialog = phone.Dialog<UpdateDialog>();
+            await phone.Do(() => dialog.InstallAsync());
+            Assert.Contains("Контрольная сумма", phone.Get<TextLabel>("_status", dialog).Value);
+            phone.Do(() => dialog.Close());
+            var saved = AppSettings.Load().Updates;
+            Assert.NotNull(saved.LastCheck);
+            Assert.Equal(32, saved.InstallId.Length);
+
+            sha = BitConverter.ToString(SHA256.Create().ComputeHash(installer)).Replace("-", "").ToLowerInvariant();
+            phone.Post(() => Phone.Call(phone.Form, "CheckUpdatesAsync"));
+            UpdateDialog? again = null;
+            Phone.Until(() => (again = phone.Do(() => Application.OpenForms.OfType<UpdateDialog>().FirstOrDefault())) != null);
+            await phone.Do(() => again!.InstallAsync());
+            Assert.True(phone.Exit());
+            Assert.Equal(installer, File.ReadAllBytes(phone.Get<string>("_installer")));
+        }
+        finally
+        {
+            Application.ThreadException -= ignore;
+            Environment.SetEnvironmentVariable("ALTERPHONE_UPDATE_URL", null);
+            server.Stop();
+        }
     }
 }
