@@ -308,7 +308,7 @@ public sealed class InputBox : ThemedPanel
     public TextBox Box { get; }
     public Glyph Glyph { get; set; }
     /// <summary>net48 has no PlaceholderText: a label over the empty, unfocused box shows the hint.</summary>
-    private readonly Label _hint = new() { Cursor = Cursors.IBeam };
+    private readonly Label _hint = new() { Cursor = Cursors.IBeam, TextAlign = ContentAlignment.MiddleLeft };
     public string Placeholder { get => _hint.Text; set => _hint.Text = value; }
 
     public InputBox()
@@ -358,7 +358,8 @@ public sealed class InputBox : ThemedPanel
         Box.Multiline = false;
         // The single-line box is centred vertically and nudged down by 1 px.
         Box.SetBounds(left, (Height - Box.PreferredHeight) / 2 + 1, Width - left - Padding.Right, Box.PreferredHeight);
-        _hint.Bounds = Box.Bounds;
+        // Taller than the box, so the hint line is never clipped away; the 2 px keep the border clear.
+        _hint.SetBounds(Box.Left, 2, Box.Width, Height - 4);
     }
 
     protected override void OnPaintBackground(PaintEventArgs e)
