@@ -1,6 +1,6 @@
 #!/bin/sh
 # Starts Debian's kamailio as the tests' SIP registrar and proxy on 127.0.0.1
-# (UDP/TCP 5060, TLS 5061), accounts 101..105 with passwords pass101..pass105.
+# (UDP/TCP 5060, TLS 5061), accounts 101..105 with passwords pass101..pass105 (201, 202: the window tests).
 # Idempotent: does nothing when it already runs. Stop: kill "$(cat /tmp/alterphone-kamailio/kamailio.pid)".
 set -e
 STATE=${KAMAILIO_STATE:-/tmp/alterphone-kamailio}
@@ -27,7 +27,7 @@ TLS
 printf 'table_name(string) table_version(int)\nsubscriber:7\nlocation:9\n' > "$STATE/db/version"
 {
 	echo 'id(int,auto) username(string) domain(string) password(string) ha1(string,null) ha1b(string,null)'
-	for n in 101 102 103 104 105; do echo "$n:$n:127.0.0.1:pass$n::"; done
+	for n in 101 102 103 104 105 201 202; do echo "$n:$n:127.0.0.1:pass$n::"; done
 } > "$STATE/db/subscriber"
 /usr/sbin/kamailio -f "$STATE/kamailio.cfg" -P "$PID" -Y "$STATE/run" -w "$STATE" -m 64 -M 8 -E >"$STATE/kamailio.log" 2>&1
 for i in 1 2 3 4 5 6 7 8 9 10; do

@@ -38,7 +38,8 @@ public sealed class RingPlayer : IDisposable
     public void Stop()
     {
         try { _out?.Stop(); } catch { }
-        _out?.Dispose();
+        // Without winmm (Mono) closing the device throws as well.
+        try { _out?.Dispose(); } catch { }
         _out = null;
         _loop = null;
     }
