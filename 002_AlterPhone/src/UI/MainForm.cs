@@ -225,7 +225,8 @@ public sealed class MainForm : ThemedForm
 
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
-        _tray.Visible = false;
+        // Disposed here, not hidden: on Mono a balloon still open otherwise keeps the loop from ending.
+        _tray.Dispose();
         _ring.Stop();
         _uploads.Dispose();
         base.OnFormClosed(e);
@@ -237,7 +238,6 @@ public sealed class MainForm : ThemedForm
     {
         if (disposing)
         {
-            _tray.Dispose();
             _tip.Dispose();
             _clock.Dispose();
             _updateTimer.Dispose();
@@ -614,7 +614,8 @@ public sealed class MainForm : ThemedForm
             case Keys.Control | Keys.R when focus != null:
                 _manager.ToggleRecording(focus);
                 return true;
-            case Keys.Space when focus != null && _settings.Behavior.SpaceTogglesMute && ActiveControl is not TextBox:
+            // A text box of a hidden view may still hold the focus: only a visible one types.
+            case Keys.Space when focus != null && _settings.Behavior.SpaceTogglesMute && ActiveControl is not TextBox { Visible: true }:
                 _manager.ToggleMute();
                 return true;
         }
@@ -624,7 +625,7 @@ public sealed class MainForm : ThemedForm
     /// <summary>0–9 * # вне полей ввода: набор на клавиатуре или тоновые сигналы в разговоре.</summary>
     protected override void OnKeyPress(KeyPressEventArgs e)
     {
-        if ("0123456789*#".IndexOf(e.KeyChar) >= 0 && ActiveControl is not TextBox)
+        if ("0123456789*#".IndexOf(e.KeyChar) >= 0 && ActiveControl is not TextBox { Visible: true })
         {
             if (_call.Visible) _ = _manager.SendDtmfAsync(e.KeyChar);
             else if (_dial.Visible) _dial.Type(e.KeyChar);

@@ -6,14 +6,43 @@ using AlterPhone.UI;
 namespace AlterPhone.Tests.Window;
 
 /// <summary>
-/// The phone as Program starts it: new MainForm(link, minimized) on an STA thread running its
-/// message loop, with its data folder (XDG_CONFIG_HOME) in a temp folder.
+/// The phone as Program starts it: new MainForm(link, minimized) shown on an STA thread running a
+/// message loop, with its data folder (XDG_CONFIG_HOME) in a temp folder. Every phone of the test
+/// run shares one such thread: Mono posts all WinForms await continuations to one static control,
+/// so windows on further threads would never resume theirs.
 /// </summary>
 sealed class Phone : IDisposable
 {
+    static readonly Control Ui = StartUi();
+
+    static Control StartUi()
+    {
+        Control? ui = null;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            ui = new Control();
+            ui.CreateControl();
+            SynchronizationContext.SetSynchronizationContext(new UiContext(ui));
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return ui!;
+    }
+
+    sealed class UiContext(Control ui) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => ui.BeginInvoke(d, state);
+        public override void Send(SendOrPostCallback d, object? state) => ui.Invoke(d, state);
+        public override SynchronizationContext CreateCopy() => this;
+    }
+
     public readonly string Home = Path.Combine(Path.GetTempPath(), "ap-window-" + Guid.NewGuid().ToString("N"));
     public MainForm Form = null!;
-    readonly Thread _thread;
 
     /// <param name="setup">Edits the saved settings (and may seed history) before the window starts.</param>
     public Phone(Action<AppSettings>? setup = null, string? link = null, bool minimized = false)
@@ -23,17 +52,11 @@ sealed class Phone : IDisposable
         s.Updates.AutoCheck = false;   // the built-in update address is not loopback
         setup?.Invoke(s);
         s.Save();
-        var ready = new ManualResetEventSlim();
-        _thread = new Thread(() =>
+        Ui.Invoke(() =>
         {
             Form = new MainForm(link, minimized);
-            ready.Set();
-            Application.Run(Form);
-        }) { IsBackground = true };
-        _thread.SetApartmentState(ApartmentState.STA);
-        _thread.Start();
-        ready.Wait();
-        Do(() => { });
+            Form.Show();
+        });
     }
 
     public T Do<T>(Func<T> f) => (T)Form.Invoke(f);
@@ -67,11 +90,12 @@ sealed class Phone : IDisposable
         }
     }
 
-    /// <summary>Exit as the tray menu does: calls end, accounts unregister, the loop ends.</summary>
+    /// <summary>Exit as the tray menu does: calls end, accounts unregister, the window closes.</summary>
     public bool Exit()
     {
         if (!Form.IsDisposed) Post(() => Call(Form, "Exit"));
-        return _thread.Join(20000);
+        try { Until(() => Form.IsDisposed); return true; }
+        catch (TimeoutException) { return false; }
     }
 
     public void Dispose()

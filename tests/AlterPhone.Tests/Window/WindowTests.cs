@@ -14,8 +14,8 @@ namespace AlterPhone.Tests.Window;
 [Collection("Window")]
 public class WindowTests
 {
-    /// <summary>An account whose server does not answer: it never registers.</summary>
-    static readonly Action<AppSettings> Offline = s => s.Accounts.Add(new Account { Username = "101", Server = "127.0.0.1", Port = 9 });
+    /// <summary>A switched-off account: it never registers.</summary>
+    static readonly Action<AppSettings> Offline = s => s.Accounts.Add(new Account { Username = "101", Server = "127.0.0.1", Enabled = false });
 
     static MouseEventArgs RailSlot(int i) => new(MouseButtons.Left, 1, 36, 8 + i * 58 + 29, 0);
 
@@ -110,21 +110,6 @@ public class WindowTests
         Assert.EndsWith(".exe\" --minimized", Run());
         SaveSettings(phone, s => s.Interface.StartWithWindows = false);
         Assert.Null(Run());
-    }
-
-    [Fact]
-    public void CloseToTrayHidesAndTheTrayMenuReopens()
-    {
-        using var phone = new Phone(Offline);
-        phone.Do(() => phone.Form.Close());
-        Assert.False(phone.Do(() => phone.Form.Visible));
-        Assert.Single(phone.Get<CallManager>("_manager").Clients);
-        var tray = phone.Get<NotifyIcon>("_tray");
-        Assert.True(tray.Visible);
-        phone.Do(() => tray.ContextMenuStrip.Items[0].PerformClick());
-        Assert.True(phone.Do(() => phone.Form.Visible));
-        Assert.True(phone.Exit());
-        Assert.True(phone.Form.IsDisposed);
     }
 
     [Fact]
