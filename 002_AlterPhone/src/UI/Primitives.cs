@@ -355,7 +355,8 @@ public sealed class InputBox : ThemedPanel
         base.OnLayout(levent);
         // 24 px is reserved for the 16 px glyph and its gap.
         int left = Padding.Left + (Glyph == Glyph.None ? 0 : 24);
-        Box.Multiline = false;
+        // Mono drops the password char on any Multiline set, so only a change is written.
+        if (Box.Multiline) Box.Multiline = false;
         // The single-line box is centred vertically and nudged down by 1 px.
         Box.SetBounds(left, (Height - Box.PreferredHeight) / 2 + 1, Width - left - Padding.Right, Box.PreferredHeight);
         // Taller than the box, so the hint line is never clipped away; the 2 px keep the border clear.
