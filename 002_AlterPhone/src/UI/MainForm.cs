@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using AlterPhone.Core;
 using AlterPhone.Core.History;
 using AlterPhone.Core.Models;
 using AlterPhone.Core.Recording;
@@ -69,7 +68,6 @@ public sealed class MainForm : ThemedForm
     {
         // Secrets.Protector is already set by Program, so passwords load decrypted.
         _settings = AppSettings.Load();
-        Theme.Apply(_settings.Interface.Theme);
         // The lambda reads the field, so the queue follows settings replaced later.
         _uploads = new UploadQueue(() => _settings.Recording.Upload);
         _pendingLink = link;
@@ -150,6 +148,7 @@ public sealed class MainForm : ThemedForm
             _settings.ActiveAccountId = id;
             _settings.Save();
             RefreshRail();
+            ShowAccountHint();
         };
         _rail.AccountMenu += (id, point) =>
         {
@@ -257,6 +256,7 @@ public sealed class MainForm : ThemedForm
         SetStartup(_settings.Interface.StartWithWindows);
         RegisterHotkeys();
         RefreshRail();
+        ShowAccountHint();
         _ = _manager.ApplySettingsAsync(_settings);
     }
 
@@ -311,9 +311,6 @@ public sealed class MainForm : ThemedForm
         }).ToList();
         _rail.SetItems(items, _settings.ActiveAccount?.Id);
 
-        _dial.Hint.Tone = t => t.Muted;
-        _dial.Hint.Value = _settings.ActiveAccount is { } active ? "Исходящие через " + active.Title : "Добавьте аккаунт кнопкой «+» справа";
-
         // Ссылка первого запуска ждёт регистрации основного аккаунта.
         if (_pendingLink != null && _settings.ActiveAccount is { } main && _manager.Client(main.Id)?.State == RegistrationState.Registered)
         {
@@ -321,6 +318,13 @@ public sealed class MainForm : ThemedForm
             _pendingLink = null;
             Dial(link);
         }
+    }
+
+    /// <summary>Аккаунт для исходящих — в подсказке под номером (ошибка набора сменяет её до следующего набора).</summary>
+    private void ShowAccountHint()
+    {
+        _dial.Hint.Tone = p => p.Muted;
+        _dial.Hint.Value = _settings.ActiveAccount is { } active ? "Исходящие через " + active.Title : "Добавьте аккаунт кнопкой «+» справа";
     }
 
     // ------------------------------------------------------------- вызовы
@@ -378,6 +382,7 @@ public sealed class MainForm : ThemedForm
         }
         _padWhileCall = false;
         _dial.Number.Text = number;
+        ShowAccountHint();
         try
         {
             var call = await _manager.DialAsync(account.Id, number);
@@ -411,7 +416,6 @@ public sealed class MainForm : ThemedForm
         if (_manager.Calls.Count == 0)
         {
             _padWhileCall = false;
-            _call.ShowKeypad(false);
             if (_offerAfterCall)
             {
                 _offerAfterCall = false;
