@@ -229,8 +229,13 @@ public sealed class MainForm : ThemedForm
         _ring.Stop();
         _uploads.Dispose();
         base.OnFormClosed(e);
-        // Установщик обновления запускается, когда телефон уже отключился.
-        if (_installer != null) Process.Start(new ProcessStartInfo { FileName = _installer, UseShellExecute = true });
+    }
+
+    protected override void OnHandleDestroyed(EventArgs e)
+    {
+        base.OnHandleDestroyed(e);
+        // Установщик обновления запускается, когда окно закрыто и телефон уже отключился.
+        if (_stopped && _installer != null) Process.Start(new ProcessStartInfo { FileName = _installer, UseShellExecute = true });
     }
 
     protected override void Dispose(bool disposing)
