@@ -185,7 +185,9 @@ public class WindowTests
             Phone.Until(() => (again = phone.Do(() => Application.OpenForms.OfType<UpdateDialog>().FirstOrDefault())) != null);
             await phone.Do(() => again!.InstallAsync());
             Assert.True(phone.Exit());
-            Assert.Equal(installer, File.ReadAllBytes(phone.Get<string>("_installer")));
+            var path = phone.Get<string>("_installer");
+            Assert.Equal(installer, File.ReadAllBytes(path));
+            File.Delete(path);
         }
         finally
         {
