@@ -104,3 +104,10 @@ sealed class Phone : IDisposable
         try { Directory.Delete(Home, true); } catch { }
     }
 }
+
+/// <summary>
+/// The window tests run after the parallel ones, never beside them: Mono keeps one stack of modal
+/// windows for all UI threads, so a dialog of another test would end this one's.
+/// </summary>
+[CollectionDefinition("Window", DisableParallelization = true)]
+public class WindowCollection { }
