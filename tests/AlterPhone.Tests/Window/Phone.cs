@@ -43,6 +43,7 @@ sealed class Phone : IDisposable
 
     public readonly string Home = Path.Combine(Path.GetTempPath(), "ap-window-" + Guid.NewGuid().ToString("N"));
     public MainForm Form = null!;
+    readonly string? _data = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
     /// <param name="setup">Edits the saved settings (and may seed history) before the window starts.</param>
     public Phone(Action<AppSettings>? setup = null, string? link = null, bool minimized = false)
@@ -101,6 +102,7 @@ sealed class Phone : IDisposable
     public void Dispose()
     {
         try { Exit(); } catch (ObjectDisposedException) { } catch (InvalidOperationException) { }
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _data);
         try { Directory.Delete(Home, true); } catch { }
     }
 }
