@@ -307,7 +307,9 @@ public sealed class InputBox : ThemedPanel
 {
     public TextBox Box { get; }
     public Glyph Glyph { get; set; }
-    public string Placeholder { get => Box.PlaceholderText; set => Box.PlaceholderText = value; }
+    /// <summary>net48 has no PlaceholderText: a label over the empty, unfocused box shows the hint.</summary>
+    private readonly Label _hint = new() { Cursor = Cursors.IBeam, TextAlign = ContentAlignment.MiddleLeft };
+    public string Placeholder { get => _hint.Text; set => _hint.Text = value; }
 
     public InputBox()
     {
@@ -319,10 +321,14 @@ public sealed class InputBox : ThemedPanel
         Padding = new Padding(12, 0, 10, 0);
         Box.Font = Theme.Font(10f);
         Controls.Add(Box);
+        _hint.Font = Box.Font;
+        Controls.Add(_hint);
+        _hint.BringToFront();
+        _hint.Click += (_, _) => Box.Focus();
         // Focus and text changes repaint the panel so that the border colour follows focus.
-        Box.GotFocus += (_, _) => Invalidate();
-        Box.LostFocus += (_, _) => Invalidate();
-        Box.TextChanged += (_, _) => Invalidate();
+        Box.GotFocus += (_, _) => { _hint.Visible = false; Invalidate(); };
+        Box.LostFocus += (_, _) => { _hint.Visible = Box.TextLength == 0; Invalidate(); };
+        Box.TextChanged += (_, _) => { _hint.Visible = Box.TextLength == 0 && !Box.Focused; Invalidate(); };
         // Theme.Changed is static and holds this control through Restyle. Dispose removes the
         // handler.
         Theme.Changed += Restyle;
@@ -337,6 +343,8 @@ public sealed class InputBox : ThemedPanel
         // the panel fills behind it.
         Box.BackColor = Theme.P.SurfaceAlt;
         Box.ForeColor = Theme.P.Text;
+        _hint.BackColor = Theme.P.SurfaceAlt;
+        _hint.ForeColor = Theme.P.Faint;
         Invalidate();
     }
 
@@ -347,9 +355,12 @@ public sealed class InputBox : ThemedPanel
         base.OnLayout(levent);
         // 24 px is reserved for the 16 px glyph and its gap.
         int left = Padding.Left + (Glyph == Glyph.None ? 0 : 24);
-        Box.Multiline = false;
+        // Mono drops the password char on any Multiline set, so only a change is written.
+        if (Box.Multiline) Box.Multiline = false;
         // The single-line box is centred vertically and nudged down by 1 px.
         Box.SetBounds(left, (Height - Box.PreferredHeight) / 2 + 1, Width - left - Padding.Right, Box.PreferredHeight);
+        // Taller than the box, so the hint line is never clipped away; the 2 px keep the border clear.
+        _hint.SetBounds(Box.Left, 2, Box.Width, Height - 4);
     }
 
     protected override void OnPaintBackground(PaintEventArgs e)

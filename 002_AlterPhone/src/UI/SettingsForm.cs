@@ -202,7 +202,7 @@ public sealed class SettingsForm : ThemedForm
             {
                 RegistrationState.Registered => ("в сети", p.Green),
                 RegistrationState.Failed => (client.StatusText, p.Red),
-                RegistrationState.Registering => ("подключается…", p.Amber),
+                RegistrationState.Connecting => ("подключается…", p.Amber),
                 _ => (client.StatusText, p.Muted),
             };
         }
@@ -234,16 +234,9 @@ public sealed class SettingsForm : ThemedForm
         {
             using var dialog = new AddAccountDialog(_s);
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
-            // An account whose Id already exists replaces the entry in place; otherwise it is
-            // appended. The last account from the dialog ends up selected.
-            foreach (Account a in dialog.Result)
-            {
-                int existing = _s.Accounts.FindIndex(x => x.Id == a.Id);
-                if (existing >= 0) _s.Accounts[existing] = a; else _s.Accounts.Add(a);
-                _accountId = a.Id;
-            }
-            // Only fills in the main account when none is set; an existing choice is kept.
-            _s.ActiveAccountId ??= _s.Accounts.FirstOrDefault()?.Id;
+            MergeAccounts(_s, dialog.Result);
+            // The last account from the dialog ends up selected.
+            _accountId = dialog.Result.LastOrDefault()?.Id ?? _accountId;
             Rebuild();
         };
         cards.ActionClicked += (id, action) =>
@@ -369,7 +362,7 @@ public sealed class SettingsForm : ThemedForm
                 page.Text("Прокси", route.OutboundProxy, v => route.OutboundProxy = v.Trim(), "10.0.0.1:5060 или sip:proxy.example.ru;transport=tcp");
                 page.Note("Все запросы уходят на прокси, а в заголовках остаётся домен аккаунта.");
                 break;
-            case RouteMode.BindAddress:
+            case RouteMode.BindInterface:
                 var addresses = RoutePlanner.LocalAddresses();
                 var options = addresses.Select(a => $"{a.Address} — {a.Name}").ToList();
                 int selected = addresses.FindIndex(a => a.Address.ToString() == route.BindAddress);
@@ -416,6 +409,21 @@ public sealed class SettingsForm : ThemedForm
         FlatButton reconnect = PageBuilder.Button("Переподключить", Glyph.Refresh, ButtonStyle.Soft);
         reconnect.Click += async (_, _) => await _manager.ReconnectAsync(account.Id);
         page.Buttons(reconnect);
+    }
+
+    /// <summary>
+    /// Merges AddAccountDialog results: an account whose Id already exists replaces the entry in
+    /// place; otherwise it is appended. Only fills in the main account when none is set; an
+    /// existing choice is kept.
+    /// </summary>
+    internal static void MergeAccounts(AppSettings s, List<Account> added)
+    {
+        foreach (Account a in added)
+        {
+            int existing = s.Accounts.FindIndex(x => x.Id == a.Id);
+            if (existing >= 0) s.Accounts[existing] = a; else s.Accounts.Add(a);
+        }
+        s.ActiveAccountId ??= s.Accounts.FirstOrDefault()?.Id;
     }
 
     private static string DescribeOutline(string key)
@@ -665,7 +673,7 @@ public sealed class SettingsForm : ThemedForm
                 page.Text("Папка", u.RemoteDirectory, v => u.RemoteDirectory = v, "/recordings/{yyyy}/{MM}/{dd}");
                 break;
         }
-        if (u.Type != UploadType.Off)
+        if (u.Type != UploadType.None)
         {
             page.Note("В пути папки: {yyyy} {MM} {dd} {account} {direction}");
             page.Toggle("Удалять локальную копию после загрузки", u.DeleteLocalAfterUpload, v => u.DeleteLocalAfterUpload = v);
@@ -873,7 +881,7 @@ public sealed class SettingsForm : ThemedForm
                 // LastCheck is written to the working copy before the disposed check. The window
                 // may have closed during the wait, and the returns then avoid touching disposed
                 // controls.
-                UpdateCheckResult outcome = await Task.Run(() => _updates.CheckAsync(UpdateService.CurrentVersion, token: cts.Token));
+                UpdateCheckResult outcome = await Task.Run(() => _updates.CheckAsync(UpdateService.CurrentVersion, u.SkippedVersion, cts.Token));
                 u.LastCheck = DateTime.Now;
                 if (IsDisposed) return;
                 _pendingUpdate = outcome.Available;
