@@ -17,6 +17,9 @@ internal static class TestEnv
     {
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+        // Mono's pool starts with one thread a core; the SIP, window and upload tests run side by
+        // side and block some of them while they wait.
+        ThreadPool.SetMinThreads(32, 32);
         // xunit may run the tests in their own AppDomain, which is unloaded before the process exits.
         EventHandler cleanup = (_, _) => { try { Directory.Delete(Root, true); } catch { } };
         AppDomain.CurrentDomain.DomainUnload += cleanup;

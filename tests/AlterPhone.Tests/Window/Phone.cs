@@ -109,7 +109,8 @@ sealed class Phone : IDisposable
 
 /// <summary>
 /// The window tests run after the parallel ones, never beside them: Mono keeps one stack of modal
-/// windows for all UI threads, so a dialog of another test would end this one's.
+/// windows for all UI threads, so a dialog of another test would end this one's. Their calls go
+/// through kamailio, started as for the SIP tests.
 /// </summary>
 [CollectionDefinition("Window", DisableParallelization = true)]
-public class WindowCollection { }
+public class WindowCollection : ICollectionFixture<AlterPhone.Tests.Sip.KamailioFixture> { }
