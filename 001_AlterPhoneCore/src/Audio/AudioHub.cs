@@ -126,7 +126,7 @@ public sealed class AudioHub : IDisposable
             // Open failures are kept for display rather than thrown. The hub then runs with no
             // device: mic frames stop and playback is dropped.
             DeviceError = e.Message;
-            _device = null;
+            CloseLocked();
         }
     }
 
