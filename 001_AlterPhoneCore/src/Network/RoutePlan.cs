@@ -99,6 +99,9 @@ public static class RoutePlanner
         foreach (var scheme in new[] { "sip:", "sips:", "udp:", "tcp:", "tls:" })
             if (target.StartsWith(scheme, StringComparison.OrdinalIgnoreCase))
                 target = target[scheme.Length..];
+        // URI parameters such as ";transport=tcp" are cut: the protocol comes from the account's transport.
+        var semi = target.IndexOf(';');
+        if (semi >= 0) target = target[..semi];
 
         var host = target;
         int port = transport == SipTransport.Tls ? 5061 : 5060;

@@ -41,9 +41,10 @@ public class RegistrationTests
 
     /// <summary>Through an outbound proxy the server's own name is never resolved; a bound local interface sends from its address.</summary>
     [Theory]
-    [InlineData(RouteMode.OutboundProxy)]
-    [InlineData(RouteMode.BindInterface)]
-    public async Task RoutesRegisterThroughKamailio(RouteMode mode)
+    [InlineData(RouteMode.OutboundProxy, "127.0.0.1:5060")]
+    [InlineData(RouteMode.OutboundProxy, "sip:127.0.0.1:5060;transport=tcp")]
+    [InlineData(RouteMode.BindInterface, "")]
+    public async Task RoutesRegisterThroughKamailio(RouteMode mode, string proxy)
     {
         // .ci/run gives an adapter the address 127.0.0.2, so the bound route stays on loopback.
         var bind = RoutePlanner.LocalAddresses().Select(a => a.Address).FirstOrDefault(IPAddress.IsLoopback)?.ToString();
@@ -52,7 +53,7 @@ public class RegistrationTests
         {
             var a = s.Accounts[0];
             a.Route.Mode = mode;
-            a.Route.OutboundProxy = "127.0.0.1:5060";
+            a.Route.OutboundProxy = proxy;
             a.Route.BindAddress = bind ?? "";
             if (mode == RouteMode.OutboundProxy) a.Server = "pbx.invalid";
         });
