@@ -64,6 +64,7 @@ internal static class SIPClient
         Action<SIPResponse>? provisional = null, Action<SIPTransport.ClientTx>? created = null, Action<SIPResponse>? challenged = null)
     {
         var resp = await transport.SendRequestAsync(req, dst, provisional, created);
+        if (user is null && transport.Credentials is { } account) (user, password) = account;
         if (resp is not null && Authorize(req, resp, user, password))
         {
             challenged?.Invoke(resp);
@@ -97,6 +98,7 @@ public class SIPRegistrationUserAgent
         string authUsername, string password, string? realm, string registrarHost, SIPURI contactURI, int expiry)
     {
         _transport = sipTransport;
+        _transport.Credentials = (authUsername, password);
         _outboundProxy = outboundProxy;
         _aor = sipAccountAOR;
         _user = authUsername;

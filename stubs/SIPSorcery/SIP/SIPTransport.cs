@@ -36,6 +36,8 @@ public class SIPTransport
     private readonly ConcurrentDictionary<string, ServerTx> _serverTx = new();
     /// <summary>User agents by the Call-ID of their dialogs: in-dialog requests go to them.</summary>
     internal ConcurrentDictionary<string, SIPUserAgent> Dialogs { get; } = new();
+    /// <summary>The account's digest credentials, set by its registration agent; they answer challenges to requests that carry none.</summary>
+    internal (string User, string Password)? Credentials { get; set; }
 
     internal sealed class ClientTx(SIPRequest request, Action<SIPResponse>? provisional)
     {

@@ -82,8 +82,10 @@ public class CallTests
         await Phone.Until(() => digit, 5000, "RFC 4733 event 5");
     }
 
-    [Fact]
-    public async Task BlindTransferConnectsCallerWithThirdPhone()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task BlindTransferConnectsTheOtherPartyWithThirdPhone(bool transfereeAnswered)
     {
         var (a, b) = await Pair();
         await using var _ = a;
@@ -91,14 +93,15 @@ public class CallTests
         await using var c = await Phone.StartAsync("103");
         await c.Registered();
         var (outgoing, incoming) = await a.CallAsync(b);
+        var (transferor, leg, transfereeLeg) = transfereeAnswered ? (a, outgoing, incoming) : (b, incoming, outgoing);
 
-        var transfer = b.Manager.TransferAsync(incoming, "103");
+        var transfer = transferor.Manager.TransferAsync(leg, "103");
         var atC = await c.NextIncoming();
         await c.Manager.AnswerAsync(atC);
         Assert.True(await transfer);
-        Assert.Equal("Переведён на 103", incoming.EndReason);
-        await Phone.Until(() => c.Device.ToneShare(1000) > 0.5, 5000, "the caller's tone at the third phone");
-        Assert.Equal((CallState.Connected, CallState.Connected), (outgoing.State, atC.State));
+        Assert.Equal("Переведён на 103", leg.EndReason);
+        await Phone.Until(() => c.Device.ToneShare(1000) > 0.5, 5000, "the transferred party's tone at the third phone");
+        Assert.Equal((CallState.Connected, CallState.Connected), (transfereeLeg.State, atC.State));
     }
 
     [Fact]
