@@ -108,7 +108,7 @@ public sealed class Call
 
     /// <summary>
     /// Name is blanked when it only repeats the number. Duration is truncated to whole seconds. Any
-    /// recording path is recorded as Saved.
+    /// recording path is recorded as Local.
     /// </summary>
     public CallRecord ToRecord() => new()
     {

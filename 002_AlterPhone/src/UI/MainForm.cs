@@ -11,8 +11,8 @@ using Timer = System.Windows.Forms.Timer;
 namespace AlterPhone.UI;
 
 /// <summary>
-/// Главное окно: вкладки «Набор» и «История», экран разговора, входящий вызов и аккаунты справа.
-/// Держит ядро телефона (CallManager, история, очередь загрузок, обновления) и значок в трее.
+/// The main window: the Dial and History tabs, the call screen, the incoming call and the accounts on the right.
+/// Holds the phone's core (CallManager, history, upload queue, updates) and the tray icon.
 /// </summary>
 public sealed class MainForm : ThemedForm
 {
@@ -36,7 +36,7 @@ public sealed class MainForm : ThemedForm
     private readonly CallView _call = new() { Dock = DockStyle.Fill, Visible = false };
     private readonly HistoryView _historyView = new() { Dock = DockStyle.Fill, Visible = false };
 
-    // Входящий вызов: кто звонит, на какой аккаунт, и кнопки ответа.
+    // Incoming call: who is calling, on which account, and the answer buttons.
     private readonly ThemedPanel _incoming = new() { Fill = Fill.Background, Dock = DockStyle.Fill, Visible = false };
     private readonly TextLabel _incomingTitle = new() { Value = "Входящий вызов", Tone = p => p.Muted, Align = StringAlignment.Center, Height = 22 };
     private readonly TextLabel _caller = new() { FontSize = 18f, FontStyle = FontStyle.Bold, Align = StringAlignment.Center, Height = 36 };
@@ -47,15 +47,15 @@ public sealed class MainForm : ThemedForm
 
     private readonly NotifyIcon _tray = new() { Text = "AlterPhone" };
     private readonly ToolTip _tip = new();
-    /// <summary>Каждую секунду — таймер разговора на экране вызова.</summary>
+    /// <summary>Every second: the talk timer on the call screen.</summary>
     private readonly Timer _clock = new() { Interval = 1000 };
-    /// <summary>Автопроверка обновлений раз в 6 часов.</summary>
+    /// <summary>Automatic update check every 6 hours.</summary>
     private readonly Timer _updateTimer = new() { Interval = 6 * 60 * 60 * 1000 };
 
     private bool _startHidden;
-    /// <summary>Ссылка из командной строки первого запуска: набирается, когда основной аккаунт зарегистрируется.</summary>
+    /// <summary>Link from the first start's command line: dialled once the main account registers.</summary>
     private string? _pendingLink;
-    /// <summary>Во время разговора открыт набор («Ещё вызов»); «Вернуться к разговору» сбрасывает.</summary>
+    /// <summary>Dial is open during a call («Ещё вызов»); «Вернуться к разговору» clears it.</summary>
     private bool _padWhileCall;
     private int _missed;
     private Guid? _accountFilter;
@@ -93,7 +93,7 @@ public sealed class MainForm : ThemedForm
         _incoming.Layout += (_, _) => LayoutIncoming();
         _content.Controls.AddRange([_dial, _call, _historyView, _incoming]);
 
-        // Порядок важен: WinForms расставляет доки с конца коллекции — рейл во всю высоту справа.
+        // Order matters: WinForms docks from the end of the collection, so the rail takes the full height on the right.
         Controls.Add(_content);
         Controls.Add(_top);
         Controls.Add(_side);
@@ -124,7 +124,7 @@ public sealed class MainForm : ThemedForm
         _ = CheckUpdatesAsync();
     }
 
-    /// <summary>Строка от второго запуска (канал Program): пустая — окно вперёд, ссылка — набрать.</summary>
+    /// <summary>A line from a second start (Program's pipe): empty raises the window, a link is dialled.</summary>
     public void HandleExternalDial(string message)
     {
         ShowWindow();
@@ -137,7 +137,7 @@ public sealed class MainForm : ThemedForm
     {
         _tabs.SelectedChanged += (_, _) =>
         {
-            // Открытая история гасит счётчик пропущенных.
+            // Opening the history clears the missed-call count.
             if (_tabs.Selected == 1) { _missed = 0; _tabs.Badges.Remove(1); }
             ShowContent();
         };
@@ -188,7 +188,7 @@ public sealed class MainForm : ThemedForm
         Close();
     }
 
-    /// <summary>Старт в трее: окно не показывается при первом Show из Application.Run.</summary>
+    /// <summary>Start in the tray: the window is not shown on the first Show from Application.Run.</summary>
     protected override void SetVisibleCore(bool value)
     {
         if (_startHidden && value)
@@ -205,7 +205,7 @@ public sealed class MainForm : ThemedForm
         // The second pass, after the calls ended and the accounts unregistered, lets the window close.
         if (_stopped) return;
         e.Cancel = true;
-        // С CloseToTray крестик только прячет окно: телефон остаётся в сети.
+        // With CloseToTray the close button only hides the window: the phone stays online.
         if (!_exit && e.CloseReason == CloseReason.UserClosing && _settings.Interface.CloseToTray)
         {
             Hide();
@@ -234,7 +234,7 @@ public sealed class MainForm : ThemedForm
     protected override void OnHandleDestroyed(EventArgs e)
     {
         base.OnHandleDestroyed(e);
-        // Установщик обновления запускается, когда окно закрыто и телефон уже отключился.
+        // The update installer starts once the window is closed and the phone has disconnected.
         if (_stopped && _installer != null) Process.Start(new ProcessStartInfo { FileName = _installer, UseShellExecute = true });
     }
 
@@ -252,7 +252,7 @@ public sealed class MainForm : ThemedForm
 
     // ------------------------------------------------------------- настройки
 
-    /// <summary>Тема, поверх окон, устройства, автозапуск, горячие клавиши и регистрация аккаунтов.</summary>
+    /// <summary>Theme, always on top, devices, startup, hotkeys and account registration.</summary>
     private void ApplySettings()
     {
         Theme.Apply(_settings.Interface.Theme);
@@ -271,7 +271,7 @@ public sealed class MainForm : ThemedForm
         _manager.Audio.SetDeviceFactory(() => new NAudioDevice(input, output));
     }
 
-    /// <summary>Запуск вместе с Windows: ключ Run текущего пользователя, свёрнутым в трей.</summary>
+    /// <summary>Start with Windows: the current user's Run key, minimized to the tray.</summary>
     private static void SetStartup(bool on)
     {
         using var key = Registry.CurrentUser.CreateSubKey(RunKey);
@@ -316,7 +316,7 @@ public sealed class MainForm : ThemedForm
         }).ToList();
         _rail.SetItems(items, _settings.ActiveAccount?.Id);
 
-        // Ссылка первого запуска ждёт регистрации основного аккаунта.
+        // The first start's link waits for the main account to register.
         if (_pendingLink != null && _settings.ActiveAccount is { } main && _manager.Client(main.Id)?.State == RegistrationState.Registered)
         {
             var link = _pendingLink;
@@ -325,7 +325,7 @@ public sealed class MainForm : ThemedForm
         }
     }
 
-    /// <summary>Аккаунт для исходящих — в подсказке под номером (ошибка набора сменяет её до следующего набора).</summary>
+    /// <summary>The account for outgoing calls, in the hint under the number (a dial error replaces it until the next dial).</summary>
     private void ShowAccountHint()
     {
         _dial.Hint.Tone = p => p.Muted;
@@ -340,7 +340,7 @@ public sealed class MainForm : ThemedForm
         _manager.CallsChanged += () => this.UI(SyncCalls);
         _manager.IncomingCall += (call, waiting) => this.UI(() =>
         {
-            // Звонок — только на первый вызов; второй слышен сигналом ожидания в наушнике.
+            // Ring only for the first call; a second one is heard as the call-waiting beep in the headset.
             if (!waiting) _ring.Start(_settings.Audio.RingDevice, _settings.Audio.RingVolume);
             _tabs.Selected = 0;
             ShowWindow();
@@ -371,7 +371,7 @@ public sealed class MainForm : ThemedForm
         _reject.Click += (_, _) => { if (_manager.RingingIncoming is { } c) _manager.Reject(c); };
     }
 
-    /// <summary>Вызов экрана разговора: слышимый, иначе первый не входящий (например, на удержании).</summary>
+    /// <summary>The call for the call screen: the audible one, else the first that isn't incoming (for example, on hold).</summary>
     private Call? FocusCall => _manager.ActiveCall ?? _manager.Calls.FirstOrDefault(c => c.State != CallState.Incoming);
 
     private async void Dial(string number)
@@ -470,7 +470,7 @@ public sealed class MainForm : ThemedForm
 
     private void OnCallFinished(Call call)
     {
-        // Приходит из потока SIP: история и очередь потокобезопасны, окно — через UI.
+        // Arrives on the SIP thread: history and queue are thread-safe, the window goes through the UI thread.
         var record = call.ToRecord();
         _history.Add(record);
         if (record.RecordingPath.Length > 0 && _settings.Recording.Upload.Type != UploadType.None)
@@ -525,7 +525,7 @@ public sealed class MainForm : ThemedForm
         {
             using var dialog = new SaveFileDialog { FileName = $"alterphone-history-{DateTime.Now:yyyy-MM-dd}.csv", Filter = "CSV|*.csv" };
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
-            // UTF-8 с BOM — так Excel открывает кириллицу.
+            // UTF-8 with BOM, so Excel opens Cyrillic.
             File.WriteAllText(dialog.FileName, _history.ExportCsv(), System.Text.Encoding.UTF8);
         };
         view.Clear.Click += (_, _) =>
@@ -572,7 +572,7 @@ public sealed class MainForm : ThemedForm
         _ = _manager.ApplySettingsAsync(_settings);
     }
 
-    /// <summary>Небольшой вопрос «имя для номера»; null — отмена или пустое имя.</summary>
+    /// <summary>A small prompt for the number's name; null means cancel or an empty name.</summary>
     private string? AskName(string number, string name)
     {
         using var form = new ThemedForm
@@ -599,8 +599,8 @@ public sealed class MainForm : ThemedForm
     // ------------------------------------------------------------- клавиши
 
     /// <summary>
-    /// Enter — позвонить или ответить, Esc — отклонить входящий, Ctrl+H — удержание, Ctrl+R — запись,
-    /// пробел — микрофон (если в настройках так и фокус не в поле ввода).
+    /// Enter calls or answers, Esc rejects the incoming call, Ctrl+H holds, Ctrl+R records,
+    /// Space toggles the microphone (if the settings say so and the focus is not in a text field).
     /// </summary>
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
@@ -631,7 +631,7 @@ public sealed class MainForm : ThemedForm
         return base.ProcessCmdKey(ref msg, keyData);
     }
 
-    /// <summary>0–9 * # вне полей ввода: набор на клавиатуре или тоновые сигналы в разговоре.</summary>
+    /// <summary>0–9 * # outside text fields: dialling from the keyboard, or DTMF during a call.</summary>
     protected override void OnKeyPress(KeyPressEventArgs e)
     {
         if ("0123456789*#".IndexOf(e.KeyChar) >= 0 && ActiveControl is not TextBox { Visible: true })
@@ -643,7 +643,7 @@ public sealed class MainForm : ThemedForm
         base.OnKeyPress(e);
     }
 
-    /// <summary>Глобальные клавиши GlobalHotkeys.Map на окне; номер в карте — id клавиши.</summary>
+    /// <summary>Global hotkeys GlobalHotkeys.Map on the window; the number in the map is the key's id.</summary>
     private void RegisterHotkeys()
     {
         for (var i = 0; i < GlobalHotkeys.Map.Length; i++)
@@ -685,7 +685,7 @@ public sealed class MainForm : ThemedForm
 
     // ------------------------------------------------------------- обновления
 
-    /// <summary>После обновления окно один раз говорит, какая версия теперь запущена.</summary>
+    /// <summary>After an update the window says once which version is now running.</summary>
     private void AnnounceVersion()
     {
         var current = UpdateService.CurrentVersion.ToString(3);
@@ -701,7 +701,7 @@ public sealed class MainForm : ThemedForm
     {
         var u = _settings.Updates;
         if (!u.AutoCheck) return;
-        // Анонимный id установки создаётся один раз и хранится в настройках.
+        // The anonymous install id is created once and kept in the settings.
         if (u.InstallId.Length == 0)
         {
             u.InstallId = Guid.NewGuid().ToString("N");
@@ -716,7 +716,7 @@ public sealed class MainForm : ThemedForm
         }
         catch
         {
-            // Неудачная автопроверка молчит: следующая — через 6 часов, ручная — в «О программе».
+            // A failed automatic check stays silent: the next is in 6 hours, the manual one is in «О программе».
             return;
         }
         _settings.Updates.LastCheck = DateTime.Now;
@@ -726,7 +726,7 @@ public sealed class MainForm : ThemedForm
         OfferUpdate();
     }
 
-    /// <summary>Во время разговора не отвлекает — предложит, когда вызовов не останется.</summary>
+    /// <summary>Doesn't interrupt a call: offers the update once no calls are left.</summary>
     private void OfferUpdate()
     {
         if (_pendingUpdate is not { } manifest) return;

@@ -881,7 +881,7 @@ public sealed class SettingsForm : ThemedForm
                 // LastCheck is written to the working copy before the disposed check. The window
                 // may have closed during the wait, and the returns then avoid touching disposed
                 // controls.
-                UpdateCheckResult outcome = await Task.Run(() => _updates.CheckAsync(UpdateService.CurrentVersion, u.SkippedVersion, cts.Token));
+                UpdateCheckResult outcome = await Task.Run(() => _updates.CheckAsync(UpdateService.CurrentVersion, null, cts.Token));
                 u.LastCheck = DateTime.Now;
                 if (IsDisposed) return;
                 _pendingUpdate = outcome.Available;

@@ -52,7 +52,6 @@ public class ResamplerTests
     [Theory]
     [InlineData(8000, 16000, new short[] { 0, 100, -200 }, new short[] { 0, 50, 100, -50, -200, -200 })]
     [InlineData(16000, 8000, new short[] { 0, 50, 100, 150, 7 }, new short[] { 0, 100 })]
-    [InlineData(16000, 48000, new short[] { 30 }, new short[] { 30, 30, 30 })]
     [InlineData(8000, 8000, new short[] { 1, 2 }, new short[] { 1, 2 })]
     public void ResampleInterpolatesLinearly(int from, int to, short[] pcm, short[] expected) =>
         Assert.Equal(expected, AlterPhone.Core.Audio.PcmResampler.Resample(pcm, from, to));

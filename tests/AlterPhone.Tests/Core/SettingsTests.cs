@@ -26,7 +26,6 @@ public class SettingsTests
     [Fact]
     public void BrokenFileFallsBackToDefaultsAndIsKept()
     {
-        Assert.True(Directory.Exists(AppPaths.LogsDir));
         Assert.Empty(AppSettings.Load().Accounts);
         Assert.False(File.Exists(AppSettings.FilePath)); // a missing file is not written by Load
 

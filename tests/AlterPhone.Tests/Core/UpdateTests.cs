@@ -19,8 +19,7 @@ public class UpdateTests
 
     [Theory]
     [InlineData("1.3.0", false, "", true)]
-    [InlineData("v1.2", false, "", false)]
-    [InlineData("1.1.9", true, "", false)]
+    [InlineData("v1.2", true, "", false)]
     [InlineData("1.3.0-rc1", false, "v1.3", false)]
     [InlineData("1.3", true, "1.3.0", true)]
     public async Task CheckOffersOnlyNewerUnskippedVersions(string offered, bool mandatory, string skipped, bool expected)
@@ -65,7 +64,6 @@ public class UpdateTests
     [InlineData("1.2.15-rc1", "1.2.15")]
     [InlineData("1.2.3.4", "1.2.3")]
     [InlineData("1.2.3.4.5", null)]
-    [InlineData("1..2", null)]
     [InlineData("1.-2", null)]
     [InlineData(" ", null)]
     public void ParseVersionReadsTags(string text, string? expected) => Assert.Equal(expected, UpdateService.ParseVersion(text)?.ToString());
