@@ -3,7 +3,8 @@
 # 127.0.0.1 and all for the user aptest / aptest-pw:
 #   WebDAV (apache2 + mod_dav)      http://127.0.0.1:18080/dav/   files in /srv/alterphone-test/dav
 #   FTP and explicit FTPS (vsftpd)  127.0.0.1:2121                chroot /srv/alterphone-test/home
-#   SFTP (openssh-server)           127.0.0.1:2222                chroot /srv/alterphone-test/home
+#   SFTP (openssh-server)           127.0.0.1:2222                chroot /srv/alterphone-test/home,
+#                                                                 starting in its /recordings
 # Run as root on Debian 12 with apache2, vsftpd, openssh-server and openssl installed. Running it
 # again restarts the servers with a fresh config. Stop them with: start-servers.sh stop
 set -euo pipefail
@@ -127,7 +128,7 @@ Subsystem sftp internal-sftp
 AllowUsers $U
 Match User $U
   ChrootDirectory $B/home
-  ForceCommand internal-sftp
+  ForceCommand internal-sftp -d /recordings
 EOF
 /usr/sbin/sshd -f "$B/sshd_config"
 

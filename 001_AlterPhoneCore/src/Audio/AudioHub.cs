@@ -183,11 +183,11 @@ public sealed class AudioHub : IDisposable
         // Remote audio is dropped while a local tone plays, and for any endpoint other than the
         // active one.
         if (!ReferenceEquals(source, _active) || _tone != null) return;
-        if (_waitingBeep != null)
+        if (_waitingBeep is { } waitingBeep)
         {
             // The beep is read at the frame's length so indices line up. The sum is clamped to 16
             // bits.
-            var beep = _waitingBeep.Read(pcm16k.Length);
+            var beep = waitingBeep.Read(pcm16k.Length);
             for (var i = 0; i < pcm16k.Length; i++)
                 pcm16k[i] = (short)Math.Clamp(pcm16k[i] + beep[i], short.MinValue, short.MaxValue);
         }

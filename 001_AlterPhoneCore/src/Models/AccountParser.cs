@@ -414,7 +414,7 @@ public static class AccountParser
         Server = parsed.Server,
         Port = parsed.Port is { } port && port != settings.Network.DefaultPort ? port : null,
         Transport = parsed.Transport is { } tr && tr != settings.Network.DefaultTransport ? tr : null,
-        Label = parsed.Username,
+        Label = "",
         ColorIndex = settings.Accounts.Count,
         Password = parsed.Password
     };

@@ -22,11 +22,11 @@ public sealed record OutlineKey(string Method, string Password, string Host, int
         {
             string body = key[5..];
             string name = "";
-            // The percent-decoded text after '#' becomes Name. Anything after '?' or '/', such as
-            // plugin options, is dropped.
+            // The percent-decoded text after '#' becomes Name. Anything after '?', or after a '/'
+            // past the last '@', such as plugin options, is dropped: base64 itself may hold '/'.
             int hash = body.IndexOf('#');
             if (hash >= 0) { name = Uri.UnescapeDataString(body[(hash + 1)..]); body = body[..hash]; }
-            int q = body.IndexOfAny(['?', '/']);
+            int q = body.Contains('@') ? body.IndexOfAny(['?', '/'], body.LastIndexOf('@')) : body.IndexOf('?');
             if (q >= 0) body = body[..q];
 
             string userinfo, hostPort;

@@ -217,10 +217,11 @@ public sealed class SftpUploader : IRecordingUploader
         var cursor = "";
         foreach (var segment in dir.Split('/', StringSplitOptions.RemoveEmptyEntries))
         {
-            // Missing directories are created one level at a time, using absolute paths during the
-            // walk.
+            // Missing directories are created one level at a time, each on the path the upload
+            // takes: relative when the directory is.
             cursor += "/" + segment;
-            if (!client.Exists(cursor)) client.CreateDirectory(cursor);
+            var level = dir.StartsWith('/') ? cursor : cursor.TrimStart('/');
+            if (!client.Exists(level)) client.CreateDirectory(level);
         }
         // A relative directory gives a relative upload path, so "rec/a" ends as "rec/a/name.wav".
         // An empty directory gives "/name.wav".

@@ -77,7 +77,7 @@ public sealed class SipAccountClient : IAsyncDisposable
         OutboundProxy = route.OutboundProxy;
         RouteDescription = route.Description;
 
-        SIPTransport transport;
+        SIPTransport? transport = null;
         try
         {
             transport = new SIPTransport();
@@ -88,8 +88,8 @@ public sealed class SipAccountClient : IAsyncDisposable
                     transport.AddSIPChannel(new SIPTCPChannel(listen));
                     break;
                 case SipTransport.Tls:
-                    // Самоподписанный сертификат учреждения — не отказывать.
-                    transport.AddSIPChannel(new SIPTLSChannel(listen, false, (_, _, _, _) => true));
+                    // Сертификат сервера должен быть доверенным и выданным на его адрес.
+                    transport.AddSIPChannel(new SIPTLSChannel(listen, false, (_, _, _, errors) => errors == SslPolicyErrors.None));
                     break;
                 default:
                     transport.AddSIPChannel(new SIPUDPChannel(listen));
@@ -99,6 +99,7 @@ public sealed class SipAccountClient : IAsyncDisposable
         }
         catch (Exception ex)
         {
+            transport?.Shutdown();
             SetState(RegistrationState.Failed, "Не удалось открыть порт: " + ex.Message);
             return;
         }

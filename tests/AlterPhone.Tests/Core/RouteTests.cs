@@ -10,7 +10,7 @@ public class RouteTests
 
     [Theory]
     [InlineData("sip002", "chacha20-ietf-poly1305|pa:ss@|example.org|8388|Мой сервер")]
-    [InlineData("legacy", "aes-256-gcm|pw|::1|443|")]
+    [InlineData("legacy", "aes-256-gcm|pw?|::1|443|")]
     [InlineData("", "!ключ не указан")]
     [InlineData("http://example.org", "!ключ должен начинаться с ss://")]
     [InlineData("ss://bm90LWJhc2U2NA@example.org:80", "!не удалось разобрать ключ Outline")]
@@ -21,7 +21,8 @@ public class RouteTests
         {
             // URL-safe base64 without padding, a plugin query, a percent-encoded name
             "sip002" => " ss://" + B64("chacha20-ietf-poly1305:pa:ss@").TrimEnd('=').Replace('+', '-').Replace('/', '_') + "@example.org:8388/?plugin=x#%D0%9C%D0%BE%D0%B9%20%D1%81%D0%B5%D1%80%D0%B2%D0%B5%D1%80",
-            "legacy" => "SS://" + B64("aes-256-gcm:pw@[::1]:443"),
+            // standard base64 holding a '/'
+            "legacy" => "SS://" + B64("aes-256-gcm:pw?@[::1]:443"),
             _ => key,
         };
         var ok = OutlineKey.TryParse(key, out var k, out var error);

@@ -35,17 +35,19 @@ public class UploadTests
     [InlineData("Ftp", "home")]
     [InlineData("Ftps", "home")]
     [InlineData("Sftp", "home")]
-    public async Task UploadsToLocalServer(string kind, string root)
+    // A relative folder lies under the folder the server starts in.
+    [InlineData("Sftp", "home/recordings", "rec")]
+    public async Task UploadsToLocalServer(string kind, string root, string dir = "/recordings")
     {
         var s = Server(kind);
-        s.RemoteDirectory = @"/recordings/{account}/{yyyy}-{MM}\{dd}\";
+        s.RemoteDirectory = dir + @"/{account}/{yyyy}-{MM}\{dd}\";
         var local = NewWav(TestEnv.NewDir());
 
         var remote = await UploaderFactory.Create(s)!.UploadAsync(local, Meta, CancellationToken.None);
 
-        var rel = "/recordings/a_b/2026-03/05/" + Path.GetFileName(local);
+        var rel = dir + "/a_b/2026-03/05/" + Path.GetFileName(local);
         Assert.EndsWith(rel, remote);
-        var onDisk = Base + "/" + root + rel;
+        var onDisk = Base + "/" + root + "/" + rel.TrimStart('/');
         Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(onDisk));
         Assert.Contains("\"CallId\":\"call-1\"", File.ReadAllText(Path.ChangeExtension(onDisk, ".json")));
         File.Delete(onDisk);
@@ -57,7 +59,7 @@ public class UploadTests
     [InlineData("WebDav", "Запись в папку работает")]
     [InlineData("Ftp", "Подключено, текущая папка /")]
     [InlineData("Ftps", "Подключено, текущая папка /")]
-    [InlineData("Sftp", "Подключено, домашняя папка /")]
+    [InlineData("Sftp", "Подключено, домашняя папка /recordings")]
     public async Task ConnectionTestReachesServer(string kind, string expected)
     {
         using var http = new LocalHttp(ctx => LocalHttp.Reply(ctx, 200, ""));

@@ -21,6 +21,14 @@ public class RegistrationTests
     }
 
     [Fact]
+    public async Task TlsServerWithAnUntrustedCertificateIsRefused()
+    {
+        await using var phone = await Phone.StartAsync("101", SipTransport.Tls, s => s.Network.DefaultPort = 5062);
+        await Phone.Until(() => phone.Client.State == RegistrationState.Failed);
+        Assert.StartsWith("Authentication failed", phone.Client.StatusText);
+    }
+
+    [Fact]
     public async Task WrongPasswordIsReported()
     {
         await using var phone = await Phone.StartAsync("101", setup: s => s.Accounts[0].Password = "wrong");
