@@ -215,7 +215,7 @@ public sealed class AccountCards : ThemedControl
     {
         var (card, action) = Hit(e.Location);
         if (card == _items.Count) AddClicked?.Invoke();
-        else if (card >= 0 && (action == null || action == AccountCardAction.MakeMain || ActionEnabled(card, action.Value)))
+        else if (card >= 0 && (action == null || ActionEnabled(card, action.Value)))
             ActionClicked?.Invoke(_items[card].Id, action ?? default);
         base.OnMouseClick(e);
     }

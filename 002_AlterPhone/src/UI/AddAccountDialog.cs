@@ -121,8 +121,9 @@ public sealed class AddAccountDialog : ThemedForm
             else if (e.KeyCode == Keys.Escape) Close();
         };
         Resize += (_, _) => LayoutAll();
-        // The caret goes to the end so typing continues any initial text.
-        Shown += (_, _) => { _input.Focus(); _input.SelectionStart = _input.Text.Length; };
+        // The caret goes to the end so typing continues any initial text; a selection made at
+        // load (pasted accounts) stays, so the first keystroke replaces it.
+        Shown += (_, _) => { _input.Focus(); if (_input.SelectionLength == 0) _input.SelectionStart = _input.Text.Length; };
         SwitchMode();
         Reparse();
     }
@@ -315,7 +316,8 @@ public sealed class AddAccountDialog : ThemedForm
         }
         else
         {
-            toAdd = _results.Where(r => r.Ok).Select(r => r.Account!).ToList();
+            // A login@server given on several lines is one account; its last line wins.
+            toAdd = _results.Where(r => r.Ok).Select(r => r.Account!).GroupBy(Key).Select(g => g.Last()).ToList();
             if (toAdd.Count == 0)
             {
                 // Строки не разобрались — поля вместо тупика.

@@ -262,6 +262,7 @@ public sealed class HistoryList : ThemedControl
     protected override void OnMouseLeave(EventArgs e)
     {
         _hover = -1;
+        Invalidate();
         base.OnMouseLeave(e);
     }
 

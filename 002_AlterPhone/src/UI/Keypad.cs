@@ -92,6 +92,7 @@ public sealed class Keypad : ThemedControl
     {
         // Leaving the control cancels the press, so a key dragged out and released sends nothing.
         _hover = -1; _down = -1; _longPress.Stop();
+        Invalidate();
         base.OnMouseLeave(e);
     }
 

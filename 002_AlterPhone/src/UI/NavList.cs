@@ -70,7 +70,7 @@ sealed class NavList : ThemedControl
         base.OnMouseMove(e);
     }
 
-    protected override void OnMouseLeave(EventArgs e) { _hover = -1; base.OnMouseLeave(e); }
+    protected override void OnMouseLeave(EventArgs e) { _hover = -1; Invalidate(); base.OnMouseLeave(e); }
 
     protected override void OnMouseClick(MouseEventArgs e)
     {

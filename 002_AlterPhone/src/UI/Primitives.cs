@@ -33,8 +33,9 @@ public class FlatButton : ThemedControl
     public string SubCaption { get; set; } = "";
     public Font? CaptionFont { get; set; }
 
+    private int _badge;
     /// <summary>Красный счётчик в углу; скрыт, когда равен нулю.</summary>
-    public int Badge { get; set; }
+    public int Badge { get => _badge; set { _badge = value; Invalidate(); } }
 
     public FlatButton()
     {

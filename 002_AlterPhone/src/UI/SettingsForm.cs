@@ -44,6 +44,7 @@ public sealed class SettingsForm : ThemedForm
     private readonly ThemeMode _originalTheme;
     private Guid? _accountId;
     private bool _micTest;
+    private float _micGainBeforeTest;
     private LevelSlider? _micMeter;
     private readonly UpdateService _updates;
     private UpdateManifest? _pendingUpdate;
@@ -503,9 +504,11 @@ public sealed class SettingsForm : ThemedForm
         if (_micTest) return;
         // The factory uses the unsaved device choices from this window. The audio engine is
         // reopened only when there are no calls, so a test never swaps devices under a live
-        // conversation. Acquire is paired with the Release in StopMicTest.
+        // conversation. Acquire is paired with the Release in StopMicTest, which puts the gain
+        // back; the owner restores the saved devices on MicTestStopped.
         _manager.Audio.SetDeviceFactory(() => new NAudioDevice(_s.Audio.InputDevice, _s.Audio.OutputDevice));
         if (_manager.Calls.Count == 0) _manager.Audio.Reopen();
+        _micGainBeforeTest = _manager.Audio.MicGain;
         _manager.Audio.MicGain = _s.Audio.MicVolume / 100f;
         _manager.Audio.Acquire();
         _micTest = true;
@@ -520,6 +523,7 @@ public sealed class SettingsForm : ThemedForm
         _micTest = false;
         _meterTimer.Stop();
         _manager.Audio.Release();
+        _manager.Audio.MicGain = _micGainBeforeTest;
         if (_micMeter is { IsDisposed: false }) _micMeter.Level = 0;
         MicTestStopped?.Invoke();
     }
@@ -783,7 +787,10 @@ public sealed class SettingsForm : ThemedForm
         // Carriage returns are removed so the parsers above can split on '\n' alone.
         box.TextChanged += (_, _) => set(box.Text.Replace("\r", ""));
         panel.Controls.Add(box);
-        Theme.Changed += () => box.BackColor = Theme.P.Surface;
+        Action restyle = () => box.BackColor = Theme.P.Surface;
+        Theme.Changed += restyle;
+        // Theme.Changed is static: the handler goes with the box, so it keeps no disposed page alive.
+        box.Disposed += (_, _) => Theme.Changed -= restyle;
         return panel;
     }
 

@@ -315,6 +315,10 @@ public static class SvgPath
     {
         List<Token> tokens = [];
         int i = 0;
+        // An arc's two flags (its 4th and 5th operands) are single digits that need no separator,
+        // so "0 1110 0" reads as 0, 1, 1, 10, 0.
+        char command = ' ';
+        int operand = 0;
         while (i < d.Length)
         {
             char c = d[i];
@@ -325,6 +329,13 @@ public static class SvgPath
             else if (char.IsLetter(c) && c != 'e' && c != 'E') // 'e'/'E' only occur inside numbers
             {
                 tokens.Add(new Token(Command: c, Value: 0));
+                i++;
+                command = c;
+                operand = 0;
+            }
+            else if (command is 'A' or 'a' && operand++ % 7 is 3 or 4 && c is '0' or '1')
+            {
+                tokens.Add(new Token(Command: default, Value: c - '0'));
                 i++;
             }
             else

@@ -29,8 +29,9 @@ public class IconsTests
     // A leading relative moveto is absolute; the pairs after it are relative linetos.
     [InlineData("m16 2 6 6", 16, 2, 6, 6)]
     [InlineData("M4 4h10v6H4z", 4, 4, 10, 6)]
-    // Radii too small are scaled up to reach; sweep 1 runs through negative y.
-    [InlineData("M0 0A1 1 0 0 1 10 0", 0, -5, 10, 5)]
+    // Radii too small are scaled up to reach; sweep 1 runs through negative y; flags need no
+    // separator.
+    [InlineData("M0 0A1 1 0 0110 0", 0, -5, 10, 5)]
     public void SvgPathReadsCommands(string d, float x, float y, float w, float h)
     {
         using var path = new GraphicsPath();

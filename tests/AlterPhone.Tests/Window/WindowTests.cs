@@ -102,6 +102,20 @@ public class WindowTests
     }
 
     [Fact]
+    public void MicTestWithUnsavedVolumeEndsWithTheSavedGain()
+    {
+        using var phone = new Phone(s => s.Audio.MicVolume = 80);
+        var audio = phone.Get<CallManager>("_manager").Audio;
+        phone.Post(() => Phone.Click(phone.Get<FlatButton>("_settingsButton")));
+        var form = phone.Dialog<SettingsForm>();
+        phone.Do(() => { form.Result.Audio.MicVolume = 30; Phone.Call(form, "StartMicTest"); });
+        Assert.Equal(0.3f, audio.MicGain);
+        phone.Do(() => form.Close());
+        Phone.Until(() => form.IsDisposed);
+        Assert.Equal(0.8f, audio.MicGain);
+    }
+
+    [Fact]
     public void StartWithWindowsWritesAndRemovesTheRunKey()
     {
         using var phone = new Phone();
