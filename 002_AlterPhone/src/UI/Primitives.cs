@@ -465,6 +465,7 @@ public sealed class Segmented : ThemedControl
     protected override void OnMouseLeave(EventArgs e)
     {
         _hover = -1;
+        Invalidate();
         base.OnMouseLeave(e);
     }
 

@@ -196,6 +196,7 @@ public sealed class StatsPanel : ThemedControl
     protected override void OnMouseLeave(EventArgs e)
     {
         _hoverHour = -1;
+        Invalidate();
         base.OnMouseLeave(e);
     }
 }
