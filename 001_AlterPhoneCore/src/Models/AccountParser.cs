@@ -213,8 +213,10 @@ public static class AccountParser
         }
 
         used = 3;
-        // A fourth line is taken as the port only when the server line carried none.
-        if (port is null && start + 3 < lines.Count && TryPort(StripLabel(lines[start + 3]), out var tailPort))
+        // A fourth line is taken as the port only when the server line carried none and it does
+        // not start the next column account, whose login may be a number too.
+        if (port is null && start + 3 < lines.Count && TryPort(StripLabel(lines[start + 3]), out var tailPort)
+            && !TryColumn(lines, start + 3, out _, out _))
         {
             port = tailPort;
             used = 4;

@@ -13,6 +13,7 @@ public class AccountParserTests
     {
         var results = AccountParser.ParseMany(
             "# accounts\n2016:secret:pbx.example:5080\r\n\nsips:2017:pw@host.example;transport=tcp\n" +
+            "Login: 3000\nPassword: pw0\nServer: office.example\n" +
             "Login: 3001\nPassword: p@ss word\nServer: office.example\n5070\n" +
             "4001\tpw4\tsip.host.example\t5060\n2016:pw:host.example:70000");
 
@@ -20,11 +21,12 @@ public class AccountParserTests
         {
             "2016|secret|pbx.example|5080|",
             "2017|pw|host.example||Tcp",
+            "3000|pw0|office.example||",
             "3001|p@ss word|office.example|5070|",
             "4001|pw4|sip.host.example|5060|",
             "!Неверный порт (1–65535)",
         }, results.Select(Show));
-        Assert.Equal("3001 / •••••••• / office.example:5070", results[2].Line);
+        Assert.Equal("3001 / •••••••• / office.example:5070", results[3].Line);
     }
 
     [Theory]
