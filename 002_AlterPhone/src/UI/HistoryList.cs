@@ -44,6 +44,7 @@ public sealed class HistoryList : ThemedControl
     public void Bind(IEnumerable<Core.History.CallRecord> records)
     {
         var culture = CultureInfo.GetCultureInfo("ru-RU");
+        var selected = _selected >= 0 && _selected < _rows.Count ? _rows[_selected].Record : null;
         _rows.Clear();
         DateTime? day = null;
         foreach (var r in records)
@@ -59,8 +60,9 @@ public sealed class HistoryList : ThemedControl
             }
             _rows.Add((r, ""));
         }
-        // An empty list gives -1 here, which means nothing is selected.
-        _selected = Math.Min(_selected, _rows.Count - 1);
+        // The selection follows its call. A call no longer listed gives -1, which means nothing is
+        // selected.
+        _selected = selected is null ? -1 : _rows.FindIndex(r => r.Record?.Id == selected.Id);
         ClampScroll();
         Invalidate();
     }
@@ -299,7 +301,8 @@ public sealed class HistoryList : ThemedControl
 
     protected override void OnMouseDoubleClick(MouseEventArgs e)
     {
-        var hit = Hit(e.Y);
+        // A double click in the scrollbar strip (see OnMouseDown) calls nobody.
+        var hit = e.X > Width - 12 && ContentHeight > Height ? -1 : Hit(e.Y);
         if (hit >= 0) CallBack?.Invoke(_rows[hit].Record!);
         base.OnMouseDoubleClick(e);
     }

@@ -5,7 +5,7 @@ public sealed class Keypad : ThemedControl
 {
     /// <summary>
     /// Order fixes grid position: index i sits in column i % 3, row i / 3. Index 10 is '0', the
-    /// only key with a long-press action.
+    /// only key with a long-press action, which the compact (tone) pad does not have.
     /// </summary>
     static readonly (char digit, string letters)[] Keys = new[]
     {
@@ -100,7 +100,7 @@ public sealed class Keypad : ThemedControl
     {
         _down = Hit(e.Location);
         _longFired = false;
-        if (_down >= 0) _longPress.Start();
+        if (_down >= 0 && !Compact) _longPress.Start();
         Invalidate();
         base.OnMouseDown(e);
     }

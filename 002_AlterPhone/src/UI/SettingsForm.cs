@@ -457,11 +457,11 @@ public sealed class SettingsForm : ThemedForm
 
         page.Header("Громкость");
         // A maximum of 150 allows boosting above 100 %; the ring slider keeps the control's own
-        // maximum.
-        var speaker = new LevelSlider { Glyph = Glyph.Speaker, MutedGlyph = Glyph.SpeakerOff, Value = _s.Audio.SpeakerVolume, Maximum = 150 };
+        // maximum. Maximum is set before Value, which is clamped to it.
+        var speaker = new LevelSlider { Glyph = Glyph.Speaker, MutedGlyph = Glyph.SpeakerOff, Maximum = 150, Value = _s.Audio.SpeakerVolume };
         speaker.ValueChanged += (_, _) => _s.Audio.SpeakerVolume = speaker.Value;
         page.Field("Динамик", speaker);
-        var mic = new LevelSlider { Glyph = Glyph.Mic, MutedGlyph = Glyph.MicOff, Value = _s.Audio.MicVolume, Maximum = 150 };
+        var mic = new LevelSlider { Glyph = Glyph.Mic, MutedGlyph = Glyph.MicOff, Maximum = 150, Value = _s.Audio.MicVolume };
         mic.ValueChanged += (_, _) =>
         {
             _s.Audio.MicVolume = mic.Value;
@@ -502,12 +502,15 @@ public sealed class SettingsForm : ThemedForm
     private void StartMicTest()
     {
         if (_micTest) return;
-        // The factory uses the unsaved device choices from this window. The audio engine is
-        // reopened only when there are no calls, so a test never swaps devices under a live
-        // conversation. Acquire is paired with the Release in StopMicTest, which puts the gain
-        // back; the owner restores the saved devices on MicTestStopped.
-        _manager.Audio.SetDeviceFactory(() => new NAudioDevice(_s.Audio.InputDevice, _s.Audio.OutputDevice));
-        if (_manager.Calls.Count == 0) _manager.Audio.Reopen();
+        // The factory uses the unsaved device choices from this window. It is set, and the audio
+        // engine reopened, only when there are no calls, so a test never swaps devices under a
+        // live conversation. Acquire is paired with the Release in StopMicTest, which puts the
+        // gain back; the owner restores the saved devices on MicTestStopped.
+        if (_manager.Calls.Count == 0)
+        {
+            _manager.Audio.SetDeviceFactory(() => new NAudioDevice(_s.Audio.InputDevice, _s.Audio.OutputDevice));
+            _manager.Audio.Reopen();
+        }
         _micGainBeforeTest = _manager.Audio.MicGain;
         _manager.Audio.MicGain = _s.Audio.MicVolume / 100f;
         _manager.Audio.Acquire();

@@ -61,6 +61,16 @@ public class WindowCallTests
         Phone.Until(() => Live(phone)?.State == CallState.Connected);
         phone.Do(() => Phone.Click(view.Record));
         Assert.True(Live(phone)!.IsRecording);
+        // A mic test during the call keeps the call's devices.
+        var audio = phone.Get<CallManager>("_manager").Audio;
+        var devices = phone.Get<Func<AlterPhone.Core.Audio.IAudioDevice>>("_factory", audio);
+        phone.Post(() => Phone.Click(phone.Get<FlatButton>("_settingsButton")));
+        var settings = phone.Dialog<SettingsForm>();
+        phone.Do(() => Phone.Call(settings, "StartMicTest"));
+        var during = phone.Get<Func<AlterPhone.Core.Audio.IAudioDevice>>("_factory", audio);
+        phone.Do(() => settings.Close());
+        Phone.Until(() => settings.IsDisposed);
+        Assert.Same(devices, during);
         phone.Do(() => Phone.Click(view.Hangup));
 
         var history = phone.Get<CallHistory>("_history");
@@ -93,6 +103,13 @@ public class WindowCallTests
         Assert.True(phone.Get<CallManager>("_manager").Audio.Muted);
         phone.Do(() => Phone.Call(phone.Form, "OnKeyPress", new KeyPressEventArgs('5')));
         Phone.Until(() => Live(phone)!.DtmfSent == "5");
+        // A 0 held on the in-call pad is still a tone.
+        var pad = phone.Get<CallView>("_call").Dtmf;
+        var zero = new MouseEventArgs(MouseButtons.Left, 1, 120, 280, 0);
+        phone.Do(() => { pad.Size = new System.Drawing.Size(240, 320); Phone.Call(pad, "OnMouseDown", zero); });
+        Thread.Sleep(800);
+        phone.Do(() => Phone.Call(pad, "OnMouseUp", zero));
+        Phone.Until(() => Live(phone)!.DtmfSent == "50");
         far.HangupAll();
         Phone.Until(() => Live(phone) == null);
 

@@ -72,8 +72,22 @@ public class WindowTests
         Assert.Equal(2, phone.Get<DayStatistics>("_stats", view.Stats).Total);
         Assert.Equal(5, Rows());   // two day headers, three calls
 
+        CallRecord? called = null;
+        // Down selects 203: yesterday's call, listed first. Once it is filtered out, Enter calls
+        // nobody; nor does a double click in the scrollbar strip of a list that overflows.
+        phone.Do(() => { view.List.CallBack += r => called = r; Phone.Call(view.List, "OnKeyDown", new KeyEventArgs(Keys.Down)); });
         phone.Do(() => view.Filter.Selected = 3);
         Assert.Equal(2, Rows());
+        phone.Do(() => Phone.Call(view.List, "OnKeyDown", new KeyEventArgs(Keys.Enter)));
+        Assert.Null(called);
+        phone.Do(() =>
+        {
+            view.SuspendLayout();
+            view.List.Height = 60;
+            Phone.Call(view.List, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, view.List.Width - 4, 40, 0));
+            view.ResumeLayout();
+        });
+        Assert.Null(called);
         phone.Do(() => { view.Filter.Selected = 0; view.Search.Text = "203"; });
         Assert.Equal(2, Rows());
         phone.Do(() => { view.Search.Text = ""; Phone.Call(phone.Form, "FilterAccount", new Account { Id = other }); });
@@ -104,15 +118,18 @@ public class WindowTests
     [Fact]
     public void MicTestWithUnsavedVolumeEndsWithTheSavedGain()
     {
-        using var phone = new Phone(s => s.Audio.MicVolume = 80);
+        using var phone = new Phone(s => s.Audio.MicVolume = 130);
         var audio = phone.Get<CallManager>("_manager").Audio;
         phone.Post(() => Phone.Click(phone.Get<FlatButton>("_settingsButton")));
         var form = phone.Dialog<SettingsForm>();
+        // The sound page shows a saved volume above 100 %. The dialog is closed before the asserts.
+        phone.Do(() => Phone.Call(form, "ShowSection", SettingsSection.Audio));
+        var shown = phone.Get<LevelSlider>("_micMeter", form).Value;
         phone.Do(() => { form.Result.Audio.MicVolume = 30; Phone.Call(form, "StartMicTest"); });
-        Assert.Equal(0.3f, audio.MicGain);
+        var testGain = audio.MicGain;
         phone.Do(() => form.Close());
         Phone.Until(() => form.IsDisposed);
-        Assert.Equal(0.8f, audio.MicGain);
+        Assert.Equal((130, 0.3f, 1.3f), (shown, testGain, audio.MicGain));
     }
 
     [Fact]
