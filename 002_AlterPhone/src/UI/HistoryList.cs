@@ -273,7 +273,7 @@ public sealed class HistoryList : ThemedControl
         Focus();
         // A press in the 12 px strip on the right starts scrollbar dragging. It returns before hit
         // testing, so the selection does not change.
-        if (e.X > Width - 12 && ContentHeight > Height)
+        if (InScrollStrip(e.X))
         {
             _dragScroll = true;
             _dragOffset = 0;
@@ -299,10 +299,13 @@ public sealed class HistoryList : ThemedControl
         base.OnMouseUp(e);
     }
 
+    /// <summary>The 12 px strip on the right is the scrollbar while the list overflows.</summary>
+    private bool InScrollStrip(int x) => x > Width - 12 && ContentHeight > Height;
+
     protected override void OnMouseDoubleClick(MouseEventArgs e)
     {
-        // A double click in the scrollbar strip (see OnMouseDown) calls nobody.
-        var hit = e.X > Width - 12 && ContentHeight > Height ? -1 : Hit(e.Y);
+        // A double click in the scrollbar strip calls nobody.
+        var hit = InScrollStrip(e.X) ? -1 : Hit(e.Y);
         if (hit >= 0) CallBack?.Invoke(_rows[hit].Record!);
         base.OnMouseDoubleClick(e);
     }
