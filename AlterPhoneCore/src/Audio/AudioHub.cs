@@ -7,10 +7,9 @@ namespace AlterPhone.Core.Audio;
 /// <summary>
 /// Central audio routing.
 /// <para>
-/// One <see cref="IAudioDevice"/> + one <see cref="CallAudioEndPoint"/> per call.
-/// <b>Device and endpoint are acquired independently</b> so an account that is
-/// merely registered holds the microphone even when no call is in progress.
-/// Call sessions only <i>borrow</i> the already-open device.
+/// One <see cref="IAudioDevice"/> shared by all calls + one <see cref="CallAudioEndPoint"/> per call.
+/// The device opens on the first Acquire (a call or the settings mic test) and closes
+/// when the last user releases it.
 /// </para>
 /// </summary>
 public sealed class AudioHub : IDisposable
@@ -19,7 +18,7 @@ public sealed class AudioHub : IDisposable
     private Func<IAudioDevice>? _factory;
     private IAudioDevice? _device;
     /// <summary>
-    /// Count of outstanding Acquire calls from registrations and calls. The device closes only when
+    /// Count of outstanding Acquire calls from calls and the mic test. The device closes only when
     /// this drops back to zero.
     /// </summary>
     private int _users;
@@ -84,7 +83,7 @@ public sealed class AudioHub : IDisposable
         }
     }
 
-    /// <summary>Registration or a call: make sure the device is open.</summary>
+    /// <summary>A call or the mic test: make sure the device is open.</summary>
     public void Acquire()
     {
         lock (_sync)
@@ -96,7 +95,7 @@ public sealed class AudioHub : IDisposable
         }
     }
 
-    /// <summary>Last registration/call gone: release the device (and the mic).</summary>
+    /// <summary>Last user gone: release the device (and the mic).</summary>
     public void Release()
     {
         lock (_sync)

@@ -10,15 +10,15 @@ using SIPSorceryMedia.Abstractions;
 namespace AlterPhone.Core.Audio;
 
 /// <summary>
-/// Per-call media endpoint attached to a sip-sorcery VoIPMediaSession.
+/// Per-call media endpoint attached to a SIPSorcery VoIPMediaSession.
 /// <para>
 /// It is the <i>source</i> of the microphone toward the remote party and the
 /// <i>sink</i> of remote audio toward the call recorder. Speaker playback is
-/// decoupled from the call: remote PCM is handed to the app-layer
+/// decoupled from the call: remote PCM is handed to the
 /// <see cref="AudioHub"/>, which mixes tones and routes it to the current
 /// output device.
 /// </para>
-/// The codec set follows the account's preferred-codec order (PCMA/PCMU fallback).
+/// The codec set follows the enabled codecs in the settings' order (PCMA/PCMU fallback).
 /// </summary>
 public sealed class CallAudioEndPoint : IAudioSource, IAudioSink
 {
@@ -94,7 +94,7 @@ public sealed class CallAudioEndPoint : IAudioSource, IAudioSink
     public event SourceErrorDelegate? OnAudioSinkError;
 
     /// <summary>
-    /// Remote path. sip-sorcery parses RTP and hands the encoded frame here
+    /// Remote path. SIPSorcery parses RTP and hands the encoded frame here
     /// together with its negotiated format.
     /// </summary>
     public void GotEncodedMediaFrame(EncodedAudioFrame frame)
@@ -185,7 +185,7 @@ public sealed class CallAudioEndPoint : IAudioSource, IAudioSink
 }
 
 /// <summary>
-/// Local call-terminal tones rendered on the codec grid. Patterns are
+/// Local call-terminal tones rendered at the internal 16 kHz rate. Patterns are
 /// (durationMs, freq1, freq2); generation continues across cycle boundaries
 /// so the on/off edges stay continuous.
 /// </summary>

@@ -28,19 +28,19 @@ public sealed record DayStatistics(
     {
         var all = records.ToList();
         // Days match by calendar date only, and the time of day is ignored.
-        var today = all.Where(r => r.StartedAt.Date == day.Date).ToList();
-        var answered = today.Where(r => r.Answered).ToList();
+        var dayRecords = all.Where(r => r.StartedAt.Date == day.Date).ToList();
+        var answered = dayRecords.Where(r => r.Answered).ToList();
 
         // Only answered calls count toward talk, average and longest time.
         var talk = TimeSpan.FromSeconds(answered.Sum(r => r.DurationSeconds));
         // Received means incoming plus missed. With none received, the rate is 100.
-        var received = today.Count(r => r.Direction is CallDirection.Incoming or CallDirection.Missed);
-        var incoming = today.Count(r => r.Direction == CallDirection.Incoming);
+        var received = dayRecords.Count(r => r.Direction is CallDirection.Incoming or CallDirection.Missed);
+        var incoming = dayRecords.Count(r => r.Direction == CallDirection.Incoming);
 
         // Always 24 buckets, including hours with no calls.
         var hours = Enumerable.Range(0, 24).Select(h =>
         {
-            var bucket = today.Where(r => r.StartedAt.Hour == h).ToList();
+            var bucket = dayRecords.Where(r => r.StartedAt.Hour == h).ToList();
             return new HourBucket(
                 h,
                 bucket.Count(r => r.Direction == CallDirection.Outgoing),
@@ -52,10 +52,10 @@ public sealed record DayStatistics(
 
         return new DayStatistics(
             day.Date,
-            Total: today.Count,
-            Outgoing: today.Count(r => r.Direction == CallDirection.Outgoing),
+            Total: dayRecords.Count,
+            Outgoing: dayRecords.Count(r => r.Direction == CallDirection.Outgoing),
             Incoming: incoming,
-            Missed: today.Count(r => r.Direction == CallDirection.Missed),
+            Missed: dayRecords.Count(r => r.Direction == CallDirection.Missed),
             TalkTime: talk,
             AverageCall: answered.Count > 0 ? TimeSpan.FromSeconds(talk.TotalSeconds / answered.Count) : TimeSpan.Zero,
             LongestCall: answered.Count > 0 ? TimeSpan.FromSeconds(answered.Max(r => r.DurationSeconds)) : TimeSpan.Zero,

@@ -61,7 +61,7 @@ public static class AccountParser
         var s = line.Trim();
         // A "sips:" scheme implies TLS. An explicit ";transport=" overrides it, but an unknown
         // transport value leaves it as is.
-        SipTransport? seed = null;
+        SipTransport? transport = null;
 
         if (s.StartsWith("sip:", StringComparison.OrdinalIgnoreCase))
         {
@@ -70,7 +70,7 @@ public static class AccountParser
         else if (s.StartsWith("sips:", StringComparison.OrdinalIgnoreCase))
         {
             s = s[5..];
-            seed = SipTransport.Tls;
+            transport = SipTransport.Tls;
         }
 
         var semicolon = s.IndexOf(";transport=", StringComparison.OrdinalIgnoreCase);
@@ -78,7 +78,7 @@ public static class AccountParser
         {
             // 11 is the length of ";transport="; the value runs to the next ';', and everything
             // from the parameter on is cut.
-            seed = ParseTransport(s[(semicolon + 11)..].Split(';')[0]) ?? seed;
+            transport = ParseTransport(s[(semicolon + 11)..].Split(';')[0]) ?? transport;
             s = s[..semicolon];
         }
 
@@ -121,7 +121,7 @@ public static class AccountParser
                 return Fail(line, "Пустой пароль");
             }
 
-            return new ParseResult(line, new ParsedAccount(user, pass, host, port, seed), null);
+            return new ParseResult(line, new ParsedAccount(user, pass, host, port, transport), null);
         }
 
         return Fail(line, Explain(s));
@@ -377,33 +377,33 @@ public static class AccountParser
             line = line[4..];
         }
 
-        var p2 = line.Split(':');
-        if (p2.Length == 1)
+        var parts = line.Split(':');
+        if (parts.Length == 1)
         {
             return new AccountGuess(line.Trim(), "", "", null);
         }
 
-        if (p2.Length == 2)
+        if (parts.Length == 2)
         {
-            var at = p2[1].LastIndexOf('@');
+            var at = parts[1].LastIndexOf('@');
             return at > 0
-                ? new AccountGuess(p2[0].Trim(), p2[1][..at], p2[1][(at + 1)..].Trim(), null)
-                : new AccountGuess(p2[0].Trim(), p2[1], "", null);
+                ? new AccountGuess(parts[0].Trim(), parts[1][..at], parts[1][(at + 1)..].Trim(), null)
+                : new AccountGuess(parts[0].Trim(), parts[1], "", null);
         }
 
-        var port = TryPort(p2[^1], out var tail) ? tail : (int?)null;
+        var port = TryPort(parts[^1], out var tail) ? tail : (int?)null;
         // With only three parts, a numeric tail is the host: "2016:pw:5080" gives host "5080" and
         // no port.
-        var hostAt = port is not null && p2.Length >= 4 ? p2.Length - 2 : p2.Length - 1;
-        if (port is not null && hostAt == p2.Length - 1)
+        var hostAt = port is not null && parts.Length >= 4 ? parts.Length - 2 : parts.Length - 1;
+        if (port is not null && hostAt == parts.Length - 1)
         {
             port = null;
         }
 
         return new AccountGuess(
-            p2[0].Trim(),
-            string.Join(':', p2.Skip(1).Take(hostAt - 1)),
-            p2[hostAt].Trim(),
+            parts[0].Trim(),
+            string.Join(':', parts.Skip(1).Take(hostAt - 1)),
+            parts[hostAt].Trim(),
             port);
     }
 

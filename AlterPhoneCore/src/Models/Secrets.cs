@@ -5,7 +5,7 @@ public static class Secrets
     public static ISecretProtector Protector { get; set; } = new Base64Protector();
 
     /// <summary>
-    /// Empty values never reach the protector, and a protector failure yields "".
+    /// Empty values never reach the protector, and a failure to unprotect yields "".
     /// </summary>
     public static string Protect(string plain) => string.IsNullOrEmpty(plain) ? "" : Protector.Protect(plain);
     public static string Unprotect(string value)

@@ -153,10 +153,10 @@ public sealed class AudioSettings
     public string OutputDevice { get; set; } = "";
     public string RingDevice { get; set; } = "";
 
-    /// <summary>0–100, software gain applied to the microphone.</summary>
+    /// <summary>0–150, software gain applied to the microphone.</summary>
     public int MicVolume { get; set; } = 100;
 
-    /// <summary>0–100, software gain applied to the remote audio.</summary>
+    /// <summary>0–150, software gain applied to the remote audio.</summary>
     public int SpeakerVolume { get; set; } = 100;
 
     /// <summary>0–100.</summary>
@@ -218,7 +218,7 @@ public sealed class RecordingSettings
     /// <summary>Empty means the per-user data folder.</summary>
     public string Folder { get; set; } = "";
 
-    /// <summary>Tokens: {date} {year} {month} {day} {time} {hour} {minute} {second} {number} {name} {account} {direction} {id}.</summary>
+    /// <summary>Tokens: {date} {time} {account} {direction} {number}.</summary>
     public string FileNameTemplate { get; set; } = "{date}_{time}_{account}_{direction}_{number}";
 
     /// <summary>
@@ -244,7 +244,7 @@ public sealed class UploadSettings
     public string Token { get; set; } = "";
     public bool FtpsExplicit { get; set; }
     /// <summary>
-    /// Uses {yyyy}/{MM}/{dd} placeholders, a different set from FileNameTemplate's tokens.
+    /// Uses the placeholders {yyyy} {MM} {dd} {account} {direction}.
     /// </summary>
     public string RemoteDirectory { get; set; } = "/recordings/{yyyy}/{MM}/{dd}";
     public string PrivateKeyPath { get; set; } = "";
@@ -288,7 +288,7 @@ public sealed class BehaviorSettings
     /// <summary>Redial the last number when the dialpad is empty.</summary>
     public bool RedialOnEmptyCall { get; set; } = true;
 
-    /// <summary>Prefix rewrites for odd provider dial plans, one "from=to" per line.</summary>
+    /// <summary>Prefix rewrites for odd provider dial plans, one "from=>to" per line.</summary>
     public List<string> NumberRewrites { get; set; } = [];
 }
 

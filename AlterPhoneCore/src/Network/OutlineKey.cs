@@ -49,13 +49,13 @@ public sealed record OutlineKey(string Method, string Password, string Host, int
             // The first ':' separates method from password, so the password may contain ':'. The
             // last ':' separates the port, and brackets are trimmed, so "[::1]:8388" gives host
             // "::1".
-            int c = userinfo.IndexOf(':');
+            int firstColon = userinfo.IndexOf(':');
             int lastColon = hostPort.LastIndexOf(':');
-            if (c <= 0 || lastColon <= 0) throw new FormatException();
+            if (firstColon <= 0 || lastColon <= 0) throw new FormatException();
 
             result = new OutlineKey(
-                Method: userinfo[..c],
-                Password: userinfo[(c + 1)..],
+                Method: userinfo[..firstColon],
+                Password: userinfo[(firstColon + 1)..],
                 Host: hostPort[..lastColon].Trim('[', ']'),
                 Port: int.Parse(hostPort[(lastColon + 1)..]),
                 Name: name);

@@ -77,13 +77,13 @@ public static class RoutePlanner
                 if (provider != null)
                     return await provider.StartAsync(account, ct);
 
-                var endpoint = route.Mode == RouteMode.Outline
+                var detail = route.Mode == RouteMode.Outline
                     ? OutlineKey.TryParse(Secrets.Unprotect(route.OutlineProtectedKey), out var k, out var err) ? $"ключ {k!.Host}:{k.Port} сохранён" : err
                     : string.IsNullOrWhiteSpace(route.SocksHost)
                         ? "не указан SOCKS5-сервер"
                         : $"{route.SocksHost}:{route.SocksPort} сохранён";
                 throw new RouteNotAvailableException(
-                    $"Маршрут «{(route.Mode == RouteMode.Outline ? "Outline" : "SOCKS5")}» подготовлен ({endpoint}), модуль туннеля появится в следующей версии");
+                    $"Маршрут «{(route.Mode == RouteMode.Outline ? "Outline" : "SOCKS5")}» подготовлен ({detail}), модуль туннеля появится в следующей версии");
             }
 
             default:

@@ -1,3 +1,5 @@
+using AlterPhone.Core.Audio;
+
 namespace AlterPhone.Core.Recording;
 
 /// <summary>
@@ -8,7 +10,7 @@ namespace AlterPhone.Core.Recording;
 /// </summary>
 public sealed class CallRecorder : IDisposable
 {
-    private const int MaxRemoteBacklog = 16000;   // не больше 1 с отсчётов собеседника в очереди
+    private const int MaxRemoteBacklog = AudioFormatInfo.SampleRate;   // не больше 1 с отсчётов собеседника в очереди
 
     private readonly FileStream _file;
     private readonly BinaryWriter _writer;
@@ -21,7 +23,7 @@ public sealed class CallRecorder : IDisposable
 
     public string Path { get; }
     public DateTime StartedAt { get; } = DateTime.Now;
-    public TimeSpan Duration => TimeSpan.FromSeconds(_frames / 16000d);
+    public TimeSpan Duration => TimeSpan.FromSeconds((double)_frames / AudioFormatInfo.SampleRate);
 
     public CallRecorder(string path, bool stereo)
     {
@@ -70,7 +72,7 @@ public sealed class CallRecorder : IDisposable
     private void WriteHeader(long dataBytes)
     {
         short channels = (short)(_stereo ? 2 : 1);
-        int rate = 16000;
+        int rate = AudioFormatInfo.SampleRate;
         _writer.Write("RIFF"u8.ToArray());
         _writer.Write((int)Math.Min(int.MaxValue, 36 + dataBytes));
         _writer.Write("WAVEfmt "u8.ToArray());

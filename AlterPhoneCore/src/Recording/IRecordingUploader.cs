@@ -5,7 +5,7 @@ namespace AlterPhone.Core.Recording;
 
 /// <summary>
 /// Uploads a finished call recording to the remote destination described
-/// by the account.
+/// by the upload settings.
 /// </summary>
 public interface IRecordingUploader
 {

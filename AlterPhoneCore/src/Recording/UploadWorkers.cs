@@ -85,7 +85,7 @@ public sealed class WebDavUploader : IRecordingUploader
             // The trailing slash addresses the target as a collection.
             using var mkcol = new HttpRequestMessage(new HttpMethod("MKCOL"), cursor + "/");
             using var response = await http.SendAsync(mkcol, ct);
-            // 201 — создан, 405 — уже есть, 409 — родитель существует и т.д.; 401/403 реальные ошибки
+            // 201 — создан, 405 — уже есть, 409 — нет родительского каталога и т.д.; 401/403 реальные ошибки
             if ((int)response.StatusCode is 401 or 403)
                 throw new HttpRequestException($"WebDAV MKCOL запрещён ({(int)response.StatusCode})");
         }
@@ -100,10 +100,10 @@ public sealed class WebDavUploader : IRecordingUploader
         if (!put.IsSuccessStatusCode)
             throw new HttpRequestException($"Сервер ответил {(int)put.StatusCode} {put.ReasonPhrase}");
 
-        using var meta2 = new StringContent(meta.ToJson(), Encoding.UTF8, "application/json");
+        using var metaContent = new StringContent(meta.ToJson(), Encoding.UTF8, "application/json");
         // The sidecar takes the recording's name with ".json", so ".../call.wav" becomes
         // ".../call.json".
-        using var putJson = await http.PutAsync(Path.ChangeExtension(remote, ".json"), meta2, ct);
+        using var putJson = await http.PutAsync(Path.ChangeExtension(remote, ".json"), metaContent, ct);
         // отсутствие .json не фатально — файл звонка уже в хранилище
         return remote;
     }

@@ -39,9 +39,8 @@ public static class UploaderFactory
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", s.Token.Trim());
         else if (!string.IsNullOrWhiteSpace(s.Username))
         {
-            string raw = s.Username + ":" + s.Password;
             client.DefaultRequestHeaders.Authorization =
-                new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(raw)));
+                new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s.Username + ":" + s.Password)));
         }
         client.DefaultRequestHeaders.UserAgent.ParseAdd("AlterPhone/1.0");
         return client;

@@ -14,7 +14,7 @@ namespace AlterPhone.Core.Sip;
 
 /// <summary>
 /// Multi-account call coordinator: one <see cref="SipAccountClient"/> per account, up to four concurrent calls.
-/// Only one call in a given "leg set" is ever active — starting/answering a call holds the others.
+/// Only one call is ever active — starting/answering a call holds the others.
 /// </summary>
 public sealed class CallManager : IAsyncDisposable
 {
@@ -265,7 +265,7 @@ public sealed class CallManager : IAsyncDisposable
         }
 
         var call = new Call(client, incoming: true, number, name) { Status = "Входящий вызов" };
-        bool hasActive;
+        bool waiting;
         try
         {
             call.Ua = client.CreateUserAgent();
@@ -274,16 +274,15 @@ public sealed class CallManager : IAsyncDisposable
             call.Uas.CallCancelled += (_, _) => EndCall(call, "Звонящий положил трубку");
             // The check for other calls and the add happen under one lock, so two simultaneous
             // invites cannot both see an idle line.
-            lock (_sync) { hasActive = _calls.Any(c => c.State != CallState.Ended); _calls.Add(call); }
+            lock (_sync) { waiting = _calls.Any(c => c.State != CallState.Ended); _calls.Add(call); }
             call.Uas.Progress(SIPResponseStatusCodesEnum.Ringing, null, null, null, null);
         }
         catch (Exception ex)
         {
-            SipLogger.Note(client.Account.Title, "Incoming call setup failed: " + ex?.ToString());
+            SipLogger.Note(client.Account.Title, "Incoming call setup failed: " + ex);
             return;
         }
 
-        var waiting = hasActive;
         if (waiting && _settings.Audio.CallWaitingBeep)
             Audio.CallWaitingBeep = true;
         CallsChanged?.Invoke();
@@ -566,7 +565,7 @@ public sealed class CallManager : IAsyncDisposable
         ua.ClientCallTrying += (_, resp) =>
         {
             // 183 Session Progress with SDP = early media
-            if (resp.StatusCode == 183 && !string.IsNullOrEmpty(resp.Body))
+            if (resp.Status == SIPResponseStatusCodesEnum.SessionProgress && !string.IsNullOrEmpty(resp.Body))
                 StartEarlyMedia(call);
         };
         ua.ClientCallRinging += (_, resp) =>

@@ -9,7 +9,7 @@ namespace AlterPhone.Core.Sip;
 
 /// <summary>
 /// Работает с одним SIP-аккаунтом: транспорт, регистрация и приём входящих INVITE.
-/// Исходящие вызовы строятся отсюда же, но сам телефон живёт в <c>CallSession</c>.
+/// Исходящие вызовы строятся отсюда же, но сами вызовы ведёт <c>CallManager</c>.
 /// </summary>
 public sealed class SipAccountClient : IAsyncDisposable
 {
@@ -58,11 +58,11 @@ public sealed class SipAccountClient : IAsyncDisposable
         RoutePlan route;
         try
         {
-            route = await AlterPhone.Core.Network.RoutePlanner.PlanAsync(
-                Account, _settings, _startCts!.Token);
+            route = await RoutePlanner.PlanAsync(
+                Account, _settings, _startCts.Token);
         }
         catch (OperationCanceledException) { return; }
-        catch (AlterPhone.Core.Network.RouteNotAvailableException ex)
+        catch (RouteNotAvailableException ex)
         {
             SetState(RegistrationState.Failed, ex.Message);
             return;
@@ -124,7 +124,7 @@ public sealed class SipAccountClient : IAsyncDisposable
             });
 
         _registration = new SIPRegistrationUserAgent(
-            Transport!,
+            Transport,
             OutboundProxy,
             owner,
             Account.EffectiveAuthUsername.Trim(),

@@ -121,7 +121,7 @@ public sealed class UpdateService
             // A skipped version is honoured only for optional updates. Both sides are parsed, so
             // "v1.3" matches an offered 1.3.0.
             var skipped = ParseVersion(skippedVersion);
-            if (skipped is not null && skipped == offered) return new UpdateCheckResult(current, null);
+            if (skipped == offered) return new UpdateCheckResult(current, null);
         }
         return new UpdateCheckResult(current, m);
     }
