@@ -10,7 +10,7 @@ namespace AlterPhone.Platform;
 public sealed class NAudioDevice : IAudioDevice, IDisposable
 {
     // Формат ядра: mono, 16 кГц, 16 бит
-    private static readonly WaveFormat Format = new(16000, 16, 1);
+    private static readonly WaveFormat Format = new(AudioFormatInfo.SampleRate, 16, 1);
 
     private readonly string _input, _output;
     private WaveIn _waveIn;
@@ -20,7 +20,7 @@ public sealed class NAudioDevice : IAudioDevice, IDisposable
     /// 320 samples is 20 ms at 16 kHz. A frame is raised only when the buffer is full, and leftover
     /// samples carry over to the next callback.
     /// </summary>
-    private readonly short[] _pending = new short[320];
+    private readonly short[] _pending = new short[AudioFormatInfo.FrameSamples];
     private int _pendingCount;
 
     public event Action<short[]> MicFrame;

@@ -79,14 +79,14 @@ public sealed class RingPlayer : IDisposable
     /// <summary>Бесконечный цикл мелодии с заданной громкостью: позиция всегда по модулю длины.</summary>
     private sealed class LoopProvider : IWaveProvider
     {
-        private short[] song;
-        private float volume;
-        private int _pos;
+        private short[] _samples;
+        private float _volume;
+        private int _sampleIndex;
         public WaveFormat WaveFormat { get; }
         public LoopProvider(short[] samples, float volume)
         {
-            song = samples;
-            this.volume = volume;
+            _samples = samples;
+            _volume = volume;
             WaveFormat = new WaveFormat(Rate, 16, 1);
         }
 
@@ -94,10 +94,10 @@ public sealed class RingPlayer : IDisposable
         {
             for (var pos = offset; pos + 1 < offset + count; pos += 2)
             {
-                var sample = (short)(song[_pos] * volume);
+                var sample = (short)(_samples[_sampleIndex] * _volume);
                 buffer[pos] = (byte)sample;
                 buffer[pos + 1] = (byte)(sample >> 8);
-                _pos = (_pos + 1) % song.Length;
+                _sampleIndex = (_sampleIndex + 1) % _samples.Length;
             }
             // The whole even part of the buffer is always filled, so the stream never reports an
             // end.

@@ -1,5 +1,3 @@
-using Dw = System.Drawing.Drawing2D;
-
 namespace AlterPhone.UI;
 
 public sealed record AccountCard(Guid Id, string Initials, Color Color, string Title,
@@ -98,10 +96,10 @@ public sealed class AccountCards : ThemedControl
             var textLeft = avatar.Right + 14f;
             // While the buttons show, text stops 8 px before the first button, at Right-148.
             var textRight = (selected || hover) ? ActionRect(rect, 0).X - 8f : rect.Right - 14f;
-            var f11 = Theme.Font(10.5f, FontStyle.Bold);
+            var titleFont = Theme.Font(10.5f, FontStyle.Bold);
             // Clamped to the space left, so the badges start right after the title.
-            var titleW = Math.Min(g.MeasureString(it.Title, f11).Width + 4, textRight - textLeft);
-            Theme.Text(g, it.Title, f11, it.Enabled ? t.Text : t.Muted, new RectangleF(textLeft, rect.Y + 9, titleW, 22),
+            var titleW = Math.Min(g.MeasureString(it.Title, titleFont).Width + 4, textRight - textLeft);
+            Theme.Text(g, it.Title, titleFont, it.Enabled ? t.Text : t.Muted, new RectangleF(textLeft, rect.Y + 9, titleW, 22),
                 StringAlignment.Near, StringAlignment.Center, true);
             var bx = textLeft + titleW + 6;
             // A badge that does not fit leaves bx unchanged, so the next badge is tried at the

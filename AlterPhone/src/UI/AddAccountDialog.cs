@@ -172,16 +172,16 @@ public sealed class AddAccountDialog : ThemedForm
 
     private void LayoutAll()
     {
-        const int m = 22, headerH = 18;
+        const int m = 22, marginY = 18;
         var w = ClientSize.Width - m * 2;
-        _title.SetBounds(m, headerH, w, 30);
+        _title.SetBounds(m, marginY, w, 30);
         _hint.SetBounds(m, 52, w, 38);
         _mode.SetBounds(m, 96, 240, 34);
 
         const int contentTop = 142;
         // With the default 540 px height, buttonY = 540 - 18 - 38 = 484. The preview gets (484 -
         // 142 - 24) / 2 = 159, capped to 150, and the input frame gets 320 - 10 - 142 = 168 px.
-        var buttonY = ClientSize.Height - headerH - 38;
+        var buttonY = ClientSize.Height - marginY - 38;
         _add.SetBounds(ClientSize.Width - m - 190, buttonY, 190, 38);
         _cancel.SetBounds(_add.Left - 10 - 110, buttonY, 110, 38);
 

@@ -172,7 +172,7 @@ public sealed class CallView : ThemedPanel
         KeypadButton.Enabled = focus?.State == CallState.Connected;
         // Counts every non-disconnected call in others. A fourth live line disables this button.
         AddCall.Enabled = focus is not null
-            && others.Count(c => c.State != CallState.Ended) < 4;
+            && others.Count(c => c.State != CallState.Ended) < CallManager.MaxCalls;
 
         // Closes the pad if the call leaves Connected while the pad is open.
         if (!KeypadButton.Enabled && _showPad) ShowKeypad(false);
@@ -268,13 +268,13 @@ public sealed class CallView : ThemedPanel
         if (avatarSize > 0)
         {
             var ring = new RectangleF((w - avatarSize) / 2f, y, avatarSize, avatarSize);
-            var base_ = Theme.AccountColor(Math.Abs(call.Number.GetHashCode()));
+            var avatarColor = Theme.AccountColor(Math.Abs(call.Number.GetHashCode()));
             if (call.State == CallState.Connected)
             {
                 using var halo = new SolidBrush(Theme.Alpha(t.Green, 26));
                 g.FillEllipse(halo, RectangleF.Inflate(ring, 10, 10));
             }
-            Avatar.Draw(g, ring, Avatar.InitialsOf(call.DisplayName), base_, null, t.Background,
+            Avatar.Draw(g, ring, Avatar.InitialsOf(call.DisplayName), avatarColor, null, t.Background,
                 avatarSize > 70 ? 22 : 15);
             y += avatarSize + 14;
         }

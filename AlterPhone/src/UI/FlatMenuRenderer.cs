@@ -26,8 +26,7 @@ internal sealed class FlatMenuRenderer : ToolStripProfessionalRenderer
     {
         // Base is not called, so only this glyph is drawn for a checked item.
         Theme.Smooth(e.Graphics);
-        var r = new RectangleF(e.ImageRectangle.X, e.ImageRectangle.Y, e.ImageRectangle.Width, e.ImageRectangle.Height);
-        Icons.Draw(e.Graphics, Glyph.Check, r, Theme.P.Accent, 2.4f);
+        Icons.Draw(e.Graphics, Glyph.Check, e.ImageRectangle, Theme.P.Accent, 2.4f);
     }
 
     private sealed class Colors : ProfessionalColorTable

@@ -14,7 +14,7 @@ public sealed class HistoryList : ThemedControl
     private const int HeaderHeight = 30;
     private int _scroll;
     private int _hover = -1;
-    private int _selected = -1;          // клавиатурный выбор (стрелки)
+    private int _selected = -1;          // выбранная строка (клик или стрелки)
     private bool _dragScroll;
     private int _dragOffset;
 
@@ -178,22 +178,22 @@ public sealed class HistoryList : ThemedControl
             new RectangleF(x, r.Y + 7, r.Right - x - rail, 22), StringAlignment.Near, StringAlignment.Center, true);
 
         // Вторая строка — номер (если имя есть), затем аккаунт плашкой.
-        var rail2 = r.Right - rail;
-        var x2 = x;
+        var railLeft = r.Right - rail;
+        var lineX = x;
         if (!string.IsNullOrWhiteSpace(rec.Name))
         {
             var numFont = Theme.Font(8.5f);
             // The number takes at most 55% of the second line, so the account chip keeps room.
-            var nw = Math.Min(g.MeasureString(rec.Number, numFont).Width + 2, (rail2 - x) * 0.55f);
-            Theme.Text(g, rec.Number, numFont, p.Muted, new RectangleF(x2, r.Y + 28, nw, 18), StringAlignment.Near, StringAlignment.Center, true);
-            x2 += nw + 6;
+            var nw = Math.Min(g.MeasureString(rec.Number, numFont).Width + 2, (railLeft - x) * 0.55f);
+            Theme.Text(g, rec.Number, numFont, p.Muted, new RectangleF(lineX, r.Y + 28, nw, 18), StringAlignment.Near, StringAlignment.Center, true);
+            lineX += nw + 6;
         }
         // Without AccountOf, the record's own account title is used in the muted colour.
         var (accName, accColor) = AccountOf?.Invoke(rec) ?? (rec.AccountTitle, p.Muted);
         // The chip is skipped when less than 30 px remain before the right column.
-        if (accName.Length > 0 && x2 < rail2 - 30)
+        if (accName.Length > 0 && lineX < railLeft - 30)
             DrawAccountChip(g, rec.Direction == Core.History.CallDirection.Outgoing ? "с " : "на ",
-                accName, accColor, x2, r.Y + 29, rail2 - x2);
+                accName, accColor, lineX, r.Y + 29, railLeft - lineX);
 
         Theme.Text(g, rec.StartedAt.ToString("HH:mm"), Theme.Font(9f), p.Muted,
             new RectangleF(r.Right - rail, r.Y + 7, rail - 12, 20), StringAlignment.Far, StringAlignment.Center, true);
@@ -201,7 +201,6 @@ public sealed class HistoryList : ThemedControl
         // Длительность и признак записи в одну строку справа.
         var dur = rec.Answered ? Core.Models.NumberRules.FormatDuration(TimeSpan.FromSeconds(rec.DurationSeconds))
                   : rec.Direction == Core.History.CallDirection.Missed ? "пропущен" : "нет ответа";
-        var sub = p.Faint;
         var iconShift = 0f;
         if (rec.RecordingStatus != Core.History.RecordingStatus.None)
         {
@@ -218,7 +217,7 @@ public sealed class HistoryList : ThemedControl
             // upload icon.
             iconShift = 20f;
         }
-        Theme.Text(g, dur, Theme.Font(8.5f), sub, new RectangleF(r.Right - rail, r.Y + 28, rail - 12 - iconShift, 18),
+        Theme.Text(g, dur, Theme.Font(8.5f), p.Faint, new RectangleF(r.Right - rail, r.Y + 28, rail - 12 - iconShift, 18),
             StringAlignment.Far, StringAlignment.Center, true);
     }
 
@@ -246,7 +245,7 @@ public sealed class HistoryList : ThemedControl
             // The pointer's Y across the control maps onto the whole scroll range. With Height 400
             // and content 1600 the ratio is 3, so Y = 200 scrolls to 600.
             var ratio = (ContentHeight - Height) / (float)Math.Max(1, Height);
-            _scroll = (int)((e.Y - _dragOffset) * ratio * 1f);
+            _scroll = (int)((e.Y - _dragOffset) * ratio);
             ClampScroll();
             Invalidate();
             return;

@@ -37,7 +37,7 @@ public sealed class HistoryView : ThemedPanel
 
     public HistoryView()
     {
-        Fill = UI.Fill.Background;
+        Fill = Fill.Background;
         Filter.Items.AddRange(["Все", "Входящие", "Исходящие", "Пропущенные"]);
 
         Controls.AddRange([Stats, Filter, Search, AccountFilter, Export, Clear, List]);

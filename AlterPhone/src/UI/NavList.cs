@@ -11,7 +11,7 @@ sealed class NavList : ThemedControl
     public event Action<SettingsSection> SelectedChanged;
     public SettingsSection Selected { get; private set; }
 
-    private readonly (SettingsSection S, Glyph G, string Label)[] _items =
+    private readonly (SettingsSection Section, Glyph Glyph, string Label)[] _items =
     {
         (SettingsSection.Accounts, Glyph.Users, "Аккаунты"),
         (SettingsSection.Audio, Glyph.Headphones, "Звук"),
@@ -50,11 +50,11 @@ sealed class NavList : ThemedControl
         for (int i = 0; i < _items.Length; i++)
         {
             var r = ItemRect(i);
-            bool sel = _items[i].S == Selected;
+            bool sel = _items[i].Section == Selected;
             // The selection tint is stronger on dark palettes, alpha 46 versus 30.
             if (sel) Theme.FillRound(g, Theme.Alpha(p.Accent, p.Dark ? 46 : 30), r, 10f);
             else if (i == _hover) Theme.FillRound(g, p.SurfaceAlt, r, 10f);
-            Icons.Draw(g, _items[i].G, new RectangleF(r.X + 12, r.Y + 9, 18, 18), sel ? p.Accent : p.Muted, 2f);
+            Icons.Draw(g, _items[i].Glyph, new RectangleF(r.X + 12, r.Y + 9, 18, 18), sel ? p.Accent : p.Muted, 2f);
             Theme.Text(g, _items[i].Label, Theme.Font(9.5f, sel ? FontStyle.Bold : FontStyle.Regular),
                 sel ? p.Text : p.Muted, new RectangleF(r.X + 40, r.Y, r.Width - 44, r.Height));
         }
@@ -76,7 +76,7 @@ sealed class NavList : ThemedControl
     {
         // Rows do not overlap, so at most one Select runs per click. Clicks in gaps do nothing.
         for (int i = 0; i < _items.Length; i++)
-            if (ItemRect(i).Contains(e.Location)) Select(_items[i].S);
+            if (ItemRect(i).Contains(e.Location)) Select(_items[i].Section);
         base.OnMouseClick(e);
     }
 }

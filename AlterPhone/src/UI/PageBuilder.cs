@@ -52,10 +52,10 @@ sealed class PageBuilder
     /// <summary>Заголовок раздела с кратким пояснением.</summary>
     public void Header(string title, string subtitle = null)
     {
-        var title0 = new TextLabel { Value = title, FontSize = 12f, FontStyle = FontStyle.Bold, Height = 28 };
+        var titleLabel = new TextLabel { Value = title, FontSize = 12f, FontStyle = FontStyle.Bold, Height = 28 };
         // Only the first row of the page has no gap above its header. Later headers get an 18 px
         // gap.
-        AddRow(null, title0, true, Table.RowCount == 0 ? 0 : 18);
+        AddRow(null, titleLabel, true, Table.RowCount == 0 ? 0 : 18);
         if (subtitle != null) Note(subtitle);
     }
 

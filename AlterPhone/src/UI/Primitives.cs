@@ -237,10 +237,10 @@ public sealed class LevelSlider : ThemedControl
     protected override void Render(Graphics g)
     {
         var p = Theme.P;
-        var g1 = GlyphRect;
-        if (Muted) { Theme.FillRound(g, Theme.Alpha(p.Red, 50), g1, 8); }
-        else if (Hover && g1.Contains(PointToClient(Control.MousePosition))) { Theme.FillRound(g, p.SurfaceAlt, g1, 8); }
-        Icons.Draw(g, Muted ? MutedGlyph : Glyph, RectangleF.Inflate(g1, -5, -5), Muted ? p.Red : p.Muted, 2.0f);
+        var glyphRect = GlyphRect;
+        if (Muted) { Theme.FillRound(g, Theme.Alpha(p.Red, 50), glyphRect, 8); }
+        else if (Hover && glyphRect.Contains(PointToClient(Control.MousePosition))) { Theme.FillRound(g, p.SurfaceAlt, glyphRect, 8); }
+        Icons.Draw(g, Muted ? MutedGlyph : Glyph, RectangleF.Inflate(glyphRect, -5, -5), Muted ? p.Red : p.Muted, 2.0f);
 
         var tr = Track;
         Theme.FillRound(g, p.SurfaceHover, tr, 3);
@@ -543,14 +543,13 @@ public static class Avatar
         {
             return $"{char.ToUpper(words[0][0])}{char.ToUpper(words[1][0])}";
         }
-        // Despite the name, this keeps letters as well as digits and drops punctuation and spaces.
-        string digits = new(text.Where(char.IsLetterOrDigit).ToArray());
-        if (digits.Length == 0) { return "?"; }
+        string lettersAndDigits = new(text.Where(char.IsLetterOrDigit).ToArray());
+        if (lettersAndDigits.Length == 0) { return "?"; }
         // A number of up to 4 digits is returned whole, for example "101".
-        if (digits.Length <= 4 && digits.All(char.IsDigit)) { return digits; }
+        if (lettersAndDigits.Length <= 4 && lettersAndDigits.All(char.IsDigit)) { return lettersAndDigits; }
         // Longer values that start with a letter use the first two characters uppercased; "ivan"
         // gives "IV". Otherwise the last two are used; "+7 912 555-01-02" gives "02".
-        return digits.Length > 2 ? (char.IsLetter(digits[0]) ? digits[..2].ToUpper() : digits[^2..])
-                                 : digits.ToUpper();
+        return lettersAndDigits.Length > 2 ? (char.IsLetter(lettersAndDigits[0]) ? lettersAndDigits[..2].ToUpper() : lettersAndDigits[^2..])
+                                           : lettersAndDigits.ToUpper();
     }
 }

@@ -6,7 +6,6 @@ using AlterPhone.Core.Recording;
 using AlterPhone.Core.Sip;
 using AlterPhone.Core.Updates;
 using AlterPhone.Platform;
-using ThemedPanel = AlterPhone.UI.ThemedPanel;
 using Timer = System.Windows.Forms.Timer;
 
 namespace AlterPhone.UI;
@@ -20,7 +19,7 @@ public sealed class SettingsForm : ThemedForm
     /// <summary>
     /// The edited clone; the settings object passed in is only read here.
     /// </summary>
-    public AppSettings Result => _s;
+    public AppSettings Result => _settings;
 
     /// <summary>Installer to start after the settings window closes (set when an update is installed).</summary>
     public string? InstallerToRun { get; private set; }
@@ -38,7 +37,7 @@ public sealed class SettingsForm : ThemedForm
         "Автообновление: проверка сервера, загрузка с проверкой SHA-256 и тихая установка",
     ];
 
-    private readonly AppSettings _s;
+    private readonly AppSettings _settings;
     private readonly CallManager _manager;
     private readonly UploadQueue _uploads;
     private readonly ThemeMode _originalTheme;
@@ -69,7 +68,7 @@ public sealed class SettingsForm : ThemedForm
     {
         // All edits go to this clone, so cancelling leaves the caller's object untouched. The
         // caller should read Result only after DialogResult.OK.
-        _s = settings.Clone();
+        _settings = settings.Clone();
         _manager = manager;
         _uploads = uploads;
         _updates = updates;
@@ -77,7 +76,7 @@ public sealed class SettingsForm : ThemedForm
         // The theme is applied live while the window is open, so the starting value is kept to
         // restore it when the window closes without OK.
         _originalTheme = settings.Interface.Theme;
-        _accountId = accountId ?? _s.ActiveAccount?.Id;
+        _accountId = accountId ?? _settings.ActiveAccount?.Id;
 
         Text = "Настройки — AlterPhone";
         ClientSize = new Size(900, 640);
@@ -138,7 +137,7 @@ public sealed class SettingsForm : ThemedForm
     {
         // The result is normalized before OK, including when an installed update triggers the
         // save.
-        _s.Normalize();
+        _settings.Normalize();
         DialogResult = DialogResult.OK;
         Close();
     }
@@ -208,15 +207,15 @@ public sealed class SettingsForm : ThemedForm
             };
         }
 
-        SipTransport transport = a.EffectiveTransport(_s);
+        SipTransport transport = a.EffectiveTransport(_settings);
         // The suffix is empty for direct routing, so the subtitle mentions the route only when one
         // is set.
         string route = a.Route.Mode == RouteMode.Direct ? "" : " · через прокладку";
         return new AccountCard(
             a.Id, Avatar.InitialsOf(string.IsNullOrWhiteSpace(a.Label) ? a.Username : a.Label),
             Theme.AccountColor(a.ColorIndex), a.Title,
-            $"{a.Username}@{a.Server}:{a.EffectivePort(_s)} · {transport.ToString().ToUpperInvariant()}{route}",
-            status, tone, _s.ActiveAccountId is Guid mainId && a.Id == mainId, a.Enabled);
+            $"{a.Username}@{a.Server}:{a.EffectivePort(_settings)} · {transport.ToString().ToUpperInvariant()}{route}",
+            status, tone, _settings.ActiveAccountId is Guid mainId && a.Id == mainId, a.Enabled);
     }
 
     private void BuildAccounts(PageBuilder page)
@@ -225,26 +224,26 @@ public sealed class SettingsForm : ThemedForm
 
         // Falls back to the first account when the remembered one is gone. When the list is empty,
         // _accountId becomes null and the page stops after the hint below.
-        var account = _s.Accounts.FirstOrDefault(a => a.Id == _accountId) ?? _s.Accounts.FirstOrDefault();
+        var account = _settings.Accounts.FirstOrDefault(a => a.Id == _accountId) ?? _settings.Accounts.FirstOrDefault();
         _accountId = account?.Id;
 
         // Множество аккаунтов — список карточек вместо выпадающего списка.
         var cards = new AccountCards();
-        cards.Bind(_s.Accounts.Select(DescribeCard).ToList(), _accountId);
+        cards.Bind(_settings.Accounts.Select(DescribeCard).ToList(), _accountId);
         cards.AddClicked += () =>
         {
-            using var dialog = new AddAccountDialog(_s);
+            using var dialog = new AddAccountDialog(_settings);
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
-            MergeAccounts(_s, dialog.Result);
+            MergeAccounts(_settings, dialog.Result);
             // The last account from the dialog ends up selected.
             _accountId = dialog.Result.LastOrDefault()?.Id ?? _accountId;
             Rebuild();
         };
         cards.ActionClicked += (id, action) =>
         {
-            Account? target = _s.Accounts.FirstOrDefault(a => a.Id == id);
+            Account? target = _settings.Accounts.FirstOrDefault(a => a.Id == id);
             if (target is null) return;
-            int index = _s.Accounts.IndexOf(target);
+            int index = _settings.Accounts.IndexOf(target);
             switch (action)
             {
                 case AccountCardAction.Select:
@@ -252,29 +251,29 @@ public sealed class SettingsForm : ThemedForm
                     _accountId = id;
                     break;
                 case AccountCardAction.MakeMain:
-                    _s.ActiveAccountId = id;
+                    _settings.ActiveAccountId = id;
                     break;
                 // The when-guards send moving the first card up, or the last card down, to
                 // default. That returns without a rebuild.
                 case AccountCardAction.MoveUp when index > 0:
-                    _s.Accounts.RemoveAt(index);
-                    _s.Accounts.Insert(index - 1, target);
+                    _settings.Accounts.RemoveAt(index);
+                    _settings.Accounts.Insert(index - 1, target);
                     break;
-                case AccountCardAction.MoveDown when index < _s.Accounts.Count - 1:
-                    _s.Accounts.RemoveAt(index);
-                    _s.Accounts.Insert(index + 1, target);
+                case AccountCardAction.MoveDown when index < _settings.Accounts.Count - 1:
+                    _settings.Accounts.RemoveAt(index);
+                    _settings.Accounts.Insert(index + 1, target);
                     break;
                 case AccountCardAction.Delete:
                     if (MessageBox.Show(this, $"Удалить аккаунт {target.Title}?\nИстория его звонков останется.",
                             "AlterPhone", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-                    _s.Accounts.Remove(target);
+                    _settings.Accounts.Remove(target);
                     // Deleting the main account makes the first remaining one main. The selection
                     // stays at the same position, clamped to the new end: deleting index 2 of
                     // three selects index 1. With none left, the index is -1 and
                     // ElementAtOrDefault yields null.
-                    if (_s.ActiveAccountId == id) _s.ActiveAccountId = _s.Accounts.FirstOrDefault()?.Id;
+                    if (_settings.ActiveAccountId == id) _settings.ActiveAccountId = _settings.Accounts.FirstOrDefault()?.Id;
                     if (_accountId == id)
-                        _accountId = _s.Accounts.ElementAtOrDefault(Math.Min(index, _s.Accounts.Count - 1))?.Id;
+                        _accountId = _settings.Accounts.ElementAtOrDefault(Math.Min(index, _settings.Accounts.Count - 1))?.Id;
                     break;
                 default:
                     return;
@@ -294,12 +293,10 @@ public sealed class SettingsForm : ThemedForm
             "Выключенный аккаунт не подключается и не принимает звонки");
         page.Text("Логин (номер)", account.Username, v => account.Username = v.Trim());
         page.Text("Пароль", account.Password, v => account.Password = v, secret: true);
-        // Both boxes are declared before being assigned so the server box's Leave handler can
-        // capture portBox. That handler runs only after focus leaves, by which time portBox is
-        // set.
-        InputBox? serverBox = null;
+        // portBox is declared before the server box so the server box's Leave handler can
+        // capture it. That handler runs only after focus leaves, by which time portBox is set.
         InputBox? portBox = null;
-        serverBox = page.Text("Сервер", account.Server, v => account.Server = v.Trim(), "IP или домен, можно с :портом");
+        var serverBox = page.Text("Сервер", account.Server, v => account.Server = v.Trim(), "IP или домен, можно с :портом");
         // Вставка адреса с :портом удобна, но порт в строку хоста класть нельзя.
         serverBox.Box.Leave += (_, _) =>
         {
@@ -314,7 +311,7 @@ public sealed class SettingsForm : ThemedForm
                 portBox.Text = port.ToString();
             }
         };
-        int defaultPort = _s.Network.DefaultPort;
+        int defaultPort = _settings.Network.DefaultPort;
         portBox = page.Text("Порт", account.Port?.ToString() ?? "", v =>
             {
                 // A port equal to the shared default, an empty value or an invalid value is stored
@@ -324,7 +321,7 @@ public sealed class SettingsForm : ThemedForm
             },
             $"{defaultPort} — общий для всех аккаунтов");
         portBox.Box.KeyPress += (_, e) => e.Handled = !char.IsControl(e.KeyChar) && !char.IsDigit(e.KeyChar);
-        string[] transports = ["Как у всех (" + _s.Network.DefaultTransport.ToString().ToUpperInvariant() + ")", "UDP", "TCP", "TLS"];
+        string[] transports = ["Как у всех (" + _settings.Network.DefaultTransport.ToString().ToUpperInvariant() + ")", "UDP", "TCP", "TLS"];
         // Index 0 means "same as everyone" and maps to null. The other indices are offset by one,
         // so the UDP item at 1 becomes (SipTransport)0. The order of the list must match the enum
         // order.
@@ -341,7 +338,7 @@ public sealed class SettingsForm : ThemedForm
         {
             account.ColorIndex = i;
             // Цвет есть и в карточке списка — без перестройки он обновился бы только в открытой форме.
-            cards.Bind(_s.Accounts.Select(DescribeCard).ToList(), _accountId);
+            cards.Bind(_settings.Accounts.Select(DescribeCard).ToList(), _accountId);
         };
         page.Field("Цвет", colorPicker);
 
@@ -446,25 +443,25 @@ public sealed class SettingsForm : ThemedForm
         // An empty name gives 0, and so does a name no longer present (FindIndex -1 + 1). For
         // inputs [A, B], name "B" gives 2.
         int Sel(List<string> list, string name) => name.Length == 0 ? 0 : Math.Max(0, list.FindIndex(n => n == name) + 1);
-        page.Choice("Микрофон", ["Системное по умолчанию", .. inputs], Sel(inputs, _s.Audio.InputDevice),
-            i => _s.Audio.InputDevice = i <= 0 ? "" : inputs[i - 1]);
-        page.Choice("Динамик", ["Системное по умолчанию", .. outputs], Sel(outputs, _s.Audio.OutputDevice),
-            i => _s.Audio.OutputDevice = i <= 0 ? "" : outputs[i - 1]);
-        page.Choice("Звонок", ["Системное по умолчанию", .. outputs], Sel(outputs, _s.Audio.RingDevice),
-            i => _s.Audio.RingDevice = i <= 0 ? "" : outputs[i - 1]);
+        page.Choice("Микрофон", [SoundDevices.DefaultLabel, .. inputs], Sel(inputs, _settings.Audio.InputDevice),
+            i => _settings.Audio.InputDevice = i <= 0 ? "" : inputs[i - 1]);
+        page.Choice("Динамик", [SoundDevices.DefaultLabel, .. outputs], Sel(outputs, _settings.Audio.OutputDevice),
+            i => _settings.Audio.OutputDevice = i <= 0 ? "" : outputs[i - 1]);
+        page.Choice("Звонок", [SoundDevices.DefaultLabel, .. outputs], Sel(outputs, _settings.Audio.RingDevice),
+            i => _settings.Audio.RingDevice = i <= 0 ? "" : outputs[i - 1]);
         if (inputs.Count == 0)
             page.Note("Микрофоны не найдены — проверьте подключение и разрешения Windows (Параметры → Конфиденциальность → Микрофон).", tone: p => p.Amber);
 
         page.Header("Громкость");
         // A maximum of 150 allows boosting above 100 %; the ring slider keeps the control's own
         // maximum. Maximum is set before Value, which is clamped to it.
-        var speaker = new LevelSlider { Glyph = Glyph.Speaker, MutedGlyph = Glyph.SpeakerOff, Maximum = 150, Value = _s.Audio.SpeakerVolume };
-        speaker.ValueChanged += (_, _) => _s.Audio.SpeakerVolume = speaker.Value;
+        var speaker = new LevelSlider { Glyph = Glyph.Speaker, MutedGlyph = Glyph.SpeakerOff, Maximum = 150, Value = _settings.Audio.SpeakerVolume };
+        speaker.ValueChanged += (_, _) => _settings.Audio.SpeakerVolume = speaker.Value;
         page.Field("Динамик", speaker);
-        var mic = new LevelSlider { Glyph = Glyph.Mic, MutedGlyph = Glyph.MicOff, Maximum = 150, Value = _s.Audio.MicVolume };
+        var mic = new LevelSlider { Glyph = Glyph.Mic, MutedGlyph = Glyph.MicOff, Maximum = 150, Value = _settings.Audio.MicVolume };
         mic.ValueChanged += (_, _) =>
         {
-            _s.Audio.MicVolume = mic.Value;
+            _settings.Audio.MicVolume = mic.Value;
             // Gain follows the slider live only while the test runs: 120 gives 1.2.
             if (_micTest) _manager.Audio.MicGain = mic.Value / 100f;
         };
@@ -472,8 +469,8 @@ public sealed class SettingsForm : ThemedForm
         // The level timer draws into this slider. The reference is cleared in ShowSection because
         // the slider is disposed with the page.
         _micMeter = mic;
-        var ring = new LevelSlider { Glyph = Glyph.Bolt, MutedGlyph = Glyph.Bolt, Value = _s.Audio.RingVolume };
-        ring.ValueChanged += (_, _) => _s.Audio.RingVolume = ring.Value;
+        var ring = new LevelSlider { Glyph = Glyph.Bolt, MutedGlyph = Glyph.Bolt, Value = _settings.Audio.RingVolume };
+        ring.ValueChanged += (_, _) => _settings.Audio.RingVolume = ring.Value;
         page.Field("Звонок", ring);
 
         FlatButton testMic = PageBuilder.Button("Проверить микрофон", Glyph.Mic, ButtonStyle.Soft);
@@ -487,15 +484,15 @@ public sealed class SettingsForm : ThemedForm
         testRing.Click += (_, _) =>
         {
             if (_ringTest.Playing) _ringTest.Stop();
-            else _ringTest.Start(_s.Audio.RingDevice, _s.Audio.RingVolume);
+            else _ringTest.Start(_settings.Audio.RingDevice, _settings.Audio.RingVolume);
             testRing.Active = _ringTest.Playing;
         };
         page.Buttons(testMic, testRing);
         page.Note("Во время проверки шкала под ползунком микрофона показывает уровень сигнала. Говорите обычным голосом — шкала должна доходить до середины.");
 
         page.Header("Обработка");
-        page.Toggle("Шумовой порог", _s.Audio.NoiseGate, v => _s.Audio.NoiseGate = v, "Приглушает фоновый шум в паузах между словами");
-        page.Toggle("Сигнал второго вызова", _s.Audio.CallWaitingBeep, v => _s.Audio.CallWaitingBeep = v,
+        page.Toggle("Шумовой порог", _settings.Audio.NoiseGate, v => _settings.Audio.NoiseGate = v, "Приглушает фоновый шум в паузах между словами");
+        page.Toggle("Сигнал второго вызова", _settings.Audio.CallWaitingBeep, v => _settings.Audio.CallWaitingBeep = v,
             "Короткий двойной сигнал в наушнике, если во время разговора звонят ещё");
     }
 
@@ -508,11 +505,11 @@ public sealed class SettingsForm : ThemedForm
         // gain back; the owner restores the saved devices on MicTestStopped.
         if (_manager.Calls.Count == 0)
         {
-            _manager.Audio.SetDeviceFactory(() => new NAudioDevice(_s.Audio.InputDevice, _s.Audio.OutputDevice));
+            _manager.Audio.SetDeviceFactory(() => new NAudioDevice(_settings.Audio.InputDevice, _settings.Audio.OutputDevice));
             _manager.Audio.Reopen();
         }
         _micGainBeforeTest = _manager.Audio.MicGain;
-        _manager.Audio.MicGain = _s.Audio.MicVolume / 100f;
+        _manager.Audio.MicGain = _settings.Audio.MicVolume / 100f;
         _manager.Audio.Acquire();
         _micTest = true;
         _meterTimer.Start();
@@ -539,9 +536,9 @@ public sealed class SettingsForm : ThemedForm
     private void BuildCodecs(PageBuilder page)
     {
         page.Header("Кодеки", "Порядок — это приоритет: первым предлагается верхний. Сервер выбирает первый общий кодек.");
-        for (int c = 0; c < _s.Codecs.Count; c++)
+        for (int c = 0; c < _settings.Codecs.Count; c++)
         {
-            CodecSetting codec = _s.Codecs[c];
+            CodecSetting codec = _settings.Codecs[c];
             // A separate copy of the index is needed for the click handlers. A C# for-loop shares
             // one variable across all iterations, so capturing c would leave every row seeing its
             // final value.
@@ -556,7 +553,7 @@ public sealed class SettingsForm : ThemedForm
             // The first row cannot move up and the last cannot move down. MoveCodec also ignores
             // out-of-range targets.
             var up = new FlatButton { Glyph = Glyph.ChevronUp, Style = ButtonStyle.Ghost, Size = new Size(34, 34), Enabled = c > 0 };
-            var down = new FlatButton { Glyph = Glyph.ChevronDown, Style = ButtonStyle.Ghost, Size = new Size(34, 34), Enabled = c < _s.Codecs.Count - 1 };
+            var down = new FlatButton { Glyph = Glyph.ChevronDown, Style = ButtonStyle.Ghost, Size = new Size(34, 34), Enabled = c < _settings.Codecs.Count - 1 };
             up.Click += (_, _) => MoveCodec(index, -1);
             down.Click += (_, _) => MoveCodec(index, +1);
             row.Controls.AddRange([toggle, up, down]);
@@ -576,8 +573,8 @@ public sealed class SettingsForm : ThemedForm
     private void MoveCodec(int index, int delta)
     {
         int target = index + delta;
-        if (target < 0 || target >= _s.Codecs.Count) return;
-        (_s.Codecs[index], _s.Codecs[target]) = (_s.Codecs[target], _s.Codecs[index]);
+        if (target < 0 || target >= _settings.Codecs.Count) return;
+        (_settings.Codecs[index], _settings.Codecs[target]) = (_settings.Codecs[target], _settings.Codecs[index]);
         Rebuild();
     }
 
@@ -585,7 +582,7 @@ public sealed class SettingsForm : ThemedForm
 
     private void BuildNetwork(PageBuilder page)
     {
-        NetworkSettings n = _s.Network;
+        NetworkSettings n = _settings.Network;
         page.Header("SIP", "Эти значения действуют для всех аккаунтов, у которых не задано своё.");
         page.Number("Порт по умолчанию", n.DefaultPort, 1, 65535, v => n.DefaultPort = v);
         // No selection (-1) falls back to the first option instead of an undefined enum value.
@@ -616,7 +613,7 @@ public sealed class SettingsForm : ThemedForm
 
     private void BuildRecording(PageBuilder page)
     {
-        RecordingSettings r = _s.Recording;
+        RecordingSettings r = _settings.Recording;
         page.Header("Запись разговоров", "Записи сохраняются в WAV (16 кГц). Запись можно включить и вручную кнопкой во время разговора.");
         page.Toggle("Записывать автоматически", r.AutoRecord, v => r.AutoRecord = v);
         page.Toggle("Входящие", r.RecordIncoming, v => r.RecordIncoming = v);
@@ -725,7 +722,7 @@ public sealed class SettingsForm : ThemedForm
 
     private void BuildInterface(PageBuilder page)
     {
-        InterfaceSettings i = _s.Interface;
+        InterfaceSettings i = _settings.Interface;
         page.Header("Оформление");
         var theme = new Segmented { Height = 34 };
         theme.Items.AddRange(["Тёмная", "Светлая"]);
@@ -749,7 +746,7 @@ public sealed class SettingsForm : ThemedForm
 
     private void BuildBehavior(PageBuilder page)
     {
-        BehaviorSettings b = _s.Behavior;
+        BehaviorSettings b = _settings.Behavior;
         page.Header("Вызовы");
         page.Toggle("Не беспокоить", b.DoNotDisturb, v => b.DoNotDisturb = v, "Входящие отклоняются и попадают в историю как пропущенные");
         page.Toggle("Автоответ", b.AutoAnswer, v => b.AutoAnswer = v, "Для операторов и домофонов: отвечать на входящий сам");
@@ -760,7 +757,7 @@ public sealed class SettingsForm : ThemedForm
         page.Toggle("Пробел — выключить/включить микрофон", b.SpaceTogglesMute, v => b.SpaceTogglesMute = v, "Работает во время разговора, когда окно AlterPhone активно");
         page.Toggle("Глобальные горячие клавиши", b.GlobalHotkeys, v => b.GlobalHotkeys = v, "Работают, даже когда окно свёрнуто");
         // One note line per hotkey entry.
-        page.Note(string.Join("\n", GlobalHotkeys.Map.Select(m => m.Item2)), lines: GlobalHotkeys.Map.Length);
+        page.Note(string.Join("\n", GlobalHotkeys.Map.Select(m => m.Help)), lines: GlobalHotkeys.Map.Length);
         page.Note("В окне: Enter — позвонить/ответить, Esc — отклонить входящий, Ctrl+H — удержание, Ctrl+R — запись, 0–9 * # — набор или тоновые сигналы.", lines: 2);
 
         page.Header("Номера");
@@ -772,8 +769,8 @@ public sealed class SettingsForm : ThemedForm
         // Each line is split at the first '=' only, so names may contain '='. Lines without a
         // number are dropped. Numbers are keyed after NumberRules.Clean, so two lines that clean
         // to the same number keep the last name.
-        page.Field("Контакты", Multiline(string.Join(Environment.NewLine, _s.Contacts.Select(kv => $"{kv.Key} = {kv.Value}")),
-            v => _s.Contacts = v.Split('\n', StringSplitOptions.None).Select(l => l.Split('=', 2)).Where(p => p.Length == 2 && p[0].Trim().Length > 0)
+        page.Field("Контакты", Multiline(string.Join(Environment.NewLine, _settings.Contacts.Select(kv => $"{kv.Key} = {kv.Value}")),
+            v => _settings.Contacts = v.Split('\n').Select(l => l.Split('=', 2)).Where(p => p.Length == 2 && p[0].Trim().Length > 0)
                 .GroupBy(p => NumberRules.Clean(p[0])).ToDictionary(g => g.Key, g => g.Last()[1].Trim()), 120));
         page.Note("Формат: номер = имя. Имена показываются при звонках и в истории; добавить можно и из истории (правый клик).");
     }
@@ -817,7 +814,7 @@ public sealed class SettingsForm : ThemedForm
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
             // The export is made from a copy, so clearing stored passwords does not touch the open
             // settings. The written file holds no account or upload passwords.
-            AppSettings copy = _s.Clone();
+            AppSettings copy = _settings.Clone();
             foreach (Account a in copy.Accounts) a.ProtectedPassword = "";
             copy.Recording.Upload.ProtectedPassword = "";
             File.WriteAllText(dialog.FileName, copy.ToJson());
@@ -835,18 +832,18 @@ public sealed class SettingsForm : ThemedForm
                 // exported file is reloaded on the same machine.
                 foreach (Account a in loaded.Accounts)
                 {
-                    Account? existing = _s.Accounts.FirstOrDefault(x => x.Id == a.Id || (x.Username == a.Username && x.Server == a.Server));
+                    Account? existing = _settings.Accounts.FirstOrDefault(x => x.Id == a.Id || (x.Username == a.Username && x.Server == a.Server));
                     if (string.IsNullOrEmpty(a.ProtectedPassword) && existing != null) a.ProtectedPassword = existing.ProtectedPassword;
                 }
                 // Only these sections are replaced; audio, recording and update settings stay as
                 // they are. Nothing is persisted until Save. If parsing throws, nothing is
                 // replaced.
-                _s.Accounts = loaded.Accounts;
-                _s.Network = loaded.Network;
-                _s.Codecs = loaded.Codecs;
-                _s.Behavior = loaded.Behavior;
-                _s.Interface = loaded.Interface;
-                _s.Contacts = loaded.Contacts;
+                _settings.Accounts = loaded.Accounts;
+                _settings.Network = loaded.Network;
+                _settings.Codecs = loaded.Codecs;
+                _settings.Behavior = loaded.Behavior;
+                _settings.Interface = loaded.Interface;
+                _settings.Contacts = loaded.Contacts;
                 MessageBox.Show(this, "Настройки загружены. Нажмите «Сохранить», чтобы применить.", "AlterPhone");
             }
             catch (Exception ex) { MessageBox.Show(this, "Не удалось прочитать файл: " + ex.Message, "AlterPhone", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
@@ -864,7 +861,7 @@ public sealed class SettingsForm : ThemedForm
 
     private void BuildUpdates(PageBuilder page)
     {
-        UpdateSettings u = _s.Updates;
+        UpdateSettings u = _settings.Updates;
         page.Header("Обновления");
         if (_pendingUpdate != null)
             page.Note("Доступна версия " + _pendingUpdate.ParsedVersion.ToString(3) + " — нажмите «Обновить».", tone: p => p.Accent, lines: 1);
@@ -926,7 +923,7 @@ public sealed class SettingsForm : ThemedForm
         // rebuilds to hide the Update button.
         if (dialog.Choice == UpdateChoice.Skip)
         {
-            _s.Updates.SkippedVersion = manifest.ParsedVersion.ToString(3);
+            _settings.Updates.SkippedVersion = manifest.ParsedVersion.ToString(3);
             _pendingUpdate = null;
             Rebuild();
             return;

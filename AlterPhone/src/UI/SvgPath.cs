@@ -5,7 +5,7 @@ using System.Globalization;
 namespace AlterPhone.UI;
 
 /// <summary>
-/// Turns an SVG path's <c>d</c> data into a <see cref="GraphicsPath"/>, so the vendored Feather
+/// Turns an SVG path's <c>d</c> data into a <see cref="GraphicsPath"/>, so the vendored Lucide
 /// icons can be drawn from their own source instead of being re-expressed as hand-rolled
 /// geometry. Coordinates are taken as the device-independent pixels the <c>d</c> data uses; the
 /// caller chooses the transform. Supports every command SVG defines, absolute and relative:
@@ -181,10 +181,7 @@ public static class SvgPath
 
                     // 'Z' takes no coordinates; numbers after it are read as an absolute lineto.
                     if (HasNumber())
-                    {
                         command = 'L';
-                        continue;
-                    }
                     continue;
                 }
             }
@@ -296,17 +293,17 @@ public static class SvgPath
             // The tangent at angle θ is (-sin θ, cos θ), so the first handle sits k along the
             // tangent from the segment start and the second sits k back along it from the segment
             // end.
-            double x2 = Math.Cos(theta) - (k * Math.Sin(theta));
-            double y2 = Math.Sin(theta) + (k * Math.Cos(theta));
-            double sX = Math.Cos(theta2) + (k * Math.Sin(theta2));
-            double sY = Math.Sin(theta2) - (k * Math.Cos(theta2));
+            double c1x = Math.Cos(theta) - (k * Math.Sin(theta));
+            double c1y = Math.Sin(theta) + (k * Math.Cos(theta));
+            double c2x = Math.Cos(theta2) + (k * Math.Sin(theta2));
+            double c2y = Math.Sin(theta2) - (k * Math.Cos(theta2));
 
             // The last cubic lands on p1 exactly rather than on its possibly-drifted mapping.
             PointF to = n == segments - 1
                 ? p1
                 : Map(Math.Cos(theta2), Math.Sin(theta2));
 
-            path.AddBezier(from, Map(x2, y2), Map(sX, sY), to);
+            path.AddBezier(from, Map(c1x, c1y), Map(c2x, c2y), to);
             from = to;
         }
     }
